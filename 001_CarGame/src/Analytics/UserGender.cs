@@ -1,0 +1,12 @@
+namespace Analytics
+{
+    public enum UserGender
+    {
+        /// <summary>
+        /// None is 0 and therefore the default value of this enum.
+        /// </summary>
+        None,
+        Male,
+        Female,
+    }
+}

@@ -1,0 +1,16 @@
+using CarGame.UI;
+using System.Collections;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace CarGame.Network
+{
+    public interface IAvatarClient
+    {
+        /// <summary>
+        /// Coroutine; the sprite or error arrives through onSuccess or onError, not through the
+        /// enumerator.
+        /// </summary>
+        IEnumerator UpdateSpriteWithAvatar(string userId, string username, System.Action<Sprite> onSuccess, System.Action<string> onError, AvatarContainer avatarContainer);
+    }
+}

@@ -1,0 +1,28 @@
+using Boomlagoon.JSON;
+using UnityEngine;
+
+namespace CarGame.Rube
+{
+    /// <summary>
+    /// Chain fixture whose vertices come from the nested chain/vertices object.
+    /// </summary>
+    public class RubeChain : RubeFixture
+    {
+        private RubeChain() { }
+
+        public Vector2[] Vertices { get; private set; }
+
+        /// <summary>
+        /// The new keyword hides a base member with the same name rather than overriding it.
+        /// </summary>
+        public new static RubeChain ChainFromJson(JSONObject json)
+        {
+            RubeChain chain = new RubeChain();
+
+            var chainContents = json.GetObject("chain");
+            chain.Vertices = RubeParser.ParseVertices(chainContents.GetObject("vertices"));
+
+            return chain;
+        }
+    }
+}

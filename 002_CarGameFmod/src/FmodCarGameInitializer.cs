@@ -90,6 +90,10 @@ namespace CarGame.Fmod
     {
         public static FMOD.RESULT AssertIsOk(this FMOD.RESULT fmodResult, string errorMessage)
         {
+            if (fmodResult != FMOD.RESULT.OK)
+            {
+                Debug.LogError("SOUND: " + errorMessage + ": " + fmodResult);
+            }
             return fmodResult;
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CarGame.Extensions;
+using CarGame.Fmod;
 using CarGame.Settings;
 using DG.Tweening;
 using TMPro;

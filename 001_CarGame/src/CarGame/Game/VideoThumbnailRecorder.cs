@@ -74,7 +74,7 @@ namespace CarGame.Game
     {
       // Thumbnail capture starts 20 s into the race.
       yield return (object) new WaitForSeconds(InitialDelay);
-      Camera replayCamera;
+      UnityEngine.Camera replayCamera;
       GameObject cameraRoot = this.CreateCameraForThumbnailRecording(out replayCamera);
       if ((UnityEngine.Object) cameraRoot == (UnityEngine.Object) null)
         yield break;
@@ -134,12 +134,12 @@ namespace CarGame.Game
       Debug.Log((object) "Thumbnail recording was stopped");
     }
 
-    private GameObject CreateCameraForThumbnailRecording(out Camera replayCamera)
+    private GameObject CreateCameraForThumbnailRecording(out UnityEngine.Camera replayCamera)
     {
       GameObject gameObject1 = new GameObject("replayCamera");
       if ((UnityEngine.Object) gameObject1 == (UnityEngine.Object) null || (UnityEngine.Object) this.CarToTrack == (UnityEngine.Object) null)
       {
-        replayCamera = (Camera) null;
+        replayCamera = (UnityEngine.Camera) null;
         return (GameObject) null;
       }
       // The camera root is parented to the car, and the arm is offset along -Z. The camera is
@@ -148,7 +148,7 @@ namespace CarGame.Game
       GameObject gameObject2 = new GameObject("replayCameraArm");
       gameObject2.transform.SetParent(gameObject1.transform, false);
       gameObject2.transform.localPosition = new Vector3(5f, 0.0f, -100f);
-      replayCamera = gameObject2.AddComponent<Camera>();
+      replayCamera = gameObject2.AddComponent<UnityEngine.Camera>();
       replayCamera.orthographic = true;
       replayCamera.orthographicSize = 3f;
       replayCamera.enabled = false;

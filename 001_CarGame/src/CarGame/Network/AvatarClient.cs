@@ -18,9 +18,9 @@ namespace CarGame.Network
     {
         private static readonly TimeSpan AvatarRefreshLimit = TimeSpan.FromSeconds(30);
 
-        private const string AvatarServerProd = "avatars.example";
-        private const string AvatarServerStaging = "avatars-staging.example";
-        private const string AvatarServerProtocol = "https";
+        public static string AvatarServerProd = "avatars.example";
+        public static string AvatarServerStaging = "avatars-staging.example";
+        public static string AvatarServerProtocol = "https";
         private const string ModeratedHeader = "x-amz-meta-moderated";
         private const int HttpStatus304NotModified = 304;
         private const int HttpStatus403Forbidden = 403;
@@ -51,7 +51,7 @@ namespace CarGame.Network
 
             // Ratio of screen pixel height to canvas reference height, e.g. 1080 / 720 = 1.5,
             // which gives a maximum avatar size of 1.5 * 206 = 309 pixels.
-            var widthScaleFactor = Camera.main.pixelHeight / canvasScaler.referenceResolution.y;
+            var widthScaleFactor = UnityEngine.Camera.main.pixelHeight / canvasScaler.referenceResolution.y;
 
             Debug.Log("Scale factor in UI is " + widthScaleFactor);
 
@@ -74,22 +74,22 @@ namespace CarGame.Network
             }
         }
 
-        public IEnumerator UpdateSpriteWithAvatar(string userId, string username, Action<Sprite> onSuccess, Action<string> onError, AvatarContainer avatarContainer)
+        public IEnumerator UpdateSpriteWithAvatar(string userId, string username, Action<Sprite> successCallback, Action<string> failureCallback, AvatarContainer avatarContainer = null)
         {
             Debug.LogFormat("Update sprite with avatar for userId={0} and username={1}", userId, username);
 
             // Players without a user id get a stock picture chosen by username; with no container
-            // the local player is assumed and onError is raised.
+            // the local player is assumed and failureCallback is raised.
             if (string.IsNullOrEmpty(userId))
             {
                 Debug.Log("Updating sprite with avatar aborted. UserId not specified, player is probably a robot.");
                 if (avatarContainer == null)
                 {
-                    onError("Local player has no userId yet. Can not get avatar image.");
+                    failureCallback("Local player has no userId yet. Can not get avatar image.");
                 }
                 else
                 {
-                    onSuccess(avatarContainer.GetRobotAvatar(username));
+                    successCallback(avatarContainer.GetRobotAvatar(username));
                 }
 
                 yield break;
@@ -125,11 +125,11 @@ namespace CarGame.Network
 
             if (avatar.ErrorMessage != null)
             {
-                onError(avatar.ErrorMessage);
+                failureCallback(avatar.ErrorMessage);
             } 
             else if (avatar.Texture != null)
             {
-                onSuccess(avatar.CreateSprite());
+                successCallback(avatar.CreateSprite());
             }
             else
             {

@@ -11,6 +11,6 @@ namespace CarGame.Network
         /// Coroutine; the sprite or error arrives through onSuccess or onError, not through the
         /// enumerator.
         /// </summary>
-        IEnumerator UpdateSpriteWithAvatar(string userId, string username, System.Action<Sprite> onSuccess, System.Action<string> onError, AvatarContainer avatarContainer);
+        IEnumerator UpdateSpriteWithAvatar(string userId, string username, System.Action<Sprite> successCallback, System.Action<string> failureCallback, AvatarContainer avatarContainer = null);
     }
 }

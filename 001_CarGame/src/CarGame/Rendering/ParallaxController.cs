@@ -7,7 +7,7 @@ namespace CarGame.Rendering {
     /// its own ratio.
     /// </summary>
     public class ParallaxController : MonoBehaviour {
-        public Camera TrackingCamera;
+        public UnityEngine.Camera TrackingCamera;
         public float VerticalOffset;
         public float IntendedOrthographicSize;
 
@@ -18,7 +18,7 @@ namespace CarGame.Rendering {
 
         public void Start() {
             if (this.TrackingCamera == null) {
-                this.TrackingCamera = Camera.main;
+                this.TrackingCamera = UnityEngine.Camera.main;
             }
 
             if (this.IntendedOrthographicSize == 0 && this.TrackingCamera != null) {

@@ -218,7 +218,7 @@ namespace CarGame.ViewControllers {
 				var carGameObject = CarLoader.LoadCar(player.CarDescription.Id);
 				var carControl = carGameObject.GetComponentInChildren<CarControl>();
 				
-				carControl.AddSoundComponents(player.CarDescription.EngineSound, 0.6f, remote: true);
+				carControl.AddSoundComponents(player.CarDescription.EngineSound, 0.6f, startEngineAtSustainPoint: true);
 				carControl.SetWheelSprites(player.WheelId);
 				
 				var carBody = carControl.gameObject;

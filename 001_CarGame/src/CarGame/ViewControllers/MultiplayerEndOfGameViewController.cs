@@ -2,7 +2,6 @@ using CarGame.Model;
 using CarGame.UI;
 using UnityEngine;
 using System.Collections.Generic;
-using CarGame.ViewControllers.Utils;
 using System.Collections;
 using CarGame.Settings;
 using CarGame.Game;

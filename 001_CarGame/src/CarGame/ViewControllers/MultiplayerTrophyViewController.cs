@@ -98,7 +98,7 @@ namespace CarGame.ViewControllers {
             // Screen-space-camera mode lets the 3D car preview and the particles render together
             // with the UI.
             canvas.renderMode = RenderMode.ScreenSpaceCamera;
-            canvas.worldCamera = Camera.main;
+            canvas.worldCamera = UnityEngine.Camera.main;
         }
 
         /// <summary>

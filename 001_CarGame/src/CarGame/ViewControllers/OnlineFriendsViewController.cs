@@ -8,7 +8,6 @@ using CarGame.Model;
 using CarGame.Network;
 using CarGame.UI;
 using CarGame.Views;
-using CarGame.Web;
 
 namespace CarGame.ViewControllers
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using CarGame.Model;
 using CarGame.Network;
 using CarGame.UI;
-using CarGame.Utils;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -97,6 +97,7 @@ namespace CarGame
 
         public void SetXpJustBeforeLevel13()
         {
+            settings.ExperiencePoints = ExperiencePoints.GetBaseXPForLevel(13) - 1;
         }
 
         public void ShowInterstitialAd()

@@ -90,7 +90,7 @@ namespace CarGame
             if(!started)
             {
                 started = true;
-                if (settings.AccessToken != null)
+                if (!string.IsNullOrEmpty(settings.AccessToken))
                 {
                     // Without a token nothing is fetched here; the next reconnect is what loads
                     // the data.

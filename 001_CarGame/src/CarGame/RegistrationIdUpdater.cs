@@ -81,14 +81,13 @@ namespace CarGame
                 if (updateEvenIfUnchanged || this.settings.NotifiableDeviceReqistrationId != registrationId)
                 {
                     yield return this.SendRegistrationIdToRestApiAndRetryIfError(registrationId, callback);
+                    yield break; // The send has reported its outcome to the callback.
                 }
                 else
                 {
                     Debug.Log("Registration ID is unchanged (" + registrationId + "), not sending to Rest API.");
                 }
 
-                // Success with a callback reports null twice, once inside the send loop and once
-                // here.
                 if (callback != null)
                 {
                     callback(null);

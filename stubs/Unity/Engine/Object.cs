@@ -82,7 +82,7 @@ namespace UnityEngine
                 if (!go.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(go)) found.Add(go);
                 foreach (var c in go.components)
-                    if (type.IsInstanceOfType(c) && (!(c is Behaviour) || ((Behaviour)c).enabled)) found.Add(c);
+                    if (type.IsInstanceOfType(c) && !c.destroyed) found.Add(c);
             }
             return found.ToArray();
         }
@@ -123,7 +123,7 @@ namespace UnityEngine
 
         private static bool IsSerialized(FieldInfo f)
         {
-            if (f.IsInitOnly || f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType)) return false;
+            if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || typeof(Delegate).IsAssignableFrom(f.FieldType)) return false;
             return f.IsPublic || f.IsDefined(typeof(SerializeField), true);
         }
 
@@ -149,7 +149,7 @@ namespace UnityEngine
                 return list;
             }
             var type = value.GetType();
-            if (!type.IsValueType && !type.IsSerializable) return null;
+            if (!type.IsValueType && !type.IsDefined(typeof(SerializableAttribute), false)) return null;
             if (type.IsValueType && type.Namespace == typeof(Object).Namespace) return value;
             var result = type.IsValueType ? value : Activator.CreateInstance(type, true);
             foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))

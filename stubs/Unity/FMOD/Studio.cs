@@ -30,5 +30,20 @@ namespace FMOD.Studio
         {
             return RESULT.OK;
         }
+
+        public RESULT setVolume(float volume)
+        {
+            return RESULT.OK;
+        }
+
+        public RESULT setParameterValue(string name, float value)
+        {
+            return RESULT.OK;
+        }
+
+        public RESULT setTimelinePosition(int position)
+        {
+            return RESULT.OK;
+        }
     }
 }

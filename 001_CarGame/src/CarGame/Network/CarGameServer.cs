@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using Boomlagoon.JSON;
 
@@ -24,6 +25,7 @@ namespace CarGame.Network
         private TcpClient tcpClient = null;
         private SslStream sslStream = null;
         private bool useIpV6 = false;
+        private Task writeChain = Task.CompletedTask;
 
         private enum ReadingState { Header, Content };
 
@@ -282,7 +284,7 @@ namespace CarGame.Network
                             Debug.LogWarning("sslStream har been reset since SendObject call was made.");
                         });
                     }
-                    currentSslStream.EndWrite(result);
+                    currentSslStream.Write(toSend, 0, toSend.Length);
                     QueueOnMainThread(callback);
                 }
                 catch (Exception e)
@@ -295,7 +297,8 @@ namespace CarGame.Network
             };
             try
             {
-                currentSslStream.BeginWrite(toSend, 0, toSend.Length, ResultCallback, resultCallback);
+                // SslStream refuses a write while another is pending, so each frame is written after the one before.
+                writeChain = writeChain.ContinueWith(resultCallback);
             }
             catch (Exception e)
             {

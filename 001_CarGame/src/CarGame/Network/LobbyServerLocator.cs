@@ -172,6 +172,7 @@ namespace CarGame.Network
 
             yield return lobbyServerBenchmark.RunBenchmarks();
             sortedServerList = lobbyServerBenchmark.GetSortedServerList();
+            WriteLobbyServerListToSettings(sortedServerList);
         }
 
         private IEnumerator UpdateLobbyServerList(Action<IList<string>> callback, ErrorCallback errorCallback)

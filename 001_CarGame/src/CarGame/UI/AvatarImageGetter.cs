@@ -91,6 +91,13 @@ namespace CarGame.UI
 
         private void GetAvatarDebug(System.Action<Texture2D> successCallback, Network.ErrorCallback errorCallback)
         {
+            // No camera or gallery here: a picture of one random colour stands in for the chosen one.
+            var texture = new Texture2D(TextureSize / 4, TextureSize / 4);
+            var pixels = new Color[texture.width * texture.height];
+            System.Array.Fill(pixels, new Color(Random.value, Random.value, Random.value));
+            texture.SetPixels(pixels);
+            texture.Apply();
+            successCallback(texture);
         }
     }
 }

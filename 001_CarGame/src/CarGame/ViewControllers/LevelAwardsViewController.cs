@@ -87,7 +87,7 @@ namespace CarGame.ViewControllers
 		private void DownloadAvatar()
 		{
 			// Without a user id, the placeholder avatar stays in place.
-			if(settings.UserId == null)
+			if(string.IsNullOrEmpty(settings.UserId))
 			{
 				Debug.Log("User ID does not exist, so we keep the placeholder avatar and skip downloading from server.");
 				return;

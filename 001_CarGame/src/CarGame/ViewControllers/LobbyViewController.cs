@@ -137,7 +137,7 @@ namespace CarGame.ViewControllers
 		public void OnChangeWheel()
 		{
 			CarDescription carConfig = CarDescriptionRepository.Instance.GetDescription(settings.CarName, settings.CarSkin);
-			CarPreview carPreview = WheelMenuGUI.GetComponentInChildren<CarPreview>();
+			CarPreview carPreview = WheelMenuGUI.GetComponentInChildren<CarPreview>(true);
 			string carId = carPreview.ChooseCar(carConfig.Id, false);
 			carPreview.WheelDescriptionId = settings.GetSelectedWheelForCar(carConfig.Id);
 			carPreview.UpdatePreview();

@@ -110,7 +110,7 @@ namespace CarGame.ViewControllers
                     settings.IsRemoteNotificationsEnabled = true;
                     // Cleared so the updater registers the device again for the new user.
                     settings.NotifiableDeviceReqistrationId = null;
-                    StartCoroutine(RegistrationIdUpdater.Instance.UpdateWithRetry(true));
+                    FindObjectOfType<ServerManager>().StartCoroutine(RegistrationIdUpdater.Instance.UpdateWithRetry(true));
 
                     // Skip the tutorial for this user
                     settings.UserIsNewbie = false;

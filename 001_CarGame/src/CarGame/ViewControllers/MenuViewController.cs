@@ -301,7 +301,7 @@ namespace CarGame.ViewControllers
             if (!string.IsNullOrEmpty(carIdToUpdate))
             {
                 // Wheel choices for that car are refreshed before the garage is shown.
-                GaragePanel.GetComponentInChildren<CarMenu>().UpdateWheelForCarWithId(carIdToUpdate);
+                GaragePanel.GetComponentInChildren<CarMenu>(true).UpdateWheelForCarWithId(carIdToUpdate);
             }
 
             BitAnalytics.Instance.LogScreen("Garage");
@@ -332,7 +332,7 @@ namespace CarGame.ViewControllers
             if (!string.IsNullOrEmpty(carId))
             {
                 CarDescription carDescription = CarDescriptionRepository.Instance.GetDescriptionWithId(carId);
-                GarageWheelsPanel.GetComponentInChildren<GarageWheelsViewController>().CarDescription = carDescription;
+                GarageWheelsPanel.GetComponentInChildren<GarageWheelsViewController>(true).CarDescription = carDescription;
             }
 
             BitAnalytics.Instance.LogScreen("GarageWheels");

@@ -194,7 +194,7 @@ namespace CarGame.ViewControllers {
             }
         }
 
-        private void OnNextButton() {
+        public void OnNextButton() {
             isNextButtonPressed = true;
         }
 

@@ -1,0 +1,68 @@
+using System;
+using FMODUnity;
+using UnityEngine;
+
+namespace CarGame.Sound
+{
+    /// <summary>
+    /// Plays a crash sound once each time its body (the car body or a wheel) hits the ground hard
+    /// enough. CarControl adds it and sets its fields.
+    /// </summary>
+    public class CrashSoundPlayer : MonoBehaviour
+    {
+        /// <summary>
+        /// The speed, in m/s across the ground, below which a touch of the ground is silent.
+        /// </summary>
+        private const float MinimumImpactVelocity = 4f;
+        private const string GroundLayerName = "ground";
+
+        [EventRef]
+        public string CrashSound = "event:/In Game/Crash";
+        public float Volume = 1f;
+        public Transform SoundPosition;
+
+        private int groundLayer;
+
+        public void Awake()
+        {
+            groundLayer = LayerMask.NameToLayer(GroundLayerName);
+        }
+
+        public void OnCollisionEnter2D(Collision2D collision)
+        {
+            if (collision.gameObject.layer != groundLayer || collision.contacts == null || collision.contacts.Length == 0)
+            {
+                return;
+            }
+
+            if (GetImpactVelocity(collision) < MinimumImpactVelocity || new Settings.Settings().SoundEffectsMuted)
+            {
+                return;
+            }
+
+            try
+            {
+                RuntimeManager.PlayOneShot(CrashSound, SoundPosition.position);
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning("Failed to play crash sound: " + e);
+            }
+        }
+
+        /// <summary>
+        /// The speed of the hit along the mean normal of the contacts, as CarControl measures it.
+        /// </summary>
+        private static float GetImpactVelocity(Collision2D collision)
+        {
+            var normal = Vector2.zero;
+            foreach (ContactPoint2D contact in collision.contacts)
+            {
+                normal += contact.normal;
+            }
+            normal.Normalize();
+
+            return Mathf.Abs(Vector2.Dot(collision.relativeVelocity, normal));
+        }
+    }
+}

@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Boomlagoon.JSON;
+using CarGame.GameServer;
+using CarGame.Network;
+using UnityEngine;
+using Xunit;
+
+namespace CarGame.Tests
+{
+    /// <summary>The stand-in game server on loopback, and the game's network services in one world, as one run of the game.</summary>
+    public sealed class ServerWorld : IDisposable
+    {
+        public readonly string DataPath = Path.Combine(Path.GetTempPath(), "CarGameTests", Guid.NewGuid().ToString("N"));
+        public readonly Server Server;
+        public readonly RestApi RestApi;
+
+        public ServerWorld()
+        {
+            FrameLoop.Reset();
+            Application.persistentDataPath = DataPath;
+            Server = new Server(new ServerOptions
+            {
+                RestPort = 0, IanPort = 0, AvatarPort = 0, CountdownSeconds = 1,
+                DataDirectory = Path.Combine(DataPath, "server"), Log = TextWriter.Null
+            });
+            Server.Start();
+            var services = new GameObject("Services");
+            services.SetActive(false);
+            services.AddComponent<NotificationHandler>();
+            RestApi = services.AddComponent<RestApi>();
+            RestApi.BaseAddressProd = Server.RestBaseAddress;
+            Resources.Register("LobbyServerPrefab", () =>
+            {
+                var lobby = new GameObject("LobbyServer");
+                lobby.AddComponent<Lobby>();
+                return lobby;
+            });
+            services.SetActive(true);
+        }
+
+        /// <summary>Steps frames in real time until the condition holds.</summary>
+        public static bool Pump(Func<bool> condition, double seconds = 10)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < until)
+            {
+                FrameLoop.Step(0.02f);
+                Thread.Sleep(5);
+            }
+            return condition();
+        }
+
+        public void Dispose()
+        {
+            FrameLoop.Reset();
+            Server.Dispose();
+            try { Directory.Delete(DataPath, true); } catch (IOException) { }
+        }
+    }
+
+    public class CoroutineRunner : MonoBehaviour, LobbySession.ICoroutineRunner
+    {
+    }
+
+    public class NetworkTests : IClassFixture<ServerWorld>
+    {
+        private readonly ServerWorld world;
+        private readonly Settings.Settings settings = new Settings.Settings();
+
+        public NetworkTests(ServerWorld world)
+        {
+            this.world = world;
+        }
+
+        private class Account
+        {
+            public string Id, Username, Token;
+        }
+
+        private Account CreateUser(string password)
+        {
+            Account account = null;
+            world.RestApi.CreateUser(password, (id, username, token) => account = new Account { Id = id, Username = username, Token = token },
+                error => throw new Exception(error));
+            Assert.True(ServerWorld.Pump(() => account != null));
+            return account;
+        }
+
+        private void SignIn(Account account)
+        {
+            world.RestApi.StartUsingAccessToken(account.Token);
+            settings.AccessToken = account.Token;
+            settings.UserId = account.Id;
+            settings.Username = account.Username;
+        }
+
+        [Fact]
+        public void CreatedUserLogsInWithItsPassword()
+        {
+            var account = CreateUser("s3cret!x");
+            string loggedInId = null, error = null;
+
+            world.RestApi.Login(account.Username, "wrong-pw", (id, token) => { }, e => error = e);
+            Assert.True(ServerWorld.Pump(() => error != null));
+            Assert.Equal(Messages.WrongUsernameOrPassword, error);
+
+            world.RestApi.Login(account.Username, "s3cret!x", (id, token) => loggedInId = id, e => error = e);
+            Assert.True(ServerWorld.Pump(() => loggedInId != null));
+            Assert.Equal(account.Id, loggedInId);
+        }
+
+        [Fact]
+        public void AcceptedFriendRequestMakesFriendsAndIsPushedToTheReceiver()
+        {
+            var anna = CreateUser("annapass");
+            var bert = CreateUser("bertpass");
+            var notificationsObject = new GameObject("Notifications");
+            var server = notificationsObject.AddComponent<CarGameServer>();
+            server.Hostname = "localhost";
+            server.Port = world.Server.IanPort;
+            var notifications = notificationsObject.AddComponent<Notifications>();
+            var pushed = new List<string>();
+            notifications.OnInAppNotification += json => pushed.Add(json.GetString("type"));
+            SignIn(bert);
+            notifications.ConnectToServer();
+            Thread.Sleep(300);
+            ServerWorld.Pump(() => false, 0.5);
+
+            SignIn(anna);
+            string sent = "";
+            world.RestApi.SendFriendRequest(bert.Username, e => sent = e);
+            Assert.True(ServerWorld.Pump(() => sent == null));
+            Assert.True(ServerWorld.Pump(() => pushed.Contains("friend_request_created")));
+
+            SignIn(bert);
+            JSONArray requests = null;
+            world.RestApi.GetFriendRequests((array, e) => requests = array);
+            Assert.True(ServerWorld.Pump(() => requests != null));
+            var request = requests.Single().Obj;
+            Assert.Equal(anna.Username, request.GetObject("issuer").GetString("username"));
+
+            bool accepted = false;
+            world.RestApi.RespondToFriendRequest(true, (ulong)request.GetNumber("id"), () => accepted = true, e => throw new Exception(e));
+            Assert.True(ServerWorld.Pump(() => accepted));
+
+            JSONArray friends = null;
+            world.RestApi.GetFriends((array, e) => friends = array);
+            Assert.True(ServerWorld.Pump(() => friends != null));
+            Assert.Equal(anna.Id, friends.Single().Obj.GetNumber("id").ToString());
+            notifications.Disconnect();
+        }
+
+        [Fact]
+        public void QuickPlaySessionFindsTheLobbyAndIsClosedAfterTheCountdown()
+        {
+            SignIn(CreateUser("racerpw1"));
+            settings.CarName = "Tierra";
+            settings.CarSkin = "Blue";
+            var runner = new GameObject("Lobby runner").AddComponent<CoroutineRunner>();
+            string level = null;
+            var countdown = new List<int>();
+            bool closed = false;
+            var session = new LobbySession((host, port) => Lobby.CreateLobbyFromPrefab(host, port, Resources.Load<GameObject>("LobbyServerPrefab")), runner);
+            session.OnConnectedReceived += (lobbyKey, levelDescription) => level = levelDescription.Id;
+            session.OnCountdownReceived += countdown.Add;
+            session.OnLobbyClosedReceived += () => closed = true;
+
+            session.StartConnectingToLobby();
+
+            Assert.True(ServerWorld.Pump(() => closed, 15));
+            Assert.Contains(level, world.Server.Options.Levels);
+            Assert.Equal(1, countdown.Last());
+            Assert.Equal("localhost", settings.LobbyServers.Single().Hostname);
+            session.DisconnectAndDestroy();
+        }
+    }
+}

@@ -20,8 +20,7 @@ namespace CarGame.Tests
 
         public ServerWorld()
         {
-            FrameLoop.Reset();
-            Application.persistentDataPath = DataPath;
+            Run.New(DataPath);
             Server = new Server(new ServerOptions
             {
                 RestPort = 0, IanPort = 0, AvatarPort = 0, CountdownSeconds = 1,

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -8,15 +9,32 @@ using Xunit;
 
 namespace CarGame.Tests
 {
-    /// <summary>Each test starts with an empty world, zeroed clocks and its own PlayerPrefs folder.</summary>
+    internal static class Run
+    {
+        /// <summary>
+        /// As a new run of the program: an empty world with zeroed clocks, its own PlayerPrefs folder, and none of the
+        /// game's singletons (Store, FuelTank, LobbyServerLocator, …) left from an earlier test's world.
+        /// </summary>
+        public static void New(string dataPath)
+        {
+            FrameLoop.Reset();
+            Application.persistentDataPath = dataPath;
+            foreach (var type in typeof(Settings.Settings).Assembly.GetTypes())
+            {
+                var instance = type.GetField("instance", BindingFlags.Static | BindingFlags.NonPublic);
+                if (instance != null && !type.ContainsGenericParameters) instance.SetValue(null, null);
+            }
+        }
+    }
+
+    /// <summary>Each test starts as a new run of the program.</summary>
     public abstract class EngineTest : IDisposable
     {
         protected readonly string DataPath = Path.Combine(Path.GetTempPath(), "CarGameTests", Guid.NewGuid().ToString("N"));
 
         protected EngineTest()
         {
-            FrameLoop.Reset();
-            Application.persistentDataPath = DataPath;
+            Run.New(DataPath);
         }
 
         /// <summary>Steps frames of 20 ms until the condition holds or the frames run out.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Application, Debug, Screen, SystemInfo, LayerMask and Input on a desktop player:
 // the start sets the data folder, the debug-build flag and the screen size; logs go to the console.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace UnityEngine
@@ -109,7 +110,15 @@ namespace UnityEngine
 
     public static class Input
     {
-        /// <summary>The phone's back button; the start presses it.</summary>
-        public static bool GetButtonDown(string buttonName) { return false; }
+        private static readonly Dictionary<string, int> pressedInFrame = new Dictionary<string, int>();
+
+        /// <summary>The start's part: a button such as the phone's back button ("Cancel") is down during the next frame.</summary>
+        public static void PressButton(string buttonName) { pressedInFrame[buttonName] = Time.frameCount + 1; }
+
+        public static bool GetButtonDown(string buttonName)
+        {
+            int frame;
+            return pressedInFrame.TryGetValue(buttonName, out frame) && frame == Time.frameCount;
+        }
     }
 }

@@ -140,11 +140,22 @@ namespace UnityEngine
             var go = obj as GameObject;
             if (go != null)
             {
-                foreach (var child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (var c in go.components.ToList()) DestroyComponent(c);
+                // As in Unity, the whole hierarchy is still there while its behaviours get OnDisable, then OnDestroy.
+                var hierarchy = go.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).ToList();
+                foreach (var mb in hierarchy.SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList())
+                {
+                    StopCoroutines(mb, null);
+                    if (!mb.enabledCalled) continue;
+                    mb.enabledCalled = false;
+                    Send(mb, "OnDisable");
+                }
+                foreach (var o in hierarchy)
+                {
+                    foreach (var c in o.components.ToList()) DestroyComponent(c);
+                    o.destroyed = true;
+                    objects.Remove(o);
+                }
                 go.transform.SetParentInternal(null);
-                go.destroyed = true;
-                objects.Remove(go);
             }
             else if (!(obj is Transform) && obj is Component)
             {

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -157,13 +158,18 @@ namespace UnityEngine
             return result;
         }
 
+        /// <summary>A listener on an object of the copy, or a lambda that captured such objects, is pointed at the copy.</summary>
         public static Delegate Rebind(Delegate d, Dictionary<Object, Object> map)
         {
             Object mapped;
             var target = d.Target as Object;
             if (target != null && map.TryGetValue(target, out mapped))
                 return Delegate.CreateDelegate(d.GetType(), mapped, d.Method);
-            return d;
+            if (d.Target == null || !d.Target.GetType().IsDefined(typeof(CompilerGeneratedAttribute), false)) return d;
+            var closure = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(d.Target, null);
+            foreach (var f in closure.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                if (f.GetValue(closure) is Object && map.TryGetValue((Object)f.GetValue(closure), out mapped)) f.SetValue(closure, mapped);
+            return Delegate.CreateDelegate(d.GetType(), closure, d.Method);
         }
     }
 }

@@ -244,10 +244,9 @@ namespace UnityEngine
     {
         public bool playOnAwake = true;
         public bool loop = true;
-        public bool isPlaying { get; private set; }
 
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
+        public void Play() { }
+        public void Stop() { }
     }
 
     public sealed class Camera : Behaviour

@@ -18,6 +18,7 @@ namespace UnityEngine.UI
         MaxUpdateValue = 5
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
         [SerializeField] private Color m_Color = Color.white;
@@ -90,12 +91,15 @@ namespace UnityEngine.UI
             set { m_Interactable = value; }
         }
 
-        /// <summary>Interactable, and so is every CanvasGroup above it.</summary>
+        /// <summary>Interactable, and so is every CanvasGroup above it, up to one that ignores its parents' groups.</summary>
         public bool IsInteractable()
         {
             for (var t = transform; t != null; t = t.parent)
                 foreach (var group in t.gameObject.GetComponents<CanvasGroup>())
+                {
                     if (!group.interactable) return false;
+                    if (group.ignoreParentGroups) return m_Interactable;
+                }
             return m_Interactable;
         }
 
@@ -258,5 +262,6 @@ namespace UnityEngine
         public float alpha = 1;
         public bool interactable = true;
         public bool blocksRaycasts = true;
+        public bool ignoreParentGroups;
     }
 }

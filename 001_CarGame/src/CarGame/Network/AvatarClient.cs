@@ -114,7 +114,7 @@ namespace CarGame.Network
             // An entry carrying an error is re-requested whatever its age.
             if (isNoErrorMessage && avatarWasRecentlyFetchedFromServer)
             {
-                Debug.LogFormat("Check for updated avatar image file on server will not be done. Less than {0:f0}s since last successfull download (or since last check for new version). UserId: {1}", AvatarRefreshLimit, userId);
+                Debug.LogFormat("Check for updated avatar image file on server will not be done. Less than {0:f0}s since last successfull download (or since last check for new version). UserId: {1}", AvatarRefreshLimit.TotalSeconds, userId);
             }
             else
             {

@@ -63,13 +63,14 @@ namespace CarGame.Settings
         // For multiplayer matchmaking
         public string CarName
         {
-            get { return PlayerPrefs.GetString("carname"); }
+            // A new player drives the car that level 0 rewards (ExperienceRewards) until one is chosen.
+            get { return PlayerPrefs.GetString("carname", "Tierra"); }
             set { PlayerPrefs.SetString("carname", value); }
         }
 
         public string CarSkin
         {
-            get { return PlayerPrefs.GetString("carskin"); }
+            get { return PlayerPrefs.GetString("carskin", "Blue"); }
             set { PlayerPrefs.SetString("carskin", value); }
         }
 

@@ -205,7 +205,8 @@ namespace CarGame.ViewControllers {
         }
         private void FadeOut(GameObject obj) {
             Tween lastTween = null;
-            Graphic[] imageChildren = obj.GetComponentsInChildren<Graphic>();
+            // Inactive graphics count too: OnDisable fades out while the panel is already inactive.
+            Graphic[] imageChildren = obj.GetComponentsInChildren<Graphic>(true);
             foreach (Graphic image in imageChildren) {
                 lastTween = image.DOFade(0, 0.1f);
             }

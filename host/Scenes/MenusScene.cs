@@ -92,7 +92,7 @@ namespace CarGame.Host
         private static GameObject MainPanel(Transform root, MenuViewController menu, ToastPresenter toasts)
         {
             var panel = SceneKit.Ui("MainPanel", root).transform;
-            SceneKit.Text("Heading", panel, "Race Day");
+            SceneKit.Text("Heading", panel, "Main menu");
             SceneKit.Button("PlayButton", panel, "Play", menu.GoToSelectGameModeOrTutorial);
             SceneKit.Button("GarageButton", panel, "Garage", () => menu.GoToGarage());
             SceneKit.Button("LeaderboardButton", panel, "Leaderboards", menu.GoToLeaderboard);
@@ -259,7 +259,7 @@ namespace CarGame.Host
         private static GameObject SettingsPanel(Transform root, MenuViewController menu)
         {
             var c = Filled(Panel<SettingsViewController>("SettingsPanel", root, "Settings", false));
-            c.MusicToggle = Label(c.MusicToggle, "Music");
+            c.MusicToggle = Label(Take(c, "OnToggleMusicMuted", c.MusicToggle), "Music");
             c.SoundEffectsToggle = Label(c.SoundEffectsToggle, "Sound effects");
             c.RecordReplaysToggle = Label(c.RecordReplaysToggle, "Record replays");
             Into(c.RestoreInAppPurchasesBox.transform, Control<Button>(c, "OnRestorePreviousPurchases"));
@@ -328,7 +328,7 @@ namespace CarGame.Host
         private static GameObject NotificationsSettingsPanel(Transform root, MenuViewController menu)
         {
             var c = Filled(Panel<NotificationsSettingsViewController>("NotificationsSettingsPanel", root, "Notifications", false));
-            c.EnableNotificationsToggle = Label(c.EnableNotificationsToggle, "Notifications");
+            c.EnableNotificationsToggle = Label(Take(c, "OnToggleNotifications", c.EnableNotificationsToggle), "Notifications");
             c.FriendsBeatBestTimeToggle = Label(c.FriendsBeatBestTimeToggle, "A friend beats my best time");
             c.FriendsComeOnlineToggle = Label(c.FriendsComeOnlineToggle, "A friend comes online");
             Into(c.EnableNotificationsGroup.transform, c.EnableNotificationsToggle, Busy(c.EnableNotificationsActivityIndicator).transform);
@@ -342,7 +342,6 @@ namespace CarGame.Host
         {
             var panel = SceneKit.Ui("CreditsPanel", root, false).transform;
             SceneKit.Text("Heading", panel, "Credits");
-            SceneKit.Text("Text", panel, "Race Day");
             Back(SceneKit.Button("BackButton", panel, "Back", menu.GoToSettings));
             return panel.gameObject;
         }
@@ -352,7 +351,7 @@ namespace CarGame.Host
             var c = Panel<DebugViewController>("DebugPanel", root, "Debug", false);
             c.MenuViewController = menu;
             Filled(c);
-            c.FpsDebugEnabledToggle = Label(c.FpsDebugEnabledToggle, "FPS counter");
+            c.FpsDebugEnabledToggle = Label(Take(c, "OnToggleFpsDebug", c.FpsDebugEnabledToggle), "FPS counter");
             c.ForceVideoRecordingSupportedToggle = Label(c.ForceVideoRecordingSupportedToggle,
                 "Force video recording supported");
             c.BuildInfo.text = "Build info:";

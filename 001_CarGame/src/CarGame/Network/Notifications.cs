@@ -26,7 +26,6 @@ namespace CarGame.Network
         /// connection sees another number and does nothing.
         /// </summary>
         private int connection;
-        private bool hasBeenConnected;
 
         public void Awake()
         {
@@ -52,12 +51,12 @@ namespace CarGame.Network
                 auth.Add("access_token", new Settings.Settings().AccessToken);
                 server.SendObject(auth, () =>
                 {
-                    // The first connection of a run is no reconnect; any later one is.
-                    if (thisConnection == connection && hasBeenConnected && OnReconnected != null)
+                    // Raised for every connection, the first one included: GameRequestsManager loads
+                    // a new user's data, and data a failed start-up load missed, when it comes.
+                    if (thisConnection == connection && OnReconnected != null)
                     {
                         OnReconnected();
                     }
-                    hasBeenConnected = true;
                 }, errorCallback);
 
                 ReadNotification(thisConnection);

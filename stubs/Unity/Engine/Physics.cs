@@ -9,8 +9,6 @@ namespace UnityEngine
         public Vector2 velocity;
         public float angularVelocity;
         public float mass = 1;
-        public float gravityScale = 1;
-        public bool isKinematic;
         public Vector2 centerOfMass;
         public float inertia;
         public RigidbodyInterpolation2D interpolation;
@@ -42,7 +40,6 @@ namespace UnityEngine
     {
         public bool isTrigger;
         public Vector2 offset;
-        public Rigidbody2D attachedRigidbody { get { return GetComponentInParent<Rigidbody2D>(); } }
     }
 
     public sealed class CircleCollider2D : Collider2D
@@ -52,7 +49,6 @@ namespace UnityEngine
 
     public sealed class ContactPoint2D
     {
-        public Vector2 point;
         public Vector2 normal;
     }
 

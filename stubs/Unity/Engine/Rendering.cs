@@ -179,7 +179,6 @@ namespace UnityEngine
         public TextAsset(string text) { this.text = text; }
 
         public string text { get; private set; }
-        public byte[] bytes { get { return System.Text.Encoding.UTF8.GetBytes(text); } }
     }
 
     public class ScriptableObject : Object
@@ -193,10 +192,9 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
         public HideFlags hideFlags { get; set; }
-        public Shader shader { get; set; }
         public Texture mainTexture { get; set; }
     }
 
@@ -214,8 +212,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get; set; }
-        public int sortingOrder { get; set; }
     }
 
     public sealed class SpriteRenderer : Renderer

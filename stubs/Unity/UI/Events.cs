@@ -16,12 +16,6 @@ namespace UnityEngine.Events
 
         protected void AddDelegate(Delegate call) { (FrameLoop.IsBuilding ? persistent : runtime).Add(call); }
 
-        protected void RemoveDelegate(Delegate call)
-        {
-            runtime.Remove(call);
-            persistent.Remove(call);
-        }
-
         public void RemoveAllListeners() { runtime.Clear(); }
 
         protected IEnumerable<Delegate> Calls() { return persistent.Concat(runtime).ToList(); }
@@ -38,7 +32,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) { AddDelegate(call); }
-        public void RemoveListener(UnityAction call) { RemoveDelegate(call); }
 
         public void Invoke()
         {
@@ -50,7 +43,6 @@ namespace UnityEngine.Events
     public abstract class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) { AddDelegate(call); }
-        public void RemoveListener(UnityAction<T0> call) { RemoveDelegate(call); }
 
         public void Invoke(T0 arg0)
         {

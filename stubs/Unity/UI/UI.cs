@@ -156,7 +156,7 @@ namespace UnityEngine.UI
 
     public class ToggleGroup : UIBehaviour
     {
-        public bool allowSwitchOff;
+        internal bool allowSwitchOff;
 
         private IEnumerable<Toggle> Toggles()
         {
@@ -261,7 +261,6 @@ namespace UnityEngine
     {
         public float alpha = 1;
         public bool interactable = true;
-        public bool blocksRaycasts = true;
         public bool ignoreParentGroups;
     }
 }

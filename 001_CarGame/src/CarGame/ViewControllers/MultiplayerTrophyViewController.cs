@@ -145,7 +145,7 @@ namespace CarGame.ViewControllers {
                 // CompleteAll runs before and after the exit animation so that every tween,
                 // including this one, lands at its end state in the same frame.
                 DOTween.CompleteAll();
-                AnimateOutTrophyAndScore();
+                StartCoroutine(AnimateOutTrophyAndScore());
 
                 DOTween.CompleteAll();
             } else {

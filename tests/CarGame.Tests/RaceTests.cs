@@ -52,7 +52,9 @@ namespace CarGame.Tests
 
             UnityEngine.Object.Destroy(car.gameObject);
             UnityEngine.FrameLoop.Step(0.02f);
-            GameWorld.Instance.BroadcastGameStarted();
+            car.NitroEnabled = true;
+            GameWorld.Instance.BroadcastGameFinished();
+            Assert.True(car.NitroEnabled);
         }
 
         [Theory]

@@ -8,7 +8,7 @@ namespace CarGame.Tests
     public class RubeWorldTests
     {
         private const string Scene = @"{
-  ""gravity"": -10,
+  ""gravity"": { ""x"": 0, ""y"": -10 },
   ""body"": [
     { ""name"": ""car_body"", ""angle"": 0.25, ""position"": { ""x"": 1.5, ""y"": -2 }, ""type"": 2, ""massData-mass"": 120,
       ""massData-center"": 0, ""fixture"": [

@@ -12,12 +12,13 @@ namespace CarGame.Tests
     internal static class Run
     {
         /// <summary>
-        /// As a new run of the program: an empty world with zeroed clocks, its own PlayerPrefs folder, and none of the
-        /// game's singletons (Store, FuelTank, LobbyServerLocator, …) left from an earlier test's world.
+        /// As a new run of the program: an empty world with zeroed clocks, its own PlayerPrefs folder, an unpaid store, and
+        /// none of the game's singletons (Store, FuelTank, LobbyServerLocator, …) left from an earlier test's world.
         /// </summary>
         public static void New(string dataPath)
         {
             FrameLoop.Reset();
+            UnityEngine.Purchasing.UnityPurchasing.ClearPurchaseSuccessesForTest();
             Application.persistentDataPath = dataPath;
             foreach (var type in typeof(Settings.Settings).Assembly.GetTypes())
             {

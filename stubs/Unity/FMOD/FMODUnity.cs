@@ -1,6 +1,8 @@
 // Stand-in for the FMOD for Unity integration (namespace FMODUnity): the runtime manager that creates and plays
-// sound events, and the [EventRef] attribute on event path fields. No banks are loaded and nothing is heard.
+// sound events, 3D attributes from a position, and the [EventRef] attribute on event path fields. No banks are
+// loaded and nothing is heard.
 using System;
+using FMOD;
 using FMOD.Studio;
 using UnityEngine;
 
@@ -10,6 +12,15 @@ namespace FMODUnity
     [AttributeUsage(AttributeTargets.Field)]
     public class EventRefAttribute : PropertyAttribute
     {
+    }
+
+    public static class RuntimeUtils
+    {
+        /// <summary>A place in the world as FMOD's 3D attributes.</summary>
+        public static ATTRIBUTES_3D To3DAttributes(Vector3 position)
+        {
+            return new ATTRIBUTES_3D { position = position };
+        }
     }
 
     public static class RuntimeManager

@@ -15,6 +15,12 @@ namespace FMOD
         STEREO
     }
 
+    /// <summary>Where a 3D sound plays.</summary>
+    public struct ATTRIBUTES_3D
+    {
+        public UnityEngine.Vector3 position;
+    }
+
     /// <summary>
     /// The advanced settings of the stand-in system. Only the two buffer figures the game reads and writes are
     /// kept; they are the same figures that setDSPBufferSize sets.

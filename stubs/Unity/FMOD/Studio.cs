@@ -45,5 +45,10 @@ namespace FMOD.Studio
         {
             return RESULT.OK;
         }
+
+        public RESULT set3DAttributes(ATTRIBUTES_3D attributes)
+        {
+            return RESULT.OK;
+        }
     }
 }

@@ -77,6 +77,12 @@ namespace UnityEngine.Purchasing
             productsThatSucceedForTest.Add(productId);
         }
 
+        /// <summary>For tests only: a new test's purchases fail again, whatever an earlier test asked.</summary>
+        public static void ClearPurchaseSuccessesForTest()
+        {
+            productsThatSucceedForTest.Clear();
+        }
+
         internal static bool TakePurchaseSuccessForTest(string productId)
         {
             return productsThatSucceedForTest.Remove(productId);

@@ -8,7 +8,7 @@ namespace Boomlagoon.JSON
     /// <summary>
     /// A JSON object whose keys keep the order in which they were first added, which is document
     /// order for a parsed object. Typed getters never throw for a missing key or a value of another
-    /// type; they give "", 0, false or null instead.
+    /// type; they give "", NaN, false or null instead.
     /// </summary>
     public class JSONObject : IEnumerable<KeyValuePair<string, JSONValue>>
     {

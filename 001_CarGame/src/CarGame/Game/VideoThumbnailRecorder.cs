@@ -80,7 +80,6 @@ namespace CarGame.Game
         yield break;
       RenderTexture[] renderTextures = this.InitializeRenderTextures(5);
       Rect frameRect = new Rect(0.0f, 0.0f, (float) this.actualFrameWidth, (float) this.actualFrameHeight);
-      this.shouldContinueRecording = true;
       int previousTextureIndex = 0;
       float startTime = Time.realtimeSinceStartup;
       int frameIndex;

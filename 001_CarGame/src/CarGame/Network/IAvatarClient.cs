@@ -8,8 +8,8 @@ namespace CarGame.Network
     public interface IAvatarClient
     {
         /// <summary>
-        /// Coroutine; the sprite or error arrives through onSuccess or onError, not through the
-        /// enumerator.
+        /// Coroutine; the sprite or error arrives through successCallback or failureCallback, not
+        /// through the enumerator.
         /// </summary>
         IEnumerator UpdateSpriteWithAvatar(string userId, string username, System.Action<Sprite> successCallback, System.Action<string> failureCallback, AvatarContainer avatarContainer = null);
     }

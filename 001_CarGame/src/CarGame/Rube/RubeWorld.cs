@@ -23,7 +23,7 @@ namespace CarGame.Rube
         {
             var world = new RubeWorld();
 
-            world.Gravity = (float)json.GetNumber("gravity");
+            world.Gravity = RubeParser.ParseVertex(json["gravity"]).y;
 
             // bodies
             var jsonBodies = json.GetArray("body");

@@ -44,6 +44,13 @@ namespace CarGame.Settings
                 Debug.LogException(exception);
             }
 
+            // The first start: an imported launch date stays, else it is now.
+            var launchSettings = new Settings();
+            if (!launchSettings.IsFirstAppLaunchDateSet)
+            {
+                launchSettings.FirstAppLaunchDate = DateTime.UtcNow;
+            }
+
             PlayerPrefs.SetInt("ConvertedToUnity", 1);
             Debug.Log("Settings imported.");
         }

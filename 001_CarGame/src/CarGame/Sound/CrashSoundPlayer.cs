@@ -1,4 +1,5 @@
 using System;
+using CarGame.Fmod;
 using FMODUnity;
 using UnityEngine;
 
@@ -42,7 +43,12 @@ namespace CarGame.Sound
 
             try
             {
-                RuntimeManager.PlayOneShot(CrashSound, SoundPosition.position);
+                // A one-shot instance of its own, so that the volume (lower for remote cars) applies.
+                var crash = RuntimeManager.CreateInstance(CrashSound);
+                crash.set3DAttributes(RuntimeUtils.To3DAttributes(SoundPosition.position)).AssertIsOk("Place crash sound");
+                crash.setVolume(Volume).AssertIsOk("Set crash sound volume");
+                crash.start().AssertIsOk("Play crash sound");
+                crash.release().AssertIsOk("Release crash sound");
             }
             catch (Exception e)
             {

@@ -189,14 +189,15 @@ namespace CarGame.ViewControllers {
         /// hold their old alpha.
         /// </summary>
         private void FadeIn(GameObject obj) {
-            Graphic[] imageChildren = obj.GetComponentsInChildren<Graphic>();
+            // Inactive graphics count too: the frame is still inactive when it fades in.
+            Graphic[] imageChildren = obj.GetComponentsInChildren<Graphic>(true);
             foreach (Graphic image in imageChildren) {
                 Color transparent = image.color;
                 transparent.a = 0;
                 image.color = transparent;
                 image.DOFade(1, 0.1f);
             }
-            var textChildren = obj.GetComponentsInChildren<TextMeshProUGUI>();
+            var textChildren = obj.GetComponentsInChildren<TextMeshProUGUI>(true);
             foreach (TextMeshProUGUI text in textChildren) {
                 var textCopy = text; // Done for lambda closure to work properly.
                 DOTween.To(() => textCopy.alpha, (float a) => textCopy.alpha = a, 1f, 0.1f);

@@ -1,6 +1,7 @@
 // The start: plays the Unity player's part. It points the scene's server addresses at the stand-in server, sets the
-// data folder, registers the builders of the scenes and prefabs, runs the game's start-up steps, loads Menus and runs
-// the frame loop in real time, with the terminal standing in for the phone's screen and touch.
+// data folder and the build's debug and beta flags, registers the builders of the scenes and prefabs, runs the game's
+// start-up steps, loads Menus and runs the frame loop in real time, with the terminal standing in for the phone's
+// screen and touch.
 using System;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using System.IO;
@@ -17,13 +18,15 @@ namespace CarGame.Host
     {
         public const string Usage = "Options: --rest URL (the REST API's base address, default http://127.0.0.1:8000/api/v1/)\n" +
                                     "  --avatars HOST:PORT (the avatar server, default 127.0.0.1:8002)  --data FOLDER (PlayerPrefs and logs, default ./host-data)\n" +
-                                    "  --debug-build (Debug.isDebugBuild: shows the debug menu)  --log (the game's log on the terminal instead of FOLDER/log.txt)";
+                                    "  --debug-build (Debug.isDebugBuild: Settings has a Debug button)  --beta-build (BitAnalytics.IsBetaBuild: the beta parts)\n" +
+                                    "  --log (the game's log on the terminal instead of FOLDER/log.txt)";
 
         /// <summary>The scene's value of RestApi.BaseAddressProd.</summary>
         public string RestBaseAddress = "http://127.0.0.1:8000/api/v1/";
         public string AvatarHost = "127.0.0.1:8002";
         public string DataPath = "host-data";
         public bool DebugBuild;
+        public bool BetaBuild;
         public bool LogToTerminal;
 
         public static HostOptions Parse(string[] args)
@@ -42,6 +45,7 @@ namespace CarGame.Host
                     case "--avatars": options.AvatarHost = value(); break;
                     case "--data": options.DataPath = value(); break;
                     case "--debug-build": options.DebugBuild = true; break;
+                    case "--beta-build": options.BetaBuild = true; break;
                     case "--log": options.LogToTerminal = true; break;
                     default: throw new ArgumentException("Unknown option " + args[i]);
                 }
@@ -60,6 +64,7 @@ namespace CarGame.Host
         {
             Application.persistentDataPath = Path.GetFullPath(options.DataPath);
             Debug.isDebugBuild = options.DebugBuild;
+            BitAnalytics.IsBetaBuild = options.BetaBuild;
             AvatarClient.AvatarServerProtocol = "http";
             AvatarClient.AvatarServerProd = options.AvatarHost;
             Prefabs.Register();

@@ -43,6 +43,17 @@ namespace CarGame.Host
             return go;
         }
 
+        /// <summary>A full-screen panel, as the scene holds one: its rect stretched over its parent, on a backdrop that catches touches.</summary>
+        public static GameObject FullScreen(GameObject panel)
+        {
+            var rect = (RectTransform)panel.transform;
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.one;
+            rect.sizeDelta = Vector2.zero;
+            panel.AddComponent<Image>();
+            return panel;
+        }
+
         /// <summary>A child object with the component, its empty fields filled.</summary>
         public static T Add<T>(string name, Transform parent, bool active = true) where T : Component
         {

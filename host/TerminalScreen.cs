@@ -1,6 +1,7 @@
 // Part of the start (the Unity player's part): the phone's screen and touch on the terminal. After each change it
-// prints what the active UI shows, one numbered line an element with a short path; typed lines tap a button or
-// toggle, type into a field, press the phone's back button, or quit.
+// prints what the active UI shows and touch reaches (nothing under an element that covers the screen), one numbered
+// line an element with a short path; typed lines tap a button or toggle, type into a field, press the phone's back
+// button, or quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -85,18 +86,46 @@ namespace CarGame.Host
                 || (rect.anchorMin.x >= 1 && rect.anchoredPosition.x > 0) || (rect.anchorMax.x <= 0 && rect.anchoredPosition.x < 0);
         }
 
+        /// <summary>
+        /// A full-screen element that catches touches, as a dialog's dimmed background does: an enabled graphic on a rect
+        /// stretched over its parent, each parent up to the canvas stretched so too.
+        /// </summary>
+        private static bool Covers(Transform t)
+        {
+            var graphic = t.GetComponent<Graphic>();
+            if (graphic == null || !graphic.enabled) return false;
+            for (; t.GetComponent<Canvas>() == null; t = t.parent)
+            {
+                var rect = t as RectTransform;
+                if (rect == null || rect.anchorMin != Vector2.zero || rect.anchorMax != Vector2.one || rect.sizeDelta.x < 0 || rect.sizeDelta.y < 0) return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// In the order the UI is drawn (later siblings on top). An element that covers the screen hides from touch all
+        /// drawn before it, so only it and what lies above it are listed.
+        /// </summary>
         private static void Collect(Transform t, string path, List<KeyValuePair<string, Component>> found)
         {
             if (!t.gameObject.activeInHierarchy || IsHidden(t)) return;
+            if (Covers(t)) found.Clear();
             var control = (Component)t.GetComponent<Button>() ?? (Component)t.GetComponent<Toggle>() ?? t.GetComponent<InputField>();
             if (control != null)
             {
                 found.Add(new KeyValuePair<string, Component>(path, control));
                 return;
             }
-            var label = (Graphic)t.GetComponent<Text>() ?? t.GetComponent<TextMeshProUGUI>();
-            if (label != null && label.color.a > 0 && !string.IsNullOrEmpty(LabelText(label))) found.Add(new KeyValuePair<string, Component>(path, label));
+            var label = Label(t);
+            if (label != null) found.Add(new KeyValuePair<string, Component>(path, label));
             foreach (Transform child in t) Collect(child, path + "/" + child.name, found);
+        }
+
+        /// <summary>The label on the object, if it shows a text.</summary>
+        private static Graphic Label(Transform t)
+        {
+            var label = (Graphic)t.GetComponent<Text>() ?? t.GetComponent<TextMeshProUGUI>();
+            return label != null && label.color.a > 0 && !string.IsNullOrEmpty(LabelText(label)) ? label : null;
         }
 
         private static string LabelText(Component label)
@@ -105,11 +134,18 @@ namespace CarGame.Host
             return text != null ? text.text : ((TextMeshProUGUI)label).text;
         }
 
+        /// <summary>The texts that the control's shown labels show, in the order they are drawn.</summary>
+        private static IEnumerable<string> Labels(Transform t)
+        {
+            if (!t.gameObject.activeInHierarchy || IsHidden(t)) return Enumerable.Empty<string>();
+            var label = Label(t);
+            return (label != null ? new[] { LabelText(label) } : new string[0]).Concat(t.Cast<Transform>().SelectMany(Labels));
+        }
+
         private static string Caption(Component control)
         {
-            var label = control.GetComponentsInChildren<Text>().Select(t => t.text).Concat(control.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text))
-                .FirstOrDefault(t => !string.IsNullOrEmpty(t));
-            return label ?? control.name;
+            var labels = string.Join(" | ", Labels(control.transform));
+            return labels.Length > 0 ? labels.Replace("\n", " / ") : control.name;
         }
 
         private static string Describe(string path, Component element)
@@ -127,17 +163,20 @@ namespace CarGame.Host
             return string.Format("\"{0}\"  {1}", LabelText(element).Replace("\n", " / "), path);
         }
 
+        /// <summary>By number, by path or its last part, or by a label that a button, toggle or field shows.</summary>
         private Component Find(string reference)
         {
             int number;
             if (int.TryParse(reference, out number)) return number >= 1 && number <= elements.Count ? elements[number - 1].Value : null;
-            return elements.Where(e => e.Key == reference || e.Key.EndsWith("/" + reference)).Select(e => e.Value).FirstOrDefault();
+            return elements.Where(e => e.Key == reference || e.Key.EndsWith("/" + reference)
+                                       || (e.Value is Selectable && Labels(e.Value.transform).Contains(reference, StringComparer.OrdinalIgnoreCase)))
+                .Select(e => e.Value).FirstOrDefault();
         }
 
         private void Perform(string line)
         {
             if (line.Length == 0) return;
-            var parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            var parts = line.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
             var verb = parts[0].ToLowerInvariant();
             if (verb == "quit")
             {
@@ -149,7 +188,10 @@ namespace CarGame.Host
                 Input.PressButton(UI.AndroidBackButtonTrigger.BackButtonNameInInputSystem);
                 return;
             }
-            var target = parts.Length > 1 ? Find(parts[1]) : null;
+            // A tap's reference is the rest of the line (a label may hold spaces); a field's is the word before the text.
+            var rest = parts.Length > 1 ? parts[1].Trim() : "";
+            var words = verb == "type" ? rest.Split(new[] { ' ' }, 2) : new[] { rest };
+            var target = Find(words[0]);
             if (target == null || (verb != "tap" && verb != "type"))
             {
                 output.WriteLine("Nothing on screen is '" + line + "'. Nothing was changed.");
@@ -158,7 +200,7 @@ namespace CarGame.Host
             try
             {
                 if (verb == "tap") Tap(target);
-                else Type(target, parts.Length > 2 ? parts[2] : "");
+                else Type(target, words.Length > 1 ? words[1] : "");
             }
             catch (Exception e)
             {

@@ -246,15 +246,14 @@ namespace CarGame.Host
             return indicator.gameObject;
         }
 
-        /// <summary>The dialog sits on a backdrop Image, which the controller fades and destroys with it.</summary>
+        /// <summary>
+        /// The dialog sits on a backdrop Image, which the controller fades and destroys with it. The controller turns the root
+        /// canvas off, so the backdrop's group ignores the groups above it, as a dialog on top must.
+        /// </summary>
         private static GameObject RatingDialog()
         {
-            var backdrop = SceneKit.Ui("RatingDialog", null);
-            backdrop.AddComponent<Image>();
-            var rect = (RectTransform)backdrop.transform;
-            rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.one;
-            rect.sizeDelta = Vector2.zero;
+            var backdrop = SceneKit.FullScreen(SceneKit.Ui("RatingDialog", null));
+            backdrop.AddComponent<CanvasGroup>().ignoreParentGroups = true;
             var dialog = SceneKit.Ui("Dialog", backdrop.transform);
             var controller = dialog.AddComponent<StoreRatingDialogViewController>();
             SceneKit.Text("Message", dialog.transform, "Do you enjoy the game?\nPlease rate it in the store.");

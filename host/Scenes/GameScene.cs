@@ -3,6 +3,7 @@
 // (player indicator, race progress, HUD, countdown, airborne bonus, network indicator, score board, the practice
 // and multiplayer end screens) and the GameViewController. LevelLoader adds the level after the scene has loaded,
 // and the GameViewController the cars.
+using System;
 using System.Linq;
 using CarGame.Camera;
 using CarGame.Car;
@@ -12,6 +13,7 @@ using CarGame.UI;
 using CarGame.ViewControllers;
 using CarGame.Views;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace CarGame.Host
@@ -110,7 +112,7 @@ namespace CarGame.Host
 
         private static PracticeEndOfGameViewController PracticeEndOfGame(Transform ui)
         {
-            var end = SceneKit.Ui("PracticeEndOfGame", ui, false).AddComponent<PracticeEndOfGameViewController>();
+            var end = SceneKit.FullScreen(SceneKit.Ui("PracticeEndOfGame", ui, false)).AddComponent<PracticeEndOfGameViewController>();
             var t = end.transform;
             end.OutOfFuelOverlay = Resources.Load<GameObject>("OutOfFuelOverlayPrefab");
             end.LevelName = GamePrefabs.Tmp("LevelName", t);
@@ -123,7 +125,7 @@ namespace CarGame.Host
         /// <summary>The trophy and then the race results, each off until the end screen shows it.</summary>
         private static MultiplayerEndOfGameViewController MultiplayerEndOfGame(Transform ui)
         {
-            var end = SceneKit.Ui("MultiplayerEndOfGame", ui, false).AddComponent<MultiplayerEndOfGameViewController>();
+            var end = SceneKit.FullScreen(SceneKit.Ui("MultiplayerEndOfGame", ui, false)).AddComponent<MultiplayerEndOfGameViewController>();
             end.RatingDialogPrefab = Resources.Load<GameObject>("RatingDialogPrefab");
             end.Trophy = Trophy(end.transform);
             end.RaceResult = RaceResult(end.transform);
@@ -196,14 +198,23 @@ namespace CarGame.Host
             return result;
         }
 
-        /// <summary>The leaderboard of the level just raced: the view's tabs go to its controller's handlers.</summary>
-        private static LeaderboardViewController Leaderboard(Transform parent)
+        /// <summary>
+        /// A leaderboard (the level just raced, or the one chosen in the menu): each tab highlights itself on the view, then
+        /// goes to its controller's handler, which while a request is pending highlights the stored tab again.
+        /// </summary>
+        internal static LeaderboardViewController Leaderboard(Transform parent)
         {
             var view = SceneKit.Ui("Leaderboard", parent).AddComponent<LeaderboardView>();
             var controller = view.gameObject.AddComponent<LeaderboardViewController>();
-            view.AllTimeButton = SceneKit.Button("AllTimeButton", view.transform, "All Time", controller.OnAllTimeTapped);
-            view.WeeklyButton = SceneKit.Button("WeeklyButton", view.transform, "Weekly", controller.OnWeeklyTapped);
-            view.FriendsButton = SceneKit.Button("FriendsButton", view.transform, "Friends", controller.OnFriendsTapped);
+            Func<string, string, UnityAction, UnityAction, Button> tab = (name, label, highlight, tapped) =>
+            {
+                var button = SceneKit.Button(name, view.transform, label, highlight);
+                button.onClick.AddListener(tapped);
+                return button;
+            };
+            view.AllTimeButton = tab("AllTimeButton", "All Time", view.HighlightAllTimeButton, controller.OnAllTimeTapped);
+            view.WeeklyButton = tab("WeeklyButton", "Weekly", view.HighlightWeeklyButton, controller.OnWeeklyTapped);
+            view.FriendsButton = tab("FriendsButton", "Friends", view.HighlightFriendsButton, controller.OnFriendsTapped);
             SceneKit.Fill(view);
             return controller;
         }

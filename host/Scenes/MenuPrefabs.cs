@@ -185,6 +185,7 @@ namespace CarGame.Host
         {
             var c = Filled(Panel<AddFriendViewController>("AddFriend", null, "Add friend"));
             ((Text)c.InputField.placeholder).text = "Username";
+            c.InputField.onValueChanged.AddListener(value => c.InputFieldValueChanged());
             Busy(c.BusyIndicator);
             Back(c.BackButton);
             return c.gameObject;
@@ -203,6 +204,8 @@ namespace CarGame.Host
             view.ScrollView.content = (RectTransform)SceneKit.Ui("Content", view.ScrollView.transform).transform;
             SceneKit.Fill(view);
             ((Text)view.InputField.placeholder).text = "Message";
+            // Lobby.SendChatMessage takes at most 300 characters.
+            view.InputField.characterLimit = 300;
             Filled(c);
             Back(Control<Button>(c, "BackTapped"));
             return c.gameObject;
@@ -296,6 +299,7 @@ namespace CarGame.Host
         private static GameObject OutOfFuelOverlay()
         {
             var c = Filled(Panel<OutOfFuelViewController>("OutOfFuelOverlay", null, null));
+            SceneKit.FullScreen(c.gameObject);
             c.BackButton = Back(Take(c, "OnBack", c.BackButton.transform).GetComponent<Button>()).gameObject;
             SceneKit.Text("Text", c.OutOfFuelHeader.transform, "Out of fuel!");
             SceneKit.Text("Text", c.TankRefueled, "Tank refueled!");

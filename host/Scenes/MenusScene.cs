@@ -235,13 +235,7 @@ namespace CarGame.Host
         private static GameObject LeaderboardPanel(Transform root, MenuViewController menu)
         {
             var c = Panel<LeaderboardMenuViewController>("LeaderboardPanel", root, "Leaderboards", false);
-            var board = SceneKit.Ui("Leaderboard", c.transform).AddComponent<LeaderboardViewController>();
-            var boardView = board.gameObject.AddComponent<LeaderboardView>();
-            Filled(board);
-            boardView.AllTimeButton = Control<Button>(board, "OnAllTimeTapped");
-            boardView.WeeklyButton = Control<Button>(board, "OnWeeklyTapped");
-            boardView.FriendsButton = Control<Button>(board, "OnFriendsTapped");
-            SceneKit.Fill(boardView);
+            var boardView = GameScene.Leaderboard(c.transform).GetComponent<LeaderboardView>();
             SceneKit.Text("Label", boardView.WaitingIndicator.transform, "Loading…");
             SceneKit.Fill(c.GetComponent<LeaderboardMenuView>());
             Filled(c);
@@ -268,6 +262,8 @@ namespace CarGame.Host
             SceneKit.Button("AccountButton", c.transform, "Account", menu.GoToAccount);
             SceneKit.Button("NotificationsButton", c.transform, "Notifications", menu.GoToNotificationsSettings);
             SceneKit.Button("CreditsButton", c.transform, "Credits", menu.GoToCredits);
+            // MenuViewController.GoToHome hides the main menu's DebugButton; a debug build opens the debug menu from here.
+            if (Debug.isDebugBuild) SceneKit.Button("DebugMenuButton", c.transform, "Debug", menu.GoToDebugMenu);
             Back(c.BackButton).onClick.AddListener(menu.GoToHome);
             return c.gameObject;
         }
@@ -356,7 +352,6 @@ namespace CarGame.Host
                 "Force video recording supported");
             c.BuildInfo.text = "Build info:";
             var t = c.transform;
-            SceneKit.Button("TriggerExceptionButton", t, "Trigger Exception", c.OnTriggerException);
             SceneKit.Button("DeleteAllSettingsButton", t, "Delete All Settings", c.DeleteAllSettings);
             SceneKit.Button("DeleteStoreRatingSettingsButton", t, "Delete Store Rating Settings", c.DeleteStoreRatingSettings);
             SceneKit.Button("SetXpJustBeforeLevel13Button", t, "Set XP Just Before Level 13", c.SetXpJustBeforeLevel13);

@@ -47,6 +47,27 @@ namespace CarGame.Tests
             Assert.Contains(screen.Elements, e => e.Value is UnityEngine.UI.Button);
         }
 
+        [Fact]
+        public void TapsDoNotReachWhatTheVersionChecksDialogCovers()
+        {
+            // As stored from the server's version info by an earlier start.
+            new Settings.Settings().RequiredClientVersion = AppVersion.GetBuildNumber() + 1;
+            Player.Start(new HostOptions { RestBaseAddress = server.RestBaseAddress, AvatarHost = server.AvatarHost, DataPath = dataPath });
+            var screen = new TerminalScreen(TextWriter.Null);
+            Assert.True(ServerWorld.Pump(() =>
+            {
+                screen.Update();
+                return UnityEngine.Object.FindObjectOfType<UI.ModalDialog>() != null;
+            }));
+
+            screen.Enqueue("tap SettingsButton");
+            screen.Enqueue("tap PlayButton");
+            screen.Update();
+            var menu = UnityEngine.Object.FindObjectOfType<MenuViewController>();
+            Assert.True(menu.MainPanel.activeSelf);
+            Assert.DoesNotContain(screen.Elements, e => e.Value is UnityEngine.UI.Selectable);
+        }
+
         public void Dispose()
         {
             FrameLoop.Reset();

@@ -12,9 +12,9 @@ namespace CarGame
     public class BitAnalytics : IBitAnalytics
     {
         /// <summary>
-        /// This build is a release build, not one handed to the beta testers.
+        /// Whether this build is one handed to the beta testers, as the player's build settings say.
         /// </summary>
-        private const bool IsBetaBuild = false;
+        public static bool IsBetaBuild;
 
         private static IBitAnalytics instance;
 

@@ -51,9 +51,17 @@ namespace UnityEngine
                 var old = (Transform)components[0];
                 var transform = (Transform)component;
                 transform.CopyFrom(old);
+                var siblings = old.parent == null ? null : old.parent.children;
+                var index = siblings == null ? 0 : siblings.IndexOf(old);
                 transform.SetParentInternal(old.parent);
                 foreach (var child in old.children.ToArray()) child.SetParentInternal(transform);
                 old.SetParentInternal(null);
+                // As in Unity, it keeps the place of the Transform it replaces among its siblings.
+                if (siblings != null)
+                {
+                    siblings.Remove(transform);
+                    siblings.Insert(index, transform);
+                }
                 components[0] = component;
                 old.destroyed = true;
             }

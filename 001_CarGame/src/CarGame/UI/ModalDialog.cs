@@ -31,6 +31,8 @@ namespace CarGame.UI
             rectTransform.sizeDelta = Vector2.zero;
             // The background covers the whole screen, so taps cannot reach the UI behind it.
             dialogObject.AddComponent<Image>().color = BackgroundColor;
+            // On top, it takes taps even while the root canvas is not interactable (as while logging in).
+            dialogObject.AddComponent<CanvasGroup>().ignoreParentGroups = true;
 
             var dialog = dialogObject.AddComponent<ModalDialog>();
             CreateUIObject("Message", dialogObject.transform).AddComponent<Text>().text = text;

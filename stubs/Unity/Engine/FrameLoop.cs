@@ -65,9 +65,13 @@ namespace UnityEngine
             Time.frameCount = 0;
         }
 
-        /// <summary>Runs a builder of a scene or an asset: objects it creates wake only when it has returned; assets never do.</summary>
-        internal static void Build(Action builder, bool assets)
+        /// <summary>
+        /// Runs a builder of a scene or an asset: objects it creates wake only when it has returned; assets never do. The
+        /// behaviours of the scene's objects get Start no earlier than the given frame.
+        /// </summary>
+        internal static void Build(Action builder, bool assets, int firstStartFrame = 0)
         {
+            var existing = new HashSet<GameObject>(objects);
             var wasBuildingAssets = BuildingAssets;
             building++;
             BuildingAssets = assets;
@@ -80,8 +84,9 @@ namespace UnityEngine
                 building--;
                 BuildingAssets = wasBuildingAssets;
             }
-            if (building == 0)
-                foreach (var go in SceneObjects().Where(o => o.transform.parent == null)) Activate(go);
+            if (building > 0) return;
+            foreach (var go in SceneObjects().Where(o => o.transform.parent == null)) Activate(go);
+            foreach (var mb in SceneObjects().Where(o => !existing.Contains(o)).SelectMany(o => o.components.OfType<MonoBehaviour>())) mb.firstStartFrame = firstStartFrame;
         }
 
         internal static bool IsBuilding { get { return building > 0; } }
@@ -193,8 +198,10 @@ namespace UnityEngine
         {
             foreach (var mb in LiveBehaviours())
             {
-                if (!mb.enabledCalled || mb.started || mb.destroyed) continue;
+                if (!mb.enabledCalled || mb.started || mb.destroyed || Time.frameCount < mb.firstStartFrame) continue;
                 mb.started = true;
+                // As Unity does, each behaviour hears OnApplicationPause(false) once it has woken, before its Start.
+                Send(mb, "OnApplicationPause", false);
                 var routine = Send(mb, "Start") as IEnumerator;
                 if (routine != null) mb.StartCoroutine(routine);
             }

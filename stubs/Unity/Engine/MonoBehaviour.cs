@@ -10,6 +10,8 @@ namespace UnityEngine
         [NonSerialized] internal bool awoken;
         [NonSerialized] internal bool enabledCalled;
         [NonSerialized] internal bool started;
+        /// <summary>The first frame that may send Start (a scene loaded with LoadSceneAsync holds it back).</summary>
+        [NonSerialized] internal int firstStartFrame;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

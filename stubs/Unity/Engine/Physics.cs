@@ -1,11 +1,23 @@
 // Stand-in for Unity's 2D physics (Box2D inside Unity): rigidbodies, colliders and joints keep the values set and
-// simulate nothing; a raycast hits nothing. The start or a test sends the collision and trigger messages.
+// simulate nothing; a raycast hits nothing. A body's position and rotation are its transform's, and a body rests on
+// the ground. The start or a test sends the collision and trigger messages.
 namespace UnityEngine
 {
     public sealed class Rigidbody2D : Component
     {
-        public Vector2 position;
-        public float rotation;
+        /// <summary>As in Unity, setting the body's place moves its transform.</summary>
+        public Vector2 position
+        {
+            get { return transform.position; }
+            set { transform.position = new Vector3(value.x, value.y, transform.position.z); }
+        }
+
+        public float rotation
+        {
+            get { return transform.eulerAngles.z; }
+            set { transform.rotation = Quaternion.Euler(0, 0, value); }
+        }
+
         public Vector2 velocity;
         public float angularVelocity;
         public float mass = 1;
@@ -25,7 +37,8 @@ namespace UnityEngine
             return new Vector2(v.x * c - v.y * s, v.x * s + v.y * c);
         }
 
-        public bool IsTouchingLayers(int layerMask) { return false; }
+        /// <summary>Nothing is simulated, so a placed body stays resting on the level's ground.</summary>
+        public bool IsTouchingLayers(int layerMask) { return (layerMask & 1 << LayerMask.NameToLayer("ground")) != 0; }
         public void AddForce(Vector2 force) { }
         public void AddTorque(float torque) { }
     }

@@ -13,8 +13,11 @@ namespace UnityEngine.SceneManagement
         /// <summary>The start's part: registers the builder that creates the objects of the named scene.</summary>
         public static void RegisterScene(string sceneName, Action builder) { builders[sceneName] = builder; }
 
-        /// <summary>At the end of this frame, destroys every root object not kept by DontDestroyOnLoad and builds the scene; its
-        /// objects have run Awake and OnEnable when the operation is done, and Start follows on the next frame.</summary>
+        /// <summary>
+        /// At the end of this frame, destroys every root object not kept by DontDestroyOnLoad and builds the scene; its
+        /// objects have run Awake and OnEnable when the operation is done. As in Unity, they get Start (and no Update before
+        /// it) only after the coroutines of the next frame, which see the operation done, have run.
+        /// </summary>
         public static AsyncOperation LoadSceneAsync(string sceneName)
         {
             Action builder;
@@ -27,7 +30,7 @@ namespace UnityEngine.SceneManagement
             FrameLoop.EndOfFrame += () =>
             {
                 FrameLoop.UnloadScene();
-                FrameLoop.Build(builder, false);
+                FrameLoop.Build(builder, false, Time.frameCount + 2);
                 operation.isDone = true;
             };
             return operation;

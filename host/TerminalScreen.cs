@@ -72,7 +72,7 @@ namespace CarGame.Host
             shown = screen;
             output.WriteLine("---- screen ----");
             output.Write(screen);
-            output.WriteLine("---- tap N | type N TEXT | back | quit ----");
+            output.WriteLine("---- tap N | type N TEXT | reach TAG | back | quit ----");
         }
 
         /// <summary>Off the screen: a faded-out group, or anchored beyond an edge (as the toast template waits above the top).</summary>
@@ -186,6 +186,11 @@ namespace CarGame.Host
             if (verb == "back")
             {
                 Input.PressButton(UI.AndroidBackButtonTrigger.BackButtonNameInInputSystem);
+                return;
+            }
+            if (verb == "reach")
+            {
+                Physics.Reach(parts.Length > 1 ? parts[1].Trim() : "", output);
                 return;
             }
             // A tap's reference is the rest of the line (a label may hold spaces); a field's is the word before the text.

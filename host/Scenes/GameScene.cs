@@ -1,8 +1,8 @@
 // Part of the start: the Game scene, made in code. It holds what the race code looks up: the main camera with its
 // CameraController, the vignette camera, the wheel sprites and robot avatars, the root canvas with the race's UI
 // (player indicator, race progress, HUD, countdown, airborne bonus, network indicator, score board, the practice
-// and multiplayer end screens) and the GameViewController. LevelLoader adds the level after the scene has loaded,
-// and the GameViewController the cars.
+// and multiplayer end screens, the toasts) and the GameViewController. LevelLoader adds the level after the scene has
+// loaded, and the GameViewController the cars.
 using System;
 using System.Linq;
 using CarGame.Camera;
@@ -61,6 +61,10 @@ namespace CarGame.Host
             scoreBoard.PlayerResultsPrefab = Resources.Load<GameObject>("PlayerResultsPrefab");
             var practiceEndOfGame = PracticeEndOfGame(ui);
             var multiplayerEndOfGame = MultiplayerEndOfGame(ui);
+            // With no menu in this scene, an invitation accepted from a toast during the race goes through LevelLoader.
+            var toasts = MenuPrefabs.Filled(SceneKit.Ui("ToastPresenter", ui).AddComponent<ToastPresenter>());
+            MenuPrefabs.Busy(toasts.FriendInviteAcceptActivityIndicator);
+            MenusScene.Toast(ui);
 
             var game = new GameObject("GameViewController").AddComponent<GameViewController>();
             game.GameHud = hud;

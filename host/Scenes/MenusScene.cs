@@ -77,7 +77,7 @@ namespace CarGame.Host
         }
 
         /// <summary>The template that Toast.ShowToast clones: found by name, so active, and waiting above the top edge.</summary>
-        private static void Toast(Transform root)
+        internal static void Toast(Transform root)
         {
             var toast = SceneKit.Ui("Toast", root).AddComponent<Toast>();
             var rect = (RectTransform)toast.transform;

@@ -383,6 +383,24 @@ namespace CarGame.GameServer
             session.Connection.Send(Message("lobby_disbanded"));
         }
 
+        /// <summary>
+        /// The console's drop: cuts the lobby connections of the players with that name at once, as a network loss
+        /// would. A racing player keeps its place for the reconnect.
+        /// </summary>
+        public int DropConnection(string username)
+        {
+            lock (gate)
+            {
+                List<LobbyPlayer> dropped = lobbies.SelectMany(l => l.Players).Where(p => p.Username == username && p.Connection != null).ToList();
+                foreach (LobbyPlayer player in dropped)
+                {
+                    log.Line("LOBBY #" + player.Connection.Id + ": " + username + "'s connection dropped");
+                    player.Connection.Abort();
+                }
+                return dropped.Count;
+            }
+        }
+
         /// <summary>Takes out a player whose user has joined again, closing its older connection.</summary>
         private static void Drop(RaceLobby lobby, LobbyPlayer player)
         {

@@ -1,5 +1,5 @@
 // Part of the stand-in for the game's servers: the console program, which parses the options and
-// runs the Server until Ctrl+C (SIGINT) or SIGTERM.
+// runs the Server until Ctrl+C (SIGINT) or SIGTERM, reading typed commands (drop USERNAME) meanwhile.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -34,11 +34,41 @@ namespace CarGame.GameServer
             using (var server = new Server(options))
             {
                 server.Start();
-                Console.WriteLine("Press Ctrl+C to stop.");
+                Console.WriteLine("Press Ctrl+C to stop. Type 'drop USERNAME' to cut that player's lobby connection as a network loss would.");
+                new Thread(() => ReadCommands(server)) { IsBackground = true }.Start();
                 quit.Wait();
                 server.Stop();
             }
             return 0;
+        }
+
+        [DllImport("libc")]
+        private static extern int tcgetpgrp(int fd);
+
+        [DllImport("libc")]
+        private static extern int getpgrp();
+
+        /// <summary>The typed lines of the console: drop USERNAME.</summary>
+        private static void ReadCommands(Server server)
+        {
+            // Started in the background (with &), the server must not read the terminal, which would stop it (SIGTTIN).
+            while (!Console.IsInputRedirected && tcgetpgrp(0) != getpgrp())
+            {
+                Thread.Sleep(1000);
+            }
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                string[] words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                if (words.Length == 2 && words[0] == "drop")
+                {
+                    Console.WriteLine(server.DropLobbyConnection(words[1]) > 0 ? "Dropped " + words[1] + "'s lobby connection." : words[1] + " has no lobby connection.");
+                }
+                else if (words.Length > 0)
+                {
+                    Console.WriteLine("Commands: drop USERNAME");
+                }
+            }
         }
     }
 }

@@ -317,7 +317,8 @@ namespace CarGame.Host
 
         /// <summary>
         /// The lobby. Its root is inactive: MenuViewController sets the session and flags before activating the copy. The
-        /// car and wheel menus are active, as LobbyViewController.Awake looks their menus up among active children.
+        /// car and wheel menus are active, as LobbyViewController.Awake looks their menus up among active children; the
+        /// lobby's full-screen view lies over them until OnChangeCar or OnChangeWheel hides it.
         /// </summary>
         private static GameObject QuickPlayPanel()
         {
@@ -361,6 +362,8 @@ namespace CarGame.Host
             c.ChangeCarButton = Take(c, "OnChangeCar", c.ChangeCarButton.transform).gameObject;
             c.ChangeWheelsButton = Take(c, "OnChangeWheel", c.ChangeWheelsButton.transform).gameObject;
             Into(gui.transform, c.ChangeCarButton.transform, c.ChangeWheelsButton.transform, Back(Control<Button>(c, "OnBack")));
+            SceneKit.FullScreen(c.gameObject);
+            SceneKit.FullScreen(gui).transform.SetAsLastSibling();
             return c.gameObject;
         }
 

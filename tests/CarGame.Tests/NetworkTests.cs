@@ -125,9 +125,12 @@ namespace CarGame.Tests
             var pushed = new List<string>();
             notifications.OnInAppNotification += json => pushed.Add(json.GetString("type"));
             SignIn(bert);
+            bool signedIn = false;
+            notifications.OnReconnected += () => signedIn = true;
             notifications.ConnectToServer();
-            Thread.Sleep(300);
-            ServerWorld.Pump(() => false, 0.5);
+            // Bert's token is read when the connection is made: the next sign-in waits for it.
+            Assert.True(ServerWorld.Pump(() => signedIn));
+            ServerWorld.Pump(() => false, 0.3);
 
             SignIn(anna);
             string sent = "";

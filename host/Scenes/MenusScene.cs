@@ -276,6 +276,9 @@ namespace CarGame.Host
             Filled(c);
             Busy(c.AvatarActivityIndicator);
             Back(SceneKit.Button("BackButton", c.transform, "Back", menu.GoToSettings));
+            // The login panel covers the account panel while it is shown.
+            SceneKit.FullScreen(c.gameObject);
+            SceneKit.FullScreen(c.LoginPanel).transform.SetAsLastSibling();
             return c.gameObject;
         }
 

@@ -1,7 +1,8 @@
-// Part of the start (the Unity player's part): the start of playing the physics engine's part, which the 2D physics
-// stand-in does not simulate. `reach TAG` stands for the local car driving into the first trigger of the running level
-// with that tag: its body and wheels move there through Rigidbody2D.position, as the engine would move them, and the
-// behaviours of the bodies whose colliders entered the trigger get OnTriggerEnter2D, as Unity's physics sends it.
+// Part of the start (the Unity player's part): it plays the physics engine's part where the game needs it, which the
+// 2D physics stand-in does not simulate. `reach TAG` stands for the local car driving into the first trigger of the
+// running level with that tag: its body and wheels move there through Rigidbody2D.position, as the engine would move
+// them, and the behaviours of the bodies whose colliders entered the trigger get OnTriggerEnter2D, as Unity's physics
+// sends it.
 using System.IO;
 using System.Linq;
 using CarGame.Car;

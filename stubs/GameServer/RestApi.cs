@@ -673,8 +673,8 @@ namespace CarGame.GameServer
             UserRecord receiver = store.FindUser(request.ReceiverId);
             store.MakeFriends(issuer, receiver);
             RemoveFriendRequest(request);
+            // To the issuer only: the receiver's game registers the friend itself when its accept succeeds.
             notifications.Push(issuer.Id, new JsonObject { ["type"] = "new_friend", ["user"] = Store.UserJson(receiver) });
-            notifications.Push(receiver.Id, new JsonObject { ["type"] = "new_friend", ["user"] = Store.UserJson(issuer) });
         }
 
         private void PushToBoth(FriendRequestRecord request, JsonObject notification)

@@ -6,6 +6,8 @@ using System.Threading;
 using Boomlagoon.JSON;
 using CarGame.GameServer;
 using CarGame.Network;
+using CarGame.ViewControllers;
+using CarGame.Views;
 using UnityEngine;
 using Xunit;
 
@@ -112,27 +114,63 @@ namespace CarGame.Tests
             Assert.Equal(account.Id, loggedInId);
         }
 
-        [Fact]
-        public void AcceptedFriendRequestMakesFriendsAndIsPushedToTheReceiver()
+        /// <summary>A notification client signed in as the account, as ServerManager starts it.</summary>
+        private Notifications Connect(Account account)
         {
-            var anna = CreateUser("annapass");
-            var bert = CreateUser("bertpass");
-            var notificationsObject = new GameObject("Notifications");
+            var notificationsObject = new GameObject("Notifications " + account.Username);
             var server = notificationsObject.AddComponent<CarGameServer>();
             server.Hostname = "localhost";
             server.Port = world.Server.IanPort;
             var notifications = notificationsObject.AddComponent<Notifications>();
-            var pushed = new List<string>();
-            notifications.OnInAppNotification += json => pushed.Add(json.GetString("type"));
-            SignIn(bert);
+            SignIn(account);
             bool signedIn = false;
             notifications.OnReconnected += () => signedIn = true;
             notifications.ConnectToServer();
-            // Bert's token is read when the connection is made: the next sign-in waits for it.
+            // The token is read when the connection is made: the next sign-in waits for it.
             Assert.True(ServerWorld.Pump(() => signedIn));
             ServerWorld.Pump(() => false, 0.3);
+            return notifications;
+        }
 
-            SignIn(anna);
+        /// <summary>The main menu's online friends button, joined by its own Awake.</summary>
+        private static OnlineFriendsViewController OnlineFriendsButton()
+        {
+            var online = new GameObject("OnlineFriends", typeof(RectTransform));
+            online.SetActive(false);
+            var view = online.AddComponent<OnlineFriendsView>();
+            view.OnlineFriendsButton = new GameObject("OnlineFriendsButton", typeof(RectTransform));
+            view.Label = view.OnlineFriendsButton.AddComponent<UnityEngine.UI.Text>();
+            view.AvatarContainer = (RectTransform)new GameObject("AvatarContainer", typeof(RectTransform)).transform;
+            var controller = online.AddComponent<OnlineFriendsViewController>();
+            controller.OnlineFriendAvatarPrefab = new GameObject("OnlineFriendAvatar", typeof(RectTransform));
+            online.SetActive(true);
+            return controller;
+        }
+
+        [Fact]
+        public void AcceptedFriendRequestMakesFriendsAndEachSideCountsTheOtherOnce()
+        {
+            var anna = CreateUser("annapass");
+            var bert = CreateUser("bertpass");
+            // What the menu's avatars need: the scene's canvas and camera, and the avatar server.
+            new GameObject("RootCanvas", typeof(RectTransform), typeof(UnityEngine.UI.CanvasScaler)).tag = "RootCanvas";
+            new GameObject("Main Camera", typeof(UnityEngine.Camera)).tag = "MainCamera";
+            AvatarClient.AvatarServerProtocol = "http";
+            AvatarClient.AvatarServerProd = world.Server.AvatarHost;
+
+            // Bert's game is the program's: his button finds his notifications and the global requests manager.
+            var bertsNotifications = Connect(bert);
+            var pushed = new List<string>();
+            bertsNotifications.OnInAppNotification += json => pushed.Add(json.GetString("type"));
+            var bertsButton = OnlineFriendsButton();
+            // Anna's game runs beside it, her button joined to her own connection and requests manager.
+            var annasNotifications = Connect(anna);
+            var annasRequests = GameRequestsManager.InstanceForTesting(annasNotifications, settings, world.RestApi);
+            var annasButton = OnlineFriendsButton();
+            annasButton.gameObject.SetActive(false);
+            annasButton.SetDependencies(annasButton.GetComponent<OnlineFriendsView>(), UnityEngine.Object.Instantiate, annasNotifications, annasRequests, AvatarClient.Instance);
+            annasButton.gameObject.SetActive(true);
+
             string sent = "";
             world.RestApi.SendFriendRequest(bert.Username, e => sent = e);
             Assert.True(ServerWorld.Pump(() => sent == null));
@@ -145,15 +183,19 @@ namespace CarGame.Tests
             var request = requests.Single().Obj;
             Assert.Equal(anna.Username, request.GetObject("issuer").GetString("username"));
 
-            bool accepted = false;
-            world.RestApi.RespondToFriendRequest(true, (ulong)request.GetNumber("id"), () => accepted = true, e => throw new Exception(e));
-            Assert.True(ServerWorld.Pump(() => accepted));
+            FriendRequestsViewController.RespondToFriendRequest(new Model.FriendRequest((ulong)request.GetNumber("id"), anna.Username, anna.Id), true);
+            Assert.True(ServerWorld.Pump(() => pushed.Contains("friend_request_deleted") && annasRequests.PresentFriends.Count > 0));
+            ServerWorld.Pump(() => false, 0.3);
+            Assert.Equal(anna.Id, GameRequestsManager.Instance.PresentFriends.Single().UserId);
+            Assert.Equal(bert.Id, annasRequests.PresentFriends.Single().UserId);
+            Assert.Equal("1 friend online", bertsButton.GetComponent<OnlineFriendsView>().Label.text);
 
             JSONArray friends = null;
             world.RestApi.GetFriends((array, e) => friends = array);
             Assert.True(ServerWorld.Pump(() => friends != null));
             Assert.Equal(anna.Id, friends.Single().Obj.GetNumber("id").ToString());
-            notifications.Disconnect();
+            bertsNotifications.Disconnect();
+            annasNotifications.Disconnect();
         }
 
         [Fact]

@@ -53,9 +53,10 @@ namespace CarGame.Fmod
             {
                 lowlevelSystem.getDriverInfo(i, name, name.Capacity, out guid, out systemRate, out outputSpeakerMode, out outputSpeakerModeChannels).AssertIsOk("Get driver info for driver " + i);
                 Debug.LogFormat("SOUND: Driver info: ID: {0} Name: {1}, GUID: {2}, System Rate: {3:F2}, Speaker Mode: {4}, Speaker Mode Channels: {5}", i, name, guid, systemRate, outputSpeakerMode, outputSpeakerModeChannels);
-                // Depends only on softwareSampleRate, not the driver's systemRate, so every driver
-                // logs the same figures. The total is 4 blocks and the average 2.5 blocks.
-                float latency = (4000f / (float) softwareSampleRate);
+                // One block of DecodeBufferSize samples at softwareSampleRate, not the driver's
+                // systemRate, so every driver logs the same figures. The total is 4 blocks and the
+                // average 2.5 blocks.
+                float latency = (DecodeBufferSize * 1000f / (float) softwareSampleRate);
                 Debug.LogFormat("SOUND: Mixer blocksize        = {0:F2} ms\nSOUND: Mixer Total buffersize = {1:F2} ms\nSOUND: Mixer Average Latency  = {2:F2} ms\nSOUND: Mixer sample rate      = {3:D} hz", latency, latency * 4f, latency * 2.5f, softwareSampleRate);
             }
             // The loop leaves systemRate holding the last driver's rate, so the current driver is

@@ -19,14 +19,18 @@ using System.Threading.Tasks;
 namespace CarGame.GameServer
 {
     /// <summary>
-    /// The server certificate. The game's CarGameServer.ValidateRemoteCertificate rebuilds a failing
-    /// chain with X509VerificationFlags.AllFlags, which accepts an unknown root, so a self-signed
-    /// certificate for "localhost", made at start, is accepted by the game.
+    /// The server certificate: one for "localhost" and 127.0.0.1, made at start and signed by a local
+    /// authority. The authority is made on the first start and kept, with its key, in this user's .NET
+    /// certificate store (CurrentUser\My); its public part goes to CurrentUser\Root, which .NET trusts for
+    /// this user, so the game's CarGameServer.ValidateRemoteCertificate accepts the server.
     /// </summary>
     public static class Tls
     {
-        public static X509Certificate2 CreateSelfSignedCertificate()
+        private const string AuthorityName = "CN=Stand-in game server local authority";
+
+        public static X509Certificate2 CreateCertificate()
         {
+            X509Certificate2 authority = LocalAuthority();
             using (RSA rsa = RSA.Create(2048))
             {
                 var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -37,12 +41,46 @@ namespace CarGame.GameServer
                 request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
                 request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
                 request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
-                using (X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)))
+                byte[] serialNumber = RandomNumberGenerator.GetBytes(8);
+                using (X509Certificate2 signed = request.Create(authority, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), serialNumber))
+                using (X509Certificate2 certificate = signed.CopyWithPrivateKey(rsa))
                 {
                     // A round trip through PKCS#12 gives a certificate whose key SslStream can use
                     // on every platform.
                     return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pkcs12), null);
                 }
+            }
+        }
+
+        /// <summary>The authority kept in CurrentUser\My, made there on first use, and trusted in CurrentUser\Root.</summary>
+        private static X509Certificate2 LocalAuthority()
+        {
+            using (var my = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                my.Open(OpenFlags.ReadWrite);
+                root.Open(OpenFlags.ReadWrite);
+                X509Certificate2 authority = null;
+                foreach (X509Certificate2 kept in my.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, AuthorityName, false))
+                {
+                    if (kept.HasPrivateKey && kept.NotAfter > DateTime.Now.AddYears(1)) authority = kept;
+                }
+                if (authority == null)
+                {
+                    using (RSA rsa = RSA.Create(2048))
+                    {
+                        var request = new CertificateRequest(AuthorityName, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, true, 0, true));
+                        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
+                        using (X509Certificate2 made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10)))
+                        {
+                            authority = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pkcs12), null);
+                        }
+                    }
+                    my.Add(authority);
+                }
+                root.Add(X509CertificateLoader.LoadCertificate(authority.RawData));
+                return authority;
             }
         }
     }

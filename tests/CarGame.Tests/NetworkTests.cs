@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Boomlagoon.JSON;
 using CarGame.GameServer;
@@ -196,6 +199,84 @@ namespace CarGame.Tests
             Assert.Equal(anna.Id, friends.Single().Obj.GetNumber("id").ToString());
             bertsNotifications.Disconnect();
             annasNotifications.Disconnect();
+        }
+
+        [Fact]
+        public void FriendRequestsLoadedAtStartAreAnnouncedWhenTheLastListedIsTheUsersOwn()
+        {
+            var anna = CreateUser("annapas2");
+            var bert = CreateUser("bertpas2");
+            var carl = CreateUser("carlpas2");
+            string sent = "";
+            SignIn(anna);
+            world.RestApi.SendFriendRequest(bert.Username, e => sent = e);
+            Assert.True(ServerWorld.Pump(() => sent == null));
+            sent = "";
+            SignIn(bert);
+            world.RestApi.SendFriendRequest(carl.Username, e => sent = e);
+            Assert.True(ServerWorld.Pump(() => sent == null));
+
+            var notifications = Connect(bert);
+            var requests = GameRequestsManager.InstanceForTesting(notifications, settings, world.RestApi);
+            List<Model.FriendRequest> announced = null;
+            requests.OnFriendRequestsChanged += list => announced = list.ToList();
+            requests.Start();
+
+            Assert.True(ServerWorld.Pump(() => announced != null));
+            Assert.Equal(anna.Username, announced.Single().Username);
+            notifications.Disconnect();
+        }
+
+        [Fact]
+        public void FailedDeviceRegistrationIsReportedOnceAndAsAFailure()
+        {
+            world.RestApi.StartUsingAccessToken("no-such-token");
+            var reports = new List<string>();
+            var updater = RegistrationIdUpdater.GetInstanceForTest(world.RestApi, settings, () => "device-1", null, NotificationHandler.Instance);
+            new GameObject("Registration runner").AddComponent<CoroutineRunner>().StartCoroutine(updater.Update(true, reports.Add));
+
+            Assert.True(ServerWorld.Pump(() => reports.Count > 0));
+            ServerWorld.Pump(() => false, 0.3);
+            Assert.NotNull(reports.Single());
+        }
+
+        [Fact]
+        public void LobbyServersFromAnAddressWithoutItsSchemeEndInAnError()
+        {
+            settings.LobbyServers = new List<Settings.LobbyServer>();
+            var runner = new GameObject("Locator runner").AddComponent<CoroutineRunner>();
+            var locator = LobbyServerLocator.GetInstanceForTesting(world.RestApi, () => new LobbyServerBenchmark(), () => DateTime.Now, settings, runner.StartCoroutine);
+            string error = null;
+            world.RestApi.BaseAddressProd = world.Server.RestBaseAddress.Substring("http://".Length);
+            try
+            {
+                locator.GetBestServers(servers => error = "servers", e => error = e, null);
+                Assert.True(ServerWorld.Pump(() => error != null, 2));
+            }
+            finally
+            {
+                world.RestApi.BaseAddressProd = world.Server.RestBaseAddress;
+            }
+            Assert.Equal(Messages.ConnectionError, error);
+        }
+
+        [Fact]
+        public void CertificateCheckRefusesAnUntrustedCertificateAndAnotherHostsName()
+        {
+            using (var rsa = RSA.Create(2048))
+            using (var untrusted = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                       .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)))
+            {
+                var chain = new X509Chain();
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                Assert.False(chain.Build(untrusted));
+                Assert.False(CarGameServer.ValidateRemoteCertificate(null, untrusted, chain, SslPolicyErrors.RemoteCertificateChainErrors));
+            }
+            var serverChain = new X509Chain();
+            serverChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            Assert.True(serverChain.Build(world.Server.Certificate));
+            Assert.False(CarGameServer.ValidateRemoteCertificate(null, world.Server.Certificate, serverChain, SslPolicyErrors.RemoteCertificateNameMismatch));
+            Assert.True(CarGameServer.ValidateRemoteCertificate(null, world.Server.Certificate, serverChain, SslPolicyErrors.None));
         }
 
         [Fact]

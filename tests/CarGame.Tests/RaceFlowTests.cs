@@ -95,6 +95,9 @@ namespace CarGame.Tests
             var end = FindObjectOfType<GameViewController>().MultiplayerEndOfGame;
             Assert.True(Pump(() => end.gameObject.activeInHierarchy));
             Assert.Equal(1, end.Trophy.PlayerPosition);
+            // Next within the ceremony's first second skips it: the trophy goes.
+            end.Trophy.OnNextButton();
+            Assert.True(Pump(() => !end.Trophy.Trophy.gameObject.activeSelf, 2));
         }
 
         public void Dispose()

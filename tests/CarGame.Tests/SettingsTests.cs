@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using CarGame.Settings;
@@ -71,6 +72,20 @@ namespace CarGame.Tests
             Assert.Equal(0.05f, settings.LobbyServers.Single().Latency);
             Assert.Contains("com.brinerex.cargame.cars.car_mesa_01", settings.GetPurchasedProducts());
             Assert.Equal("com.brinerex.cargame.wheels.bling", settings.GetSelectedWheelForCar("car_mesa_01"));
+
+            // A device whose locale writes decimals with a comma reads the plist's reals the same.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                new OldSettingsImporter(settings).Import(new StringReader(plist));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(0.5f, settings.FuelLevel);
+            Assert.Equal(0.05f, settings.LobbyServers.Single().Latency);
         }
     }
 }

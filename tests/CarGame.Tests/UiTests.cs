@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Linq;
 using CarGame.Extensions;
 using CarGame.UI;
@@ -57,6 +58,38 @@ namespace CarGame.Tests
             checker.CheckClientVersion();
             Assert.Single(canvas.GetComponentsInChildren<ModalDialog>());
             Assert.Empty(DialogButtons(canvas));
+        }
+
+        [Fact]
+        public void InputFormIsBusyUntilItsSaveEnds()
+        {
+            var form = new GameObject("InputFormPanel");
+            form.SetActive(false);
+            var controller = form.AddComponent<ViewControllers.InputFormViewController>();
+            controller.HeadingText = new GameObject("Heading").AddComponent<Text>();
+            controller.InputField = new GameObject("InputField").AddComponent<InputField>();
+            controller.InputField.placeholder = new GameObject("Placeholder").AddComponent<Text>();
+            controller.BusyIndicator = new GameObject("BusyIndicator");
+            controller.BackButton = new GameObject("Back").AddComponent<Button>();
+            controller.SaveButton = new GameObject("Save").AddComponent<Button>();
+            form.SetActive(true);
+            bool answered = false;
+            IEnumerator Saving(string username)
+            {
+                yield return new WaitUntil(() => answered);
+            }
+            controller.SetInputFormParameters("Username", "racer", "", InputField.ContentType.Standard, 20, Saving);
+
+            controller.Save();
+            FrameLoop.Step(0.02f);
+            Assert.True(controller.BusyIndicator.activeSelf);
+            Assert.False(controller.BackButton.interactable);
+
+            answered = true;
+            FrameLoop.Step(0.02f);
+            FrameLoop.Step(0.02f);
+            Assert.False(controller.BusyIndicator.activeSelf);
+            Assert.True(controller.BackButton.interactable);
         }
 
         [Fact]

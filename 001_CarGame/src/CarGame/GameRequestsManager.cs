@@ -186,10 +186,13 @@ namespace CarGame
                         JSONArray friendRequests = obj.GetArray("friend_requests");
                         for (int i = 0; i < friendRequests.Length; i++)
                         {
-                            // Only the last item raises the event, giving one event per batch. If
-                            // that item is skipped (other receiver, duplicate or parse error), the
-                            // batch raises none. An empty array raises none either.
-                            AddFriendRequest(friendRequests[i].Obj, i == friendRequests.Length - 1);
+                            AddFriendRequest(friendRequests[i].Obj, false);
+                        }
+                        // One event for the batch, once its requests are added; a batch that adds
+                        // none raises none.
+                        if (this.PendingFriendRequests.Count > 0 && OnFriendRequestsChanged != null)
+                        {
+                            OnFriendRequestsChanged(this.PendingFriendRequests);
                         }
                     }
 

@@ -167,6 +167,7 @@ namespace CarGame
                 // 84.
                 password += chars[(int)(value % (uint)chars.Length)];
             }
+            rng.Dispose();
 
             Debug.Log("Generated password.");
 

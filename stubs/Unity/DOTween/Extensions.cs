@@ -1,6 +1,6 @@
 // Stand-in for DOTween's extension methods: the settings chained on a tween (SetEase, SetLoops, SetDelay,
 // OnComplete, From, Play) and the shortcuts that tween a value of a Unity object (DOFade, DOColor, DOScale,
-// DOLocalMoveX/Y, DOAnchorPos) or act on a target's tweens (DOKill, DORewind).
+// DOLocalMoveX/Y, DOAnchorPos) or act on a target's tweens (DOKill, DOComplete, DORewind).
 using System;
 using System.Linq;
 using UnityEngine;
@@ -137,6 +137,14 @@ namespace DG.Tweening
         {
             var found = DOTween.Live().Where(t => ReferenceEquals(t.target, target)).ToList();
             foreach (var t in found) t.Kill();
+            return found.Count;
+        }
+
+        /// <summary>Sends the live tweens of the target to their end and runs their callbacks. Returns how many.</summary>
+        public static int DOComplete(this Component target)
+        {
+            var found = DOTween.Live().Where(t => ReferenceEquals(t.target, target)).ToList();
+            foreach (var t in found) t.Complete();
             return found.Count;
         }
 

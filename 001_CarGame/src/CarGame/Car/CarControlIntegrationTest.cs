@@ -154,11 +154,14 @@ namespace CarGame.Car
 			{
 				var carState = currentReplayState as CarState;
 				
-				// When enabled, the same state is applied one step early and again on time, so
-				// inputs are active for the step that produces the measurement.
-				if (ApplyInputOneFrameInAdvance && IsTimeInPastOrNow(carState.Time - Time.fixedDeltaTime))
+				// When enabled, the state's inputs alone are applied in the step before it is due, so
+				// they are active for the step that produces the measurement.
+				if (ApplyInputOneFrameInAdvance && IsTimeInPastOrNow(carState.Time - Time.fixedDeltaTime) && !IsTimeInPastOrNow(carState.Time))
 				{
-					UpdateCarWithCarState (ghostCar, carState);
+					CarControl carControl = ghostCar.GetComponentInChildren<CarControl> ();
+					carControl.Input = carState.GetCarInput ();
+					carControl.RocketEnabled = carState.Rocket;
+					carControl.NitroEnabled = carState.Nitro;
 				}
 				
 				if (IsTimeInPastOrNow(carState.Time))

@@ -31,6 +31,7 @@ namespace CarGame.Game
     private int framesPerTexture;
     private int actualNumberOfFrames;
     private float secondsPerFrameForThumbnailVideo;
+    private RenderTexture[] renderTextures;
 
     public void Start()
     {
@@ -57,6 +58,12 @@ namespace CarGame.Game
     {
       Everyplay.RecordingStopped -= new Everyplay.RecordingStoppedDelegate(this.OnRecordingStopped);
       this.StopAllCoroutines();
+      // A capture loop stopped here has not released its render textures.
+      if (this.renderTextures != null)
+      {
+        for (int index = 0; index < this.renderTextures.Length; ++index)
+          RenderTexture.ReleaseTemporary(this.renderTextures[index]);
+      }
     }
 
     public void StartUpdateOfAnimatedThumbnailSprite(ImageWithSeparateAlpha image)
@@ -78,7 +85,7 @@ namespace CarGame.Game
       GameObject cameraRoot = this.CreateCameraForThumbnailRecording(out replayCamera);
       if ((UnityEngine.Object) cameraRoot == (UnityEngine.Object) null)
         yield break;
-      RenderTexture[] renderTextures = this.InitializeRenderTextures(5);
+      this.renderTextures = this.InitializeRenderTextures(5);
       Rect frameRect = new Rect(0.0f, 0.0f, (float) this.actualFrameWidth, (float) this.actualFrameHeight);
       int previousTextureIndex = 0;
       float startTime = Time.realtimeSinceStartup;
@@ -128,6 +135,7 @@ namespace CarGame.Game
       this.animationFrames[previousTextureIndex].Apply(false, false);
       for (int index = 0; index < renderTextures.Length; ++index)
         RenderTexture.ReleaseTemporary(renderTextures[index]);
+      this.renderTextures = null;
       float duration = Time.realtimeSinceStartup - startTime;
       this.secondsPerFrameForThumbnailVideo = duration / (float) this.actualNumberOfFrames;
       Debug.Log((object) "Thumbnail recording was stopped");

@@ -115,10 +115,12 @@ namespace CarGame.Game
         Debug.LogFormat("Transferring {0} xp with token {1} to server.", (object) transaction.Amount, (object) transaction.Token);
         this.restApi.TransferExperiencePointsTransaction(transaction.Amount, transaction.Token, (Action) (() =>
         {
-          // If the token was already removed, the balance refresh is skipped, and isSynchronizing
-          // stays true.
+          // If the token was already removed, the balance refresh is skipped and the sync ends.
           if (!this.RemoveTransactionFromSettings(transaction.Token))
+          {
+            this.isSynchronizing = false;
             return;
+          }
           this.UpdateExperiencePointsBalanceFromServer();
         }), (ErrorCallback) (err => this.isSynchronizing = false));
       }
@@ -139,8 +141,11 @@ namespace CarGame.Game
     {
       this.restApi.GetExperiencePoints((Action<int>) (xp =>
       {
-        // The server balance overwrites the local XP value.
-        this.settings.ExperiencePoints = xp;
+        // The server balance, plus the earnings not sent yet, overwrites the local XP value.
+        int unsentExperiencePoints = this.settings.EarnedExperiencePoints;
+        foreach (ExperiencePointsTransaction transaction in this.settings.GetExperiencePointsTransactions())
+          unsentExperiencePoints += transaction.Amount;
+        this.settings.ExperiencePoints = xp + unsentExperiencePoints;
         this.isSynchronizing = false;
         if (this.OnDidSynchronize == null)
           return;

@@ -236,6 +236,7 @@ namespace CarGame.Network
                     {
                         avatar.Texture.Resize(texture.width, texture.height, texture.format, false);
                         avatar.Texture.SetPixels(texture.GetPixels());
+                        avatar.Texture.Apply();
                     }
                     else
                     {

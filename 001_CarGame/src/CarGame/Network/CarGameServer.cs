@@ -55,7 +55,9 @@ namespace CarGame.Network
 
         public static Boolean ValidateRemoteCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            var valid = true;
+            // A missing certificate or a name that does not match is never accepted; chain errors
+            // other than an unknown revocation status must also fail a rebuilt chain.
+            var valid = (sslPolicyErrors & ~SslPolicyErrors.RemoteCertificateChainErrors) == SslPolicyErrors.None;
             if (sslPolicyErrors != SslPolicyErrors.None)
             {
                 for (var index = 0; index < chain.ChainStatus.Length; index++)
@@ -65,7 +67,7 @@ namespace CarGame.Network
                         chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
                         chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
                         chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(0, 1, 0);
-                        chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllFlags;
+                        chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreCertificateAuthorityRevocationUnknown | X509VerificationFlags.IgnoreEndRevocationUnknown;
 
                         var certificate2 = certificate as X509Certificate2;
                         if (certificate2 == null)

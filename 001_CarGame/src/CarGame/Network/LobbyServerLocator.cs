@@ -177,8 +177,8 @@ namespace CarGame.Network
 
         private IEnumerator UpdateLobbyServerList(Action<IList<string>> callback, ErrorCallback errorCallback)
         {
-            // Also cleared when GetLobbyServers throws synchronously; then neither callback runs,
-            // the wait ends at once and the caller sees a null list.
+            // When GetLobbyServers throws synchronously, the error callback answers instead and the
+            // wait ends at once.
             var isGettingLobbyServers = true;
             try
             {
@@ -195,6 +195,7 @@ namespace CarGame.Network
             }
             catch
             {
+                errorCallback(Messages.ConnectionError);
                 isGettingLobbyServers = false;
             }
 

@@ -164,8 +164,12 @@ namespace CarGame.Network
         void Connect(String servername)
         {
             // Detaches handlers from the previous lobby so its late events cannot reach this
-            // session.
+            // session, and closes it.
             UnsubscribeFromLobbyEvents();
+            if (lobby != null)
+            {
+                lobby.DisconnectAndDestroy();
+            }
 
             lobby = lobbyCreator(servername, 443);
             lobby.OnConnectedReceived += ReceivedConnect;

@@ -487,7 +487,7 @@ namespace CarGame.Network {
 			// EndGetResponse is caught inside the queued action.
 			request.BeginGetResponse((r) => QueueOnMainThread(() => {
 				try {
-					request.EndGetResponse(r);
+					request.EndGetResponse(r).Close();
 					callback();
 				} catch (WebException ex) {
 					// A 400 reply to this DELETE counts as success only when the caller asks for
@@ -499,6 +499,9 @@ namespace CarGame.Network {
 					} else {
 						Debug.LogWarning("RESTAPI DELETE " + uri + " failed: " + ex);
 						errorCallback(GetUserErrorMessage(ex));
+					}
+					if (ex.Response != null) {
+						ex.Response.Close();
 					}
 				}
 			}), null);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Runtime.InteropServices;
@@ -332,7 +333,7 @@ namespace CarGame.Settings
 
         private float ParseFloat(XmlNode node)
         {
-            return Single.Parse(node.FirstChild.Value);
+            return Single.Parse(node.FirstChild.Value, CultureInfo.InvariantCulture);
         }
 
         private DateTime ParseDate(XmlNode node)

@@ -137,7 +137,7 @@ namespace CarGame.ViewControllers
 		{
 			// Finishes any running fade first, so an earlier fade's OnComplete cannot hide this
 			// new status.
-			DOTween.CompleteAll ();
+			StatusText.DOComplete ();
 			StatusText.gameObject.SetActive (true);
 			StatusText.color = Color.white;
 			StatusText.text = status;

@@ -58,6 +58,7 @@ namespace CarGame.ViewControllers {
 		private readonly Dictionary<string, CarControl> remoteCarControlsForUsername = new Dictionary<string, CarControl>();
 		private readonly HashSet<string> finishedPlayers = new HashSet<string>();
 		private readonly IList<float> towTruckCalls = new List<float>();
+		private RenderTexture endOfGameScreenshot;
 		private readonly IList<float> userActivatedPowerUps = new List<float>();
 
 		/// <summary>
@@ -151,6 +152,9 @@ namespace CarGame.ViewControllers {
 		/// </summary>
 		public void OnDestroy() {
 			VideoRecorder.StopRecordingIfAny();
+			if (endOfGameScreenshot != null) {
+				RenderTexture.ReleaseTemporary(endOfGameScreenshot);
+			}
 			
 			if(lobby != null) {
 				lobby.OnStartReceived -= DidReceiveStartAtTime;
@@ -582,7 +586,8 @@ namespace CarGame.ViewControllers {
 			// The main camera's view is rendered once into a temporary texture, which becomes the
 			// faded screenshot behind the end-of-game screen. The second Render with no target
 			// draws the same frame to the screen.
-			var renderTexture = RenderTexture.GetTemporary(Screen.width, Screen.height);
+			// Kept until this controller is destroyed, which releases it.
+			var renderTexture = endOfGameScreenshot = RenderTexture.GetTemporary(Screen.width, Screen.height);
 			var cam = VignetteCamera;
 			cam.CopyFrom(UnityEngine.Camera.main);
 			cam.gameObject.SetActive(true);

@@ -60,6 +60,7 @@ namespace CarGame.ViewControllers {
         /// </summary>
         IEnumerator SaveCoroutine() {
             try {
+                activityIndicator.Show();
                 yield return saveCallback(InputField.text);
             } finally {
                 activityIndicator.Hide();

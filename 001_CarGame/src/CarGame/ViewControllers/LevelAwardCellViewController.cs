@@ -27,15 +27,15 @@ namespace CarGame.ViewControllers
 		public void ShowAwardForLevel(int level, int remainingExperiencePointsToReachNextLevel)
 		{
 			string rank = ExperiencePoints.GetRank(level);
-			string nextRank = ExperiencePoints.GetRank(level + 1);
-			// The next level's rank name is appended only when it differs from this level's rank.
-			if (rank.Equals(nextRank))
+			string previousRank = ExperiencePoints.GetRank(level - 1);
+			// The rank name is appended only on the level where that rank begins.
+			if (rank.Equals(previousRank))
 			{
 				LevelText.text = string.Format("Level {0}", level);
 			}
 			else
 			{
-				LevelText.text = string.Format("Level {0} - {1}", level, nextRank);
+				LevelText.text = string.Format("Level {0} - {1}", level, rank);
 			}
 
 			ExperienceNeededText.text = string.Format("Need {0} experience points\nto reach this level.", remainingExperiencePointsToReachNextLevel);

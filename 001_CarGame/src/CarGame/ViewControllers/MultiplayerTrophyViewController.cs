@@ -219,6 +219,7 @@ namespace CarGame.ViewControllers {
                 try {
                     fanfareSoundInstance = RuntimeManager.CreateInstance(Fanfares[PlayerPosition - 1]);
                     fanfareSoundInstance.start().AssertIsOk("Couldn't create fanfare instance.");
+                    fanfareSoundInstance.release();
                 }
                 catch (Exception e) {
                     Debug.LogError("Error creating/playing fanfare sound event: " + e);
@@ -232,6 +233,7 @@ namespace CarGame.ViewControllers {
                 try {
                     increaseXPSoundInstance = RuntimeManager.CreateInstance(IncreaseXPSound);
                     increaseXPSoundInstance.start().AssertIsOk("Couldn't play increase XP sound.");
+                    increaseXPSoundInstance.release();
                 }
                 catch (Exception e) {
                     Debug.LogError("Error creating/playing increase XP sound event: " + e);
@@ -278,6 +280,9 @@ namespace CarGame.ViewControllers {
 
                     if(levelUpSoundInstance != null) {
                         levelUpSoundInstance.stop(STOP_MODE.ALLOWFADEOUT);
+                    }
+                    if(increaseXPSoundInstance != null) {
+                        increaseXPSoundInstance.stop(STOP_MODE.ALLOWFADEOUT);
                     }
 
                     return true;
@@ -332,6 +337,7 @@ namespace CarGame.ViewControllers {
                 try {
                     levelUpSoundInstance = RuntimeManager.CreateInstance(LevelUpSound);
                     levelUpSoundInstance.start().AssertIsOk("Failed starting level up sound.");
+                    levelUpSoundInstance.release();
                 }
                 catch (Exception e) {
                     Debug.LogError("Error creating/playing level up sound event: " + e);

@@ -91,8 +91,11 @@ namespace CarGame.ViewControllers
 							if (err != Messages.NotificationTimeout && err != Messages.ConnectionError) {
 								Debug.LogError ("Got error registering notifiable device: " + err);
 							}
-							// Reverts the toggle without firing OnToggleNotifications again.
+							// Reverts the toggle without firing OnToggleNotifications again, and the
+							// detail toggles with it.
 							SetNotificationsToggle (false);
+							SetToggleInteractable(FriendsBeatBestTimeToggle, false);
+							SetToggleInteractable(FriendsComeOnlineToggle, false);
 							ModalDialog.ShowModalDialogWithOkButton (err, null);
 						}
 					}));

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using CarGame.Model;
 using CarGame.Network;
@@ -49,9 +50,13 @@ namespace CarGame.ViewControllers
             // Needs a current invite. The Gui that raises this tap is hidden whenever
             // currentInvite is null.
             string question = $"Accept race challenge from {currentInvite.InviterUsername}?";
+            // The answer goes to the invite shown; once another one has replaced it, it counts as
+            // withdrawn.
+            string shownLobbyKey = currentInvite.LobbyKey;
+            Func<Invite> inviteShown = () => this.currentInvite != null && this.currentInvite.LobbyKey == shownLobbyKey ? this.currentInvite : null;
             ModalDialog.ShowModalDialog(question,
-                new ModalDialog.ButtonTextAndEvent("Race", () => RespondToInvitation(this.currentInvite, true)),
-                new ModalDialog.ButtonTextAndEvent("No", () => RespondToInvitation(this.currentInvite, false)));
+                new ModalDialog.ButtonTextAndEvent("Race", () => RespondToInvitation(inviteShown(), true)),
+                new ModalDialog.ButtonTextAndEvent("No", () => RespondToInvitation(inviteShown(), false)));
 
             this.ToastPresenter.RemoveToastForInviteFrom(currentInvite.InviterUsername);
         }

@@ -27,6 +27,7 @@ namespace CarGame.ViewControllers
             Car.transform.localPosition = new Vector3(210.44f, -416.72f, 0);
             Car.transform.localEulerAngles = Vector3.zero;
             // The finger is shown again only once a pedal is pressed.
+            SetPedalState(PedalState.PedalStateOff);
             Finger.gameObject.SetActive(false);
 
             TowTruckButton.gameObject.SetActive(false);

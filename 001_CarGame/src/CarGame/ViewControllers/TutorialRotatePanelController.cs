@@ -20,6 +20,7 @@ namespace CarGame.ViewControllers
             carAngleVelocity = 1.3f;
             Car.transform.localPosition = new Vector3(615f, -277, 0);
             Car.transform.localEulerAngles = new Vector3(0, 0, -30);
+            SetPedalState(PedalState.PedalStateOff);
             Finger.gameObject.SetActive(false);
 
             TowTruckButton.gameObject.SetActive(false);

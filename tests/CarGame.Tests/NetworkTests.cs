@@ -135,6 +135,14 @@ namespace CarGame.Tests
             return notifications;
         }
 
+        /// <summary>Sends the signed-in account's friend request to the other and waits for the server's answer.</summary>
+        private void SendFriendRequest(Account receiver)
+        {
+            string sent = "";
+            world.RestApi.SendFriendRequest(receiver.Username, e => sent = e);
+            Assert.True(ServerWorld.Pump(() => sent == null));
+        }
+
         /// <summary>The main menu's online friends button, joined by its own Awake.</summary>
         private static OnlineFriendsViewController OnlineFriendsButton()
         {
@@ -174,9 +182,7 @@ namespace CarGame.Tests
             annasButton.SetDependencies(annasButton.GetComponent<OnlineFriendsView>(), UnityEngine.Object.Instantiate, annasNotifications, annasRequests, AvatarClient.Instance);
             annasButton.gameObject.SetActive(true);
 
-            string sent = "";
-            world.RestApi.SendFriendRequest(bert.Username, e => sent = e);
-            Assert.True(ServerWorld.Pump(() => sent == null));
+            SendFriendRequest(bert);
             Assert.True(ServerWorld.Pump(() => pushed.Contains("friend_request_created")));
 
             SignIn(bert);
@@ -207,14 +213,10 @@ namespace CarGame.Tests
             var anna = CreateUser("annapas2");
             var bert = CreateUser("bertpas2");
             var carl = CreateUser("carlpas2");
-            string sent = "";
             SignIn(anna);
-            world.RestApi.SendFriendRequest(bert.Username, e => sent = e);
-            Assert.True(ServerWorld.Pump(() => sent == null));
-            sent = "";
+            SendFriendRequest(bert);
             SignIn(bert);
-            world.RestApi.SendFriendRequest(carl.Username, e => sent = e);
-            Assert.True(ServerWorld.Pump(() => sent == null));
+            SendFriendRequest(carl);
 
             var notifications = Connect(bert);
             var requests = GameRequestsManager.InstanceForTesting(notifications, settings, world.RestApi);

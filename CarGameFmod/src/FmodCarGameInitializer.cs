@@ -56,8 +56,8 @@ namespace CarGame.Fmod
                 // One block of DecodeBufferSize samples at softwareSampleRate, not the driver's
                 // systemRate, so every driver logs the same figures. The total is 4 blocks and the
                 // average 2.5 blocks.
-                float latency = (DecodeBufferSize * 1000f / (float) softwareSampleRate);
-                Debug.LogFormat("SOUND: Mixer blocksize        = {0:F2} ms\nSOUND: Mixer Total buffersize = {1:F2} ms\nSOUND: Mixer Average Latency  = {2:F2} ms\nSOUND: Mixer sample rate      = {3:D} hz", latency, latency * 4f, latency * 2.5f, softwareSampleRate);
+                float latency = DecodeBufferSize * 1000f / softwareSampleRate;
+                Debug.LogFormat("SOUND: Mixer blocksize        = {0:F2} ms\nSOUND: Mixer Total buffersize = {1:F2} ms\nSOUND: Mixer Average Latency  = {2:F2} ms\nSOUND: Mixer sample rate      = {3:D} hz", latency, latency * DSPBufferPoolSize, latency * 2.5f, softwareSampleRate);
             }
             // The loop leaves systemRate holding the last driver's rate, so the current driver is
             // queried again before it is used.

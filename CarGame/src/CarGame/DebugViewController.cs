@@ -141,7 +141,7 @@ namespace CarGame
             if (manifestFile == null)
             {
                 // Appends to the text set in the editor rather than replacing it.
-                this.BuildInfo.text += "\nNotifiableDeviceReqistrationId=" + settings.NotifiableDeviceReqistrationId;
+                this.BuildInfo.text += "\nNotifiableDeviceReqistrationId=" + settings.NotifiableDeviceRegistrationId;
             }
             else
             {
@@ -157,7 +157,7 @@ namespace CarGame
                     + "\nbundleId: '" + manifest.bundleId + "'"
                     + "\nxcodeVersion: '" + manifest.xcodeVersion + "'"
                     + "\nunityVersion: '" + manifest.unityVersion + "'";
-                this.BuildInfo.text += "\nNotifiableDeviceReqistrationId=" + settings.NotifiableDeviceReqistrationId;
+                this.BuildInfo.text += "\nNotifiableDeviceReqistrationId=" + settings.NotifiableDeviceRegistrationId;
             }
         }
     }

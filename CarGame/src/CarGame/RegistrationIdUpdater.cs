@@ -78,7 +78,7 @@ namespace CarGame
                 }
 
                 // Skipped when the stored ID already matches, unless a resend is forced.
-                if (updateEvenIfUnchanged || this.settings.NotifiableDeviceReqistrationId != registrationId)
+                if (updateEvenIfUnchanged || this.settings.NotifiableDeviceRegistrationId != registrationId)
                 {
                     yield return this.SendRegistrationIdToRestApiAndRetryIfError(registrationId, callback);
                     yield break; // The send has reported its outcome to the callback.
@@ -156,7 +156,7 @@ namespace CarGame
                         {
                             Debug.Log("registration ID was successfully sent to Rest API server.");
                             this.notificationHandlerInstance.SetRegistrationIdSentToRestApi(registrationId);
-                            this.settings.NotifiableDeviceReqistrationId = registrationId;
+                            this.settings.NotifiableDeviceRegistrationId = registrationId;
                             isFinished = true;
                             if (callback != null)
                             {

@@ -133,7 +133,7 @@ namespace CarGame
                     settings.IsRemoteNotificationsEnabled = true;
                     // The registration id is cleared so the new account registers the device
                     // again.
-                    settings.NotifiableDeviceReqistrationId = null;
+                    settings.NotifiableDeviceRegistrationId = null;
                     StartCoroutine (RegistrationIdUpdater.Instance.UpdateWithRetry (true));
 
                     // On success the next frame runs notification setup and presence.

@@ -39,10 +39,7 @@ namespace CarGame.Settings
         bool IsRemoteNotificationsEnabled { get; set; }
         bool IsFriendsPresenceNotificationsEnabled { get; set; }
         bool IsLeaderboardNotificationsEnabled { get; set; }
-        /// <summary>
-        /// The spelling Reqistration is part of the contract; renaming it breaks every implementer.
-        /// </summary>
-        string NotifiableDeviceReqistrationId { get; set; }
+        string NotifiableDeviceRegistrationId { get; set; }
         int LatestCheckedClientVersion { get; set; }
         int NewestClientVersion { get; set; }
         int RequiredClientVersion { get; set; }

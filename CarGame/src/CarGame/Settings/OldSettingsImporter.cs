@@ -168,7 +168,7 @@ namespace CarGame.Settings
                             break;
 
                         case "NotifiableDeviceRegistrationId":
-                            settings.NotifiableDeviceReqistrationId = ParseString(valueNode);
+                            settings.NotifiableDeviceRegistrationId = ParseString(valueNode);
                             break;
 
                         case "LatestCheckedClientVersionKey":

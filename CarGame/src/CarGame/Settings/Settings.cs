@@ -177,12 +177,6 @@ namespace CarGame.Settings
 
         // Remote Notifications
 
-        public string NotifiableDeviceReqistrationId
-        {
-            get { return PlayerPrefs.GetString("NotifiableDeviceRegistrationId"); }
-            set { PlayerPrefs.SetString("NotifiableDeviceRegistrationId", value); }
-        }
-
         public bool IsRemoteNotificationsEnabled
         {
             get { return GetBoolForKey("RemoteNotificationsEnabled"); }

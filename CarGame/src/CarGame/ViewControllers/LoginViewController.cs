@@ -109,7 +109,7 @@ namespace CarGame.ViewControllers
                     // Enable remote notifications
                     settings.IsRemoteNotificationsEnabled = true;
                     // Cleared so the updater registers the device again for the new user.
-                    settings.NotifiableDeviceReqistrationId = null;
+                    settings.NotifiableDeviceRegistrationId = null;
                     FindObjectOfType<ServerManager>().StartCoroutine(RegistrationIdUpdater.Instance.UpdateWithRetry(true));
 
                     // Skip the tutorial for this user

@@ -124,15 +124,15 @@ namespace CarGame.ViewControllers
 			EnableNotificationsToggle.gameObject.SetActive(false);
 			EnableNotificationsActivityIndicator.SetActive(true);
 			yield return RegistrationIdUpdater.Instance.AbortAndWaitForRunningUpdates();
-			if (!string.IsNullOrEmpty(settings.NotifiableDeviceReqistrationId)) {
+			if (!string.IsNullOrEmpty(settings.NotifiableDeviceRegistrationId)) {
 				Debug.Log("Going to call RestApi.DeleteNotifiableDevice");
-				RestApi.Instance.DeleteNotifiableDevice(settings.NotifiableDeviceReqistrationId, delegate(string err) {
+				RestApi.Instance.DeleteNotifiableDevice(settings.NotifiableDeviceRegistrationId, delegate(string err) {
 					// "Not found" counts as success: the server has no device, so the app turns
 					// notifications off too.
 					if (string.IsNullOrEmpty(err) || err.Equals("Not found")) {
 						// If the server doesn't have a device registered we should still turn off notifications in the app.
 						Debug.Log("Success when deleting notifiable device.");
-						settings.NotifiableDeviceReqistrationId = null;
+						settings.NotifiableDeviceRegistrationId = null;
 						settings.IsRemoteNotificationsEnabled = false;
 					} else {
 						if (err != Messages.ConnectionError) {
@@ -153,7 +153,7 @@ namespace CarGame.ViewControllers
 				SetGUIEnabled(true);
 				EnableNotificationsToggle.gameObject.SetActive(true);
 				EnableNotificationsActivityIndicator.SetActive(false);
-				settings.NotifiableDeviceReqistrationId = null;
+				settings.NotifiableDeviceRegistrationId = null;
 				settings.IsRemoteNotificationsEnabled = false;
 			}
 		}

@@ -34,7 +34,7 @@ namespace CarGame.Game
       get
       {
         if (VideoRecorder.settings == null)
-          VideoRecorder.settings = (CarGame.Settings.ISettings) new CarGame.Settings.Settings();
+          VideoRecorder.settings = new CarGame.Settings.Settings();
         return VideoRecorder.settings;
       }
     }
@@ -46,7 +46,7 @@ namespace CarGame.Game
     {
       if (VideoRecorder.ShouldRecordGame())
       {
-        Debug.Log((object) "Starting Everyplay recording");
+        Debug.Log("Starting Everyplay recording");
         VideoRecorder.recordingWasStoppedBecauseOfSlowDevice = false;
         // Everyplay is put in low-memory mode on every device before recording starts.
         Everyplay.SetLowMemoryDevice(true);
@@ -58,7 +58,7 @@ namespace CarGame.Game
       }
       else
       {
-        Debug.Log((object) "Not doing Everyplay recording, because it is not supported or is turned off.");
+        Debug.Log("Not doing Everyplay recording, because it is not supported or is turned off.");
         VideoRecorder.didRecord = false;
       }
     }
@@ -67,7 +67,7 @@ namespace CarGame.Game
     {
       if (!Everyplay.IsRecording())
         return;
-      Debug.Log((object) "Stopping Everyplay recording");
+      Debug.Log("Stopping Everyplay recording");
       Everyplay.StopRecording();
     }
 
@@ -98,17 +98,17 @@ namespace CarGame.Game
     /// </summary>
     public static void SetMetaData(string levelName, float raceTime, string username)
     {
-      string str;
+      string raceTimeText;
       if (raceTime > 0.01f)
-        str = RaceTime.FormatTime(raceTime);
+        raceTimeText = RaceTime.FormatTime(raceTime);
       else
-        str = "(DNF)";
-      Dictionary<string, object> dictionary = new Dictionary<string, object>();
-      dictionary.Add("level_name", (object) levelName);
-      dictionary.Add("race_time_millis", (object) Mathf.RoundToInt(raceTime * 1000f));
-      dictionary.Add("race_time_string", (object) str);
-      dictionary.Add("username", (object) username);
-      Everyplay.SetMetadata(dictionary);
+        raceTimeText = "(DNF)";
+      Dictionary<string, object> metadata = new Dictionary<string, object>();
+      metadata.Add("level_name", levelName);
+      metadata.Add("race_time_millis", Mathf.RoundToInt(raceTime * 1000f));
+      metadata.Add("race_time_string", raceTimeText);
+      metadata.Add("username", username);
+      Everyplay.SetMetadata(metadata);
     }
 
     public static void ShowSharingModal()
@@ -122,25 +122,25 @@ namespace CarGame.Game
     /// </summary>
     public static IEnumerator StopRecordingIfFramerateIsTooLow()
     {
-      yield return (object) new WaitForSeconds(VideoRecorder.GameDurationBeforeFramerateCheckStart);
+      yield return new WaitForSeconds(VideoRecorder.GameDurationBeforeFramerateCheckStart);
       // If recording has already stopped, or never started, nothing is measured.
       if (!Everyplay.IsRecording())
         yield break;
       float previousUpdateTime = Time.unscaledTime;
       int previousUpdateFrames = Time.frameCount;
-      yield return (object) new WaitForSeconds(VideoRecorder.FramerateCheckDuration);
+      yield return new WaitForSeconds(VideoRecorder.FramerateCheckDuration);
       float timeElapsed = Time.unscaledTime - previousUpdateTime;
       int framesChanged = Time.frameCount - previousUpdateFrames;
-      float fps = (float) framesChanged / timeElapsed;
+      float fps = framesChanged / timeElapsed;
       if (fps < VideoRecorder.LowestFramerateAllowedBeforeStoppingRecording)
       {
         if (VideoRecorder.Settings.IsForceVideoRecordingSupportedForDebugging)
         {
-          Debug.LogWarningFormat("Everyplay recording would normally be stopped because frame rate is {0}, which is less than the required {1}, but ForceVideoRecordingSupportedForDebugging = true.", (object) fps, (object) VideoRecorder.LowestFramerateAllowedBeforeStoppingRecording);
+          Debug.LogWarningFormat("Everyplay recording would normally be stopped because frame rate is {0}, which is less than the required {1}, but ForceVideoRecordingSupportedForDebugging = true.", fps, VideoRecorder.LowestFramerateAllowedBeforeStoppingRecording);
         }
         else
         {
-          Debug.LogWarningFormat("Stopping Everyplay recording because frame rate is {0}, which is less than the required {1}", (object) fps, (object) VideoRecorder.LowestFramerateAllowedBeforeStoppingRecording);
+          Debug.LogWarningFormat("Stopping Everyplay recording because frame rate is {0}, which is less than the required {1}", fps, VideoRecorder.LowestFramerateAllowedBeforeStoppingRecording);
           VideoRecorder.StopRecordingIfAny();
           // The flag is set only after the stop. It is cleared again only by the next successful
           // MaybeStartRecording.
@@ -149,7 +149,7 @@ namespace CarGame.Game
       }
       else
       {
-        Debug.LogFormat("Everyplay recording is OK because the frame rate is {0}, which is >= the required {1}", (object) fps, (object) VideoRecorder.LowestFramerateAllowedBeforeStoppingRecording);
+        Debug.LogFormat("Everyplay recording is OK because the frame rate is {0}, which is >= the required {1}", fps, VideoRecorder.LowestFramerateAllowedBeforeStoppingRecording);
       }
     }
 

@@ -37,26 +37,26 @@ namespace CarGame.Game
     {
       // The handler is removed again in OnDestroy, so the static Everyplay event does not keep a
       // destroyed object alive.
-      Everyplay.RecordingStopped += new Everyplay.RecordingStoppedDelegate(this.OnRecordingStopped);
+      Everyplay.RecordingStopped += this.OnRecordingStopped;
       // The frame is a quarter of 684x148: 171x37.
-      this.actualFrameWidth = Mathf.FloorToInt(171f);
-      this.actualFrameHeight = Mathf.FloorToInt(37f);
+      this.actualFrameWidth = Mathf.FloorToInt(FrameWidth * ScaleFactor);
+      this.actualFrameHeight = Mathf.FloorToInt(FrameHeight * ScaleFactor);
       // Frames are packed per atlas: 1024/37 = 27 rows and 1024/171 = 5 columns, so 135 frames.
       // 240/135 + 1 = 2 atlases of 855x999.
-      this.framesInHeight = Mathf.FloorToInt((float) (1024 / this.actualFrameHeight));
-      int num = Mathf.FloorToInt((float) (1024 / this.actualFrameWidth));
-      this.framesPerTexture = this.framesInHeight * num;
-      int length = this.maxNumberOfFrames / this.framesPerTexture + 1;
-      Debug.LogFormat("Starting video thumbnail recording. Actual frame is {0}*{1}. Stored in {2} textures of size {3}*{4}", (object) this.actualFrameWidth, (object) this.actualFrameHeight, (object) length, (object) (num * this.actualFrameWidth), (object) (this.framesInHeight * this.actualFrameHeight));
-      this.animationFrames = new Texture2D[length];
-      for (int index = 0; index < length; ++index)
-        this.animationFrames[index] = new Texture2D(num * this.actualFrameWidth, this.framesInHeight * this.actualFrameHeight, TextureFormat.RGB24, false);
+      this.framesInHeight = Mathf.FloorToInt(TextureSize / this.actualFrameHeight);
+      int framesInWidth = Mathf.FloorToInt(TextureSize / this.actualFrameWidth);
+      this.framesPerTexture = this.framesInHeight * framesInWidth;
+      int numberOfTextures = this.maxNumberOfFrames / this.framesPerTexture + 1;
+      Debug.LogFormat("Starting video thumbnail recording. Actual frame is {0}*{1}. Stored in {2} textures of size {3}*{4}", this.actualFrameWidth, this.actualFrameHeight, numberOfTextures, framesInWidth * this.actualFrameWidth, this.framesInHeight * this.actualFrameHeight);
+      this.animationFrames = new Texture2D[numberOfTextures];
+      for (int index = 0; index < numberOfTextures; ++index)
+        this.animationFrames[index] = new Texture2D(framesInWidth * this.actualFrameWidth, this.framesInHeight * this.actualFrameHeight, TextureFormatForAnimation, false);
       this.StartCoroutine(this.RecordThumbnailCoroutine());
     }
 
     public void OnDestroy()
     {
-      Everyplay.RecordingStopped -= new Everyplay.RecordingStoppedDelegate(this.OnRecordingStopped);
+      Everyplay.RecordingStopped -= this.OnRecordingStopped;
       this.StopAllCoroutines();
       // A capture loop stopped here has not released its render textures.
       if (this.renderTextures != null)
@@ -73,20 +73,20 @@ namespace CarGame.Game
 
     private void OnRecordingStopped()
     {
-      Debug.Log((object) "Stopping thumbnail recording because recording stopped");
+      Debug.Log("Stopping thumbnail recording because recording stopped");
       this.shouldContinueRecording = false;
     }
 
     private IEnumerator RecordThumbnailCoroutine()
     {
       // Thumbnail capture starts 20 s into the race.
-      yield return (object) new WaitForSeconds(InitialDelay);
+      yield return new WaitForSeconds(InitialDelay);
       UnityEngine.Camera replayCamera;
       GameObject cameraRoot = this.CreateCameraForThumbnailRecording(out replayCamera);
-      if ((UnityEngine.Object) cameraRoot == (UnityEngine.Object) null)
+      if (cameraRoot == null)
         yield break;
       this.renderTextures = this.InitializeRenderTextures(5);
-      Rect frameRect = new Rect(0.0f, 0.0f, (float) this.actualFrameWidth, (float) this.actualFrameHeight);
+      Rect frameRect = new Rect(0.0f, 0.0f, this.actualFrameWidth, this.actualFrameHeight);
       int previousTextureIndex = 0;
       float startTime = Time.realtimeSinceStartup;
       int frameIndex;
@@ -95,17 +95,17 @@ namespace CarGame.Game
       // it was rendered. Frames -4..-1 only fill the ring.
       for (frameIndex = -4; this.shouldContinueRecording && frameIndex < this.maxNumberOfFrames; ++frameIndex)
       {
-        yield return (object) null;
+        yield return null;
         // If the car or the camera is destroyed mid-race, the loop keeps counting frames but stops
         // capturing.
-        if ((UnityEngine.Object) replayCamera == (UnityEngine.Object) null || (UnityEngine.Object) cameraRoot == (UnityEngine.Object) null)
+        if (replayCamera == null || cameraRoot == null)
           continue;
         int renderTextureIndex = (frameIndex + 4) % 5;
         replayCamera.targetTexture = renderTextures[renderTextureIndex];
         // Rotation is reset every frame so the thumbnail view does not spin with the car.
         cameraRoot.transform.rotation = Quaternion.identity;
         replayCamera.Render();
-        yield return (object) null;
+        yield return null;
         if (frameIndex < 0)
           continue;
         int textureIndex;
@@ -137,29 +137,29 @@ namespace CarGame.Game
         RenderTexture.ReleaseTemporary(renderTextures[index]);
       this.renderTextures = null;
       float duration = Time.realtimeSinceStartup - startTime;
-      this.secondsPerFrameForThumbnailVideo = duration / (float) this.actualNumberOfFrames;
-      Debug.Log((object) "Thumbnail recording was stopped");
+      this.secondsPerFrameForThumbnailVideo = duration / this.actualNumberOfFrames;
+      Debug.Log("Thumbnail recording was stopped");
     }
 
     private GameObject CreateCameraForThumbnailRecording(out UnityEngine.Camera replayCamera)
     {
-      GameObject gameObject1 = new GameObject("replayCamera");
-      if ((UnityEngine.Object) gameObject1 == (UnityEngine.Object) null || (UnityEngine.Object) this.CarToTrack == (UnityEngine.Object) null)
+      GameObject cameraRoot = new GameObject("replayCamera");
+      if (cameraRoot == null || this.CarToTrack == null)
       {
-        replayCamera = (UnityEngine.Camera) null;
-        return (GameObject) null;
+        replayCamera = null;
+        return null;
       }
       // The camera root is parented to the car, and the arm is offset along -Z. The camera is
       // disabled and rendered manually.
-      gameObject1.transform.SetParent(this.CarToTrack.transform, false);
-      GameObject gameObject2 = new GameObject("replayCameraArm");
-      gameObject2.transform.SetParent(gameObject1.transform, false);
-      gameObject2.transform.localPosition = new Vector3(5f, 0.0f, -100f);
-      replayCamera = gameObject2.AddComponent<UnityEngine.Camera>();
+      cameraRoot.transform.SetParent(this.CarToTrack.transform, false);
+      GameObject cameraArm = new GameObject("replayCameraArm");
+      cameraArm.transform.SetParent(cameraRoot.transform, false);
+      cameraArm.transform.localPosition = new Vector3(5f, 0.0f, -100f);
+      replayCamera = cameraArm.AddComponent<UnityEngine.Camera>();
       replayCamera.orthographic = true;
       replayCamera.orthographicSize = 3f;
       replayCamera.enabled = false;
-      return gameObject1;
+      return cameraRoot;
     }
 
     private RenderTexture[] InitializeRenderTextures(int numberOfRenderTextures)
@@ -182,11 +182,11 @@ namespace CarGame.Game
     private void CalculateIndexAndOffset(int currentFrameIndex, out int textureIndex, out int textureXOffset, out int textureYOffset)
     {
       textureIndex = currentFrameIndex / this.framesPerTexture;
-      int num1 = currentFrameIndex % this.framesPerTexture;
-      int num2 = num1 / this.framesInHeight;
-      int num3 = num1 % this.framesInHeight;
-      textureXOffset = num2 * this.actualFrameWidth;
-      textureYOffset = num3 * this.actualFrameHeight;
+      int frameInTexture = currentFrameIndex % this.framesPerTexture;
+      int column = frameInTexture / this.framesInHeight;
+      int row = frameInTexture % this.framesInHeight;
+      textureXOffset = column * this.actualFrameWidth;
+      textureYOffset = row * this.actualFrameHeight;
     }
 
     private IEnumerator PlayThumbnailVideoOnSprite(ImageWithSeparateAlpha image)
@@ -196,8 +196,8 @@ namespace CarGame.Game
       if (this.secondsPerFrameForThumbnailVideo < 1E-05f)
         yield break;
       int currentFrameIndex = 0;
-      Texture2D tmpTexture = new Texture2D(this.actualFrameWidth, this.actualFrameHeight, TextureFormat.RGB24, false);
-      Sprite sprite = Sprite.Create(tmpTexture, new Rect(0.0f, 0.0f, (float) this.actualFrameWidth, (float) this.actualFrameHeight), Vector2.zero);
+      Texture2D tmpTexture = new Texture2D(this.actualFrameWidth, this.actualFrameHeight, TextureFormatForAnimation, false);
+      Sprite sprite = Sprite.Create(tmpTexture, new Rect(0.0f, 0.0f, this.actualFrameWidth, this.actualFrameHeight), Vector2.zero);
       image.sprite = sprite;
       // The wait is shortened by about half of a 60 Hz frame, which allows for the frame spent on
       // the pixel copy.
@@ -212,7 +212,7 @@ namespace CarGame.Game
         Color[] pixelsForCurrentFrame = this.animationFrames[textureIndex].GetPixels(textureXOffset, textureYOffset, this.actualFrameWidth, this.actualFrameHeight);
         tmpTexture.SetPixels(pixelsForCurrentFrame);
         tmpTexture.Apply(false, false);
-        yield return (object) waitForNextFrame;
+        yield return waitForNextFrame;
         ++currentFrameIndex;
         if (currentFrameIndex >= this.actualNumberOfFrames)
           currentFrameIndex = 0;

@@ -23,11 +23,11 @@ namespace CarGame.Game
       get
       {
         // Created on first access and kept across scene loads.
-        if ((UnityEngine.Object) XPSynchronizer.instance == (UnityEngine.Object) null)
+        if (XPSynchronizer.instance == null)
         {
           GameObject gameObject = new GameObject("XP Synchronizer");
           XPSynchronizer.instance = gameObject.AddComponent<XPSynchronizer>();
-          UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object) gameObject);
+          UnityEngine.Object.DontDestroyOnLoad(gameObject);
         }
         return XPSynchronizer.instance;
       }
@@ -48,21 +48,21 @@ namespace CarGame.Game
     public void Awake()
     {
       if (this.settings == null)
-        this.settings = (ISettings) new Settings.Settings();
+        this.settings = new Settings.Settings();
       if (this.restApi == null)
-        this.restApi = (IRestApi) RestApi.Instance;
+        this.restApi = RestApi.Instance;
       if (this.createTokenFunc != null)
         return;
-      this.createTokenFunc = new Func<string>(this.CreateToken);
+      this.createTokenFunc = this.CreateToken;
     }
 
     public void SaveEarnedXP(int xp)
     {
-      int xp1 = this.settings.ExperiencePoints;
+      int currentExperiencePoints = this.settings.ExperiencePoints;
       // Once the player is at the maximum level, earned XP is dropped and never queued.
-      if (CarGame.Model.ExperiencePoints.HasReachedMaxLevel(xp1))
+      if (CarGame.Model.ExperiencePoints.HasReachedMaxLevel(currentExperiencePoints))
         return;
-      this.settings.ExperiencePoints = xp1 + xp;
+      this.settings.ExperiencePoints = currentExperiencePoints + xp;
       this.settings.EarnedExperiencePoints = this.settings.EarnedExperiencePoints + xp;
       // One token covers all earnings until the next sync, so the server can recognise repeated
       // sends of the same batch.
@@ -112,8 +112,8 @@ namespace CarGame.Game
       else
       {
         ExperiencePointsTransaction transaction = experiencePointsTransactions[0];
-        Debug.LogFormat("Transferring {0} xp with token {1} to server.", (object) transaction.Amount, (object) transaction.Token);
-        this.restApi.TransferExperiencePointsTransaction(transaction.Amount, transaction.Token, (Action) (() =>
+        Debug.LogFormat("Transferring {0} xp with token {1} to server.", transaction.Amount, transaction.Token);
+        this.restApi.TransferExperiencePointsTransaction(transaction.Amount, transaction.Token, () =>
         {
           // If the token was already removed, the balance refresh is skipped and the sync ends.
           if (!this.RemoveTransactionFromSettings(transaction.Token))
@@ -122,14 +122,14 @@ namespace CarGame.Game
             return;
           }
           this.UpdateExperiencePointsBalanceFromServer();
-        }), (ErrorCallback) (err => this.isSynchronizing = false));
+        }, err => this.isSynchronizing = false);
       }
     }
 
     private bool RemoveTransactionFromSettings(string token)
     {
       List<ExperiencePointsTransaction> experiencePointsTransactions = this.settings.GetExperiencePointsTransactions();
-      int index = experiencePointsTransactions.FindIndex((Predicate<ExperiencePointsTransaction>) (t => t.Token == token));
+      int index = experiencePointsTransactions.FindIndex(t => t.Token == token);
       if (index == -1)
         return false;
       experiencePointsTransactions.RemoveAt(index);
@@ -139,7 +139,7 @@ namespace CarGame.Game
 
     private void UpdateExperiencePointsBalanceFromServer()
     {
-      this.restApi.GetExperiencePoints((Action<int>) (xp =>
+      this.restApi.GetExperiencePoints(xp =>
       {
         // The server balance, plus the earnings not sent yet, overwrites the local XP value.
         int unsentExperiencePoints = this.settings.EarnedExperiencePoints;
@@ -150,7 +150,7 @@ namespace CarGame.Game
         if (this.OnDidSynchronize == null)
           return;
         this.OnDidSynchronize();
-      }), (ErrorCallback) (err => this.isSynchronizing = false));
+      }, err => this.isSynchronizing = false);
     }
 
     private string CreateToken()

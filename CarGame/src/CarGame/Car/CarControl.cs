@@ -370,8 +370,8 @@ namespace CarGame.Car
 
             // GetVector turns the world velocity into the car's local frame, so x is speed along
             // the car's own forward axis.
-            var v = carRigidbody.GetVector(carRigidbody.velocity);
-            float moveSpeed = v.x;
+            var localVelocity = carRigidbody.GetVector(carRigidbody.velocity);
+            float moveSpeed = localVelocity.x;
             var input = EffectiveInput();
 
             // Braking means input against the direction of motion above 3 m/s. Below that,
@@ -438,10 +438,10 @@ namespace CarGame.Car
             // Calculate sum of all normal vectors
             float x = 0;
             float y = 0;
-            foreach (ContactPoint2D cp in collision.contacts)
+            foreach (ContactPoint2D contact in collision.contacts)
             {
-                x += cp.normal.x;
-                y += cp.normal.y;
+                x += contact.normal.x;
+                y += contact.normal.y;
             }
 
             // Normalize normal vectors sum
@@ -962,10 +962,10 @@ namespace CarGame.Car
 
 		void ReplaceWheelStopCollidersWithMaxDistanceJoints() 
 		{
-			CircleCollider2D[] colliderToFind = gameObject.GetComponentsInChildren<CircleCollider2D>();
+			CircleCollider2D[] circleColliders = gameObject.GetComponentsInChildren<CircleCollider2D>();
 			CircleCollider2D frontWheelStopCollider = null, rearWheelStopCollider = null;
 
-			foreach (var collider in colliderToFind) 
+			foreach (var collider in circleColliders) 
 			{
 				if (collider.gameObject.layer == wheelStopLayer) 
 				{
@@ -1017,28 +1017,28 @@ namespace CarGame.Car
 		#region Audio components
 		private void AddCarSoundComponent(string engineSoundAsset, float volume, bool startEngineAtSustainPoint)
 		{
-            CarSoundPlayer csp = gameObject.AddComponent<CarSoundPlayer>();
-			csp.EngineAsset = engineSoundAsset;
-			csp.Volume = volume;
-			csp.StartEngineAtSustainPoint = startEngineAtSustainPoint;
+            CarSoundPlayer carSoundPlayer = gameObject.AddComponent<CarSoundPlayer>();
+			carSoundPlayer.EngineAsset = engineSoundAsset;
+			carSoundPlayer.Volume = volume;
+			carSoundPlayer.StartEngineAtSustainPoint = startEngineAtSustainPoint;
 		}
 
 		private void AddCrashAndLandingSoundComponents(float volume)
 		{
 			// Car body
-			CrashSoundPlayer csp = gameObject.AddComponent<CrashSoundPlayer>();
-			csp.Volume = volume;
-			csp.SoundPosition = transform;
+			CrashSoundPlayer bodyCrashSoundPlayer = gameObject.AddComponent<CrashSoundPlayer>();
+			bodyCrashSoundPlayer.Volume = volume;
+			bodyCrashSoundPlayer.SoundPosition = transform;
 
             // Front wheel
-            CrashSoundPlayer csp2 = FrontWheelBody.AddComponent<CrashSoundPlayer>();
-            csp2.Volume = volume;
-            csp2.SoundPosition = transform;
+            CrashSoundPlayer frontWheelCrashSoundPlayer = FrontWheelBody.AddComponent<CrashSoundPlayer>();
+            frontWheelCrashSoundPlayer.Volume = volume;
+            frontWheelCrashSoundPlayer.SoundPosition = transform;
 
             // Rear wheel
-            CrashSoundPlayer csp3 = RearWheelBody.AddComponent<CrashSoundPlayer>();
-            csp3.Volume = volume;
-            csp3.SoundPosition = transform;
+            CrashSoundPlayer rearWheelCrashSoundPlayer = RearWheelBody.AddComponent<CrashSoundPlayer>();
+            rearWheelCrashSoundPlayer.Volume = volume;
+            rearWheelCrashSoundPlayer.SoundPosition = transform;
         }
         #endregion
 

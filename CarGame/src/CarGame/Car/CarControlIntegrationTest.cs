@@ -59,9 +59,9 @@ namespace CarGame.Car
 			LoadLevel (LevelToTest);
 			
 			// Remove any other cars if they exist in the test scene:
-			GameObject[] gbjs = GameObject.FindGameObjectsWithTag ("Player");
-			foreach (GameObject gb in gbjs) {
-				Destroy(gb);
+			GameObject[] playerObjects = GameObject.FindGameObjectsWithTag ("Player");
+			foreach (GameObject playerObject in playerObjects) {
+				Destroy(playerObject);
 			}
 				
 			// Place the ghost car that we shoud test into the scene
@@ -140,7 +140,7 @@ namespace CarGame.Car
 			// Load the level, like Initializer does
 			GameObject nextLevel = Resources.Load (levelToTest) as GameObject;
 			IntegrationTest.Assert (nextLevel != null, "Could not load the level " + levelToTest);
-			nextLevel = GameObject.Instantiate (nextLevel) as GameObject;
+			nextLevel = GameObject.Instantiate (nextLevel);
 			nextLevel.transform.SetParent (levelHolder.transform);
 		}
 
@@ -292,24 +292,24 @@ namespace CarGame.Car
 		/// </summary>
 		private void CreateTintedCopyOfSprite (Color colorTint, GameObject gameObjectWithSpriteAsChild, RigidbodyState expectedState=null)
 		{
-			var physicsBody = gameObjectWithSpriteAsChild.GetComponentInChildren<SpriteRenderer> ();
-			var tintedCarBody = GameObject.Instantiate (physicsBody) as SpriteRenderer;
+			var originalSprite = gameObjectWithSpriteAsChild.GetComponentInChildren<SpriteRenderer> ();
+			var tintedCarBody = GameObject.Instantiate (originalSprite);
 			// The "Player" tag makes Start remove these copies on the next run.
 			tintedCarBody.tag = "Player"; // for destroying it
 			tintedCarBody.color = colorTint;
 			if (expectedState != null)
 			{
 				tintedCarBody.transform.position = new Vector3 (expectedState.Position.x, expectedState.Position.y, 
-				                                                physicsBody.transform.position.z + 0.1f);
+				                                                originalSprite.transform.position.z + 0.1f);
 				tintedCarBody.transform.rotation = Quaternion.Euler (new Vector3 (0,0,
 				                                                                  expectedState.Angle * Mathf.Rad2Deg));
 			}
 			else
 			{
-				tintedCarBody.transform.position = physicsBody.transform.position;
-				tintedCarBody.transform.rotation = physicsBody.transform.rotation;
+				tintedCarBody.transform.position = originalSprite.transform.position;
+				tintedCarBody.transform.rotation = originalSprite.transform.rotation;
 			}
-			tintedCarBody.transform.localScale = physicsBody.transform.localScale;
+			tintedCarBody.transform.localScale = originalSprite.transform.localScale;
 		}
 
 		private bool IsTimeInPastOrNow (float time)

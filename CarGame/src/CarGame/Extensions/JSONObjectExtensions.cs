@@ -7,7 +7,7 @@ namespace CarGame.Extensions
     public static class JSONObjectExtensions
     {
         /// <summary>
-        /// The format of the dates the lobby server sends (shared with the stand-in game server):
+        /// The format of the dates the lobby server sends:
         /// ISO 8601 in UTC with milliseconds and a 'Z', e.g. "2026-12-14T13:00:00.000Z".
         /// </summary>
         private const string UtcDateTimeFormat = "yyyy-MM-dd'T'HH:mm:ss.fff'Z'";

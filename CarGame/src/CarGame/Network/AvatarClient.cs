@@ -51,11 +51,11 @@ namespace CarGame.Network
 
             // Ratio of screen pixel height to canvas reference height, e.g. 1080 / 720 = 1.5,
             // which gives a maximum avatar size of 1.5 * 206 = 309 pixels.
-            var widthScaleFactor = UnityEngine.Camera.main.pixelHeight / canvasScaler.referenceResolution.y;
+            var uiScaleFactor = UnityEngine.Camera.main.pixelHeight / canvasScaler.referenceResolution.y;
 
-            Debug.Log("Scale factor in UI is " + widthScaleFactor);
+            Debug.Log("Scale factor in UI is " + uiScaleFactor);
 
-            maxAvatarSizeInApp = widthScaleFactor * MaxAvatarSizeInAppForReferenceResolution;
+            maxAvatarSizeInApp = uiScaleFactor * MaxAvatarSizeInAppForReferenceResolution;
 
             texturesByUserIdCache = AddIndex("userIdIndex", avatarForUser => avatarForUser.UserId, GetAvatarSpriteFromServer);
         }

@@ -98,7 +98,7 @@ namespace CarGame.Network
 
         public void Update()
         {
-            Action[] curr;
+            Action[] queuedActions;
             lock (workLock)
             {
                 if (work.Count == 0)
@@ -106,8 +106,8 @@ namespace CarGame.Network
                     return;
                 }
 
-                curr = new Action[work.Count];
-                work.CopyTo(curr, 0);
+                queuedActions = new Action[work.Count];
+                work.CopyTo(queuedActions, 0);
                 try
                 {
                     work.Clear();
@@ -120,7 +120,7 @@ namespace CarGame.Network
             }
 
             //dispatch back to the unity thread
-            foreach (var action in curr)
+            foreach (var action in queuedActions)
             {
                 try
                 {
@@ -181,7 +181,7 @@ namespace CarGame.Network
                     }
                     currentTcpClient.EndConnect(result);
 
-                    var newSslStream = new SslStream(currentTcpClient.GetStream(), false, new RemoteCertificateValidationCallback(ValidateRemoteCertificate), null);
+                    var newSslStream = new SslStream(currentTcpClient.GetStream(), false, ValidateRemoteCertificate, null);
                     
                     newSslStream.ReadTimeout = currentTimeoutInMilliseconds;
                     newSslStream.WriteTimeout = 5000;

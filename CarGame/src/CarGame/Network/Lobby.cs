@@ -517,10 +517,10 @@ namespace CarGame.Network
                             // The ping carries our own Time.time, and the server echoes it back.
                             // If a ping sent at 10.0 returns at 10.3, the round trip is 0.3 s. The
                             // client-side moment is then taken as UtcNow minus 0.3 s.
-                            var timeSinceLastMessage = Time.time - rsp.GetNumber("Time");
+                            var roundTripSeconds = Time.time - rsp.GetNumber("Time");
                             var serverTimeForMessage = rsp.GetUtcDateTime("ServerTime");
-                            var clientTimeForCommunication = DateTime.UtcNow.Subtract(TimeSpan.FromSeconds(timeSinceLastMessage));
-                            OnPingReceived(timeSinceLastMessage, serverTimeForMessage, clientTimeForCommunication);
+                            var clientTimeForCommunication = DateTime.UtcNow.Subtract(TimeSpan.FromSeconds(roundTripSeconds));
+                            OnPingReceived(roundTripSeconds, serverTimeForMessage, clientTimeForCommunication);
                         }
                         break;
                     case "player_list":

@@ -44,8 +44,8 @@ namespace CarGame.Network
                 }
 
                 Debug.Log("Connected to notification server.");
-                // The sign-in is the first frame on the connection. The stand-in server in
-                // stubs/GameServer reads this same frame, {"type":"auth","access_token":"..."}.
+                // The sign-in is the first frame on the connection:
+                // {"type":"auth","access_token":"..."}.
                 var auth = new JSONObject();
                 auth.Add("type", "auth");
                 auth.Add("access_token", new Settings.Settings().AccessToken);

@@ -47,7 +47,7 @@ namespace CarGame.Network {
 
             // This replaces the process-wide certificate check for every WebClient and
             // HttpWebRequest in the app, not only the ones made by this class.
-            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback (CarGameServer.ValidateRemoteCertificate);
+            ServicePointManager.ServerCertificateValidationCallback = CarGameServer.ValidateRemoteCertificate;
 
 			StartCoroutine (UpdateNotificationHandlerWhenInitialized ());
 		}

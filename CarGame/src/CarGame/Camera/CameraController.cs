@@ -111,8 +111,8 @@ namespace CarGame.Camera
 
             // If the layer is missing, NameToLayer returns -1 and C# masks the shift count, so the
             // mask becomes bit 31.
-            var level = LayerMask.NameToLayer(GroundLayerName);
-            groundLayerMask = 1 << level;
+            var groundLayer = LayerMask.NameToLayer(GroundLayerName);
+            groundLayerMask = 1 << groundLayer;
 
             // The first LateUpdate then jumps straight to the framed position and zoom instead of
             // lerping from the origin.

@@ -29,8 +29,8 @@ namespace CarGame.Level {
         {
             // Each call creates its own host object for the coroutine; the object destroys itself
             // once the coroutine finishes.
-            GameObject gameObject = new GameObject("LevelLoader");
-            LevelLoader loader = gameObject.AddComponent<LevelLoader>();
+            GameObject loaderObject = new GameObject("LevelLoader");
+            LevelLoader loader = loaderObject.AddComponent<LevelLoader>();
             loader.Load(level);
         }
 
@@ -56,8 +56,8 @@ namespace CarGame.Level {
         /// </summary>
         public static void GotoQuickMenu()
         {
-            GameObject gameObject = new GameObject("LevelLoader");
-            LevelLoader loader = gameObject.AddComponent<LevelLoader>();
+            GameObject loaderObject = new GameObject("LevelLoader");
+            LevelLoader loader = loaderObject.AddComponent<LevelLoader>();
             loader.StartCoroutine(loader.FadeAndGotoQuickMenu());
         }
 
@@ -66,8 +66,8 @@ namespace CarGame.Level {
         /// </summary>
         public static void GotoInviteLobby(string lobbyServer, string lobbyKey)
         {
-            GameObject gameObject = new GameObject("LevelLoader");
-            LevelLoader loader = gameObject.AddComponent<LevelLoader>();
+            GameObject loaderObject = new GameObject("LevelLoader");
+            LevelLoader loader = loaderObject.AddComponent<LevelLoader>();
             loader.StartCoroutine(loader.FadeAndGoToInviteLobby(lobbyServer, lobbyKey));
         }
 
@@ -76,8 +76,8 @@ namespace CarGame.Level {
         /// </summary>
         public static void GotoRematchLobby(ILobby lobby, string lobbyKey, LevelDescription level)
         {
-            GameObject gameObject = new GameObject("LevelLoader");
-            LevelLoader loader = gameObject.AddComponent<LevelLoader>();
+            GameObject loaderObject = new GameObject("LevelLoader");
+            LevelLoader loader = loaderObject.AddComponent<LevelLoader>();
             loader.StartCoroutine(loader.FadeAndGoToRematchLobby(lobby, lobbyKey, level));
         }
 
@@ -86,8 +86,8 @@ namespace CarGame.Level {
         /// </summary>
         public static void GotoMainMenu()
         {
-            GameObject gameObject = new GameObject("LevelLoader");
-            LevelLoader loader = gameObject.AddComponent<LevelLoader>();
+            GameObject loaderObject = new GameObject("LevelLoader");
+            LevelLoader loader = loaderObject.AddComponent<LevelLoader>();
             loader.StartCoroutine(loader.FadeAndGotoMainMenu());
         }
 

@@ -40,7 +40,7 @@ namespace CarGame.Level
             float outerLength = textureHeight * (1 - polygonExtent) * inverseScale;
             // Maps path distance to U. With width 128 in that example, the ratio is 0.5/32 = 1/64,
             // so the texture repeats every 64 units, which is textureWidth / textureScale.
-            float pathToTextureLengthRatio = (float) textureHeight / textureWidth / (innerLength + outerLength);
+            float pathToTextureLengthRatio = textureHeight / textureWidth / (innerLength + outerLength);
             bool cycle = false;
 
             // prepare mesh vertices
@@ -87,13 +87,13 @@ namespace CarGame.Level
                 }
 
                 // calculate orthogonal unit vector to the line [prev, next]
-                float y = next.y - previous.y;
+                float normalX = next.y - previous.y;
                 // (dy, -dx) is perpendicular to prev→next, so each normal bisects the turn at the
                 // current point.
-                float x = previous.x - next.x;
-                float length = Mathf.Sqrt(y * y + x * x);
-                y /= length;
-                x /= length;
+                float normalY = previous.x - next.x;
+                float length = Mathf.Sqrt(normalX * normalX + normalY * normalY);
+                normalX /= length;
+                normalY /= length;
 
                 float sectorLength = Mathf.Sqrt((current.x - previous.x) * (current.x - previous.x) + (current.y - previous.y) * (current.y - previous.y));
                 pathProgress += pathToTextureLengthRatio * sectorLength;
@@ -102,12 +102,12 @@ namespace CarGame.Level
                 uv[vertex] = new Vector2(pathProgress, VLowerOffset);
                 // The outer edge is offset outerLength along the normal and has V VLowerOffset;
                 // the inner edge is offset the other way and has V 1.
-                vertices[vertex] = new Vector3(current.x + outerLength * y, current.y + outerLength * x, 0);
+                vertices[vertex] = new Vector3(current.x + outerLength * normalX, current.y + outerLength * normalY, 0);
                 vertex++;
 
                 // add 2nd segment vertex
                 uv[vertex] = new Vector2(pathProgress, 1);
-                vertices[vertex] =  new Vector3(current.x - innerLength * y, current.y - innerLength * x, 0);
+                vertices[vertex] =  new Vector3(current.x - innerLength * normalX, current.y - innerLength * normalY, 0);
                 vertex++;
             }
 
@@ -117,9 +117,9 @@ namespace CarGame.Level
                 Vector2 previous = points.Last();
                 Vector2 next = points[0];
 
-                float y = next.y - previous.y;
-                float x = previous.x - next.x;
-                float length = Mathf.Sqrt(y * y + x * x);
+                float normalX = next.y - previous.y;
+                float normalY = previous.x - next.x;
+                float length = Mathf.Sqrt(normalX * normalX + normalY * normalY);
 
                 float sectorLength = length;
                 pathProgress += pathToTextureLengthRatio * sectorLength;

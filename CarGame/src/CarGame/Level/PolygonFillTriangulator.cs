@@ -29,14 +29,14 @@ namespace CarGame.Level
 			// In effect u = x·scale/width and v = y·scale/height. With scale 1 and a 512×256
 			// texture, point (256, 128) maps to (0.5, 0.5).
 			var uvScaleY = textureScale / textureHeight;
-			var uvScaleX = textureHeight / textureWidth;
+			var heightToWidthRatio = textureHeight / textureWidth;
 
 			var vertices = new Vector3[points.Length];
 			var uv = new Vector2[points.Length];
 			for (int i = 0; i < points.Length; i++)
 			{
 				vertices[i] = new Vector3(points[i].x, points[i].y, 0f);
-				uv[i] = new Vector2(points[i].x * uvScaleY * uvScaleX, points[i].y * uvScaleY);
+				uv[i] = new Vector2(points[i].x * uvScaleY * heightToWidthRatio, points[i].y * uvScaleY);
 			}
 
 			var msh = new Mesh();

@@ -54,20 +54,20 @@ namespace CarGame.Rendering {
 
         private Vector2[] RemappedUVs() {
             var outerUV = DataUtility.GetOuterUV(this.SpriteMesh.Sprite);
-            var remappedUVOffset = new Vector2(outerUV.z - outerUV.x, outerUV.w - outerUV.y);
+            var remappedUVScale = new Vector2(outerUV.z - outerUV.x, outerUV.w - outerUV.y);
             var remappedUVBase = new Vector2(outerUV.x, outerUV.y);
 
             // Full-texture sprites reuse the stored UVs; atlas sprites are scaled into their
             // sub-rectangle.
-            if (remappedUVBase == Vector2.zero && remappedUVOffset == Vector2.one) {
+            if (remappedUVBase == Vector2.zero && remappedUVScale == Vector2.one) {
                 return this.SpriteMesh.UVs;
             }
 
             var remappedUVs = new Vector2[this.SpriteMesh.UVs.Length];
             for (var i = 0; i < this.SpriteMesh.UVs.Length; ++i) {
                 remappedUVs[i] = new Vector2(
-                    this.SpriteMesh.UVs[i].x * remappedUVOffset.x + remappedUVBase.x,
-                    this.SpriteMesh.UVs[i].y * remappedUVOffset.y + remappedUVBase.y
+                    this.SpriteMesh.UVs[i].x * remappedUVScale.x + remappedUVBase.x,
+                    this.SpriteMesh.UVs[i].y * remappedUVScale.y + remappedUVBase.y
                     );
             }
 

@@ -17,8 +17,8 @@ namespace CarGame.Rendering {
         }
 
         public void Update() {
-            var now = Mathf.PingPong(Time.time + this.PhaseOffset, this.HalfPeriod);
-            this.color.a = now / this.HalfPeriod;
+            var rampTime = Mathf.PingPong(Time.time + this.PhaseOffset, this.HalfPeriod);
+            this.color.a = rampTime / this.HalfPeriod;
             this.spriteRenderer.color = this.color;
         }
     }

@@ -12,10 +12,7 @@ namespace CarGame.Rube
 
         public Vector2[] Vertices { get; private set; }
 
-        /// <summary>
-        /// The new keyword hides a base member with the same name rather than overriding it.
-        /// </summary>
-        public new static RubeChain ChainFromJson(JSONObject json)
+        public static RubeChain ChainFromJson(JSONObject json)
         {
             RubeChain chain = new RubeChain();
 

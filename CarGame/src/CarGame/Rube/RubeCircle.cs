@@ -13,7 +13,7 @@ namespace CarGame.Rube
 		public float Radius { get; private set; }
 		public Vector2 Center { get; private set; }
 
-		public new static RubeCircle CircleFromJson(JSONObject json)
+		public static RubeCircle CircleFromJson(JSONObject json)
 		{
             RubeCircle circle = new RubeCircle();
 

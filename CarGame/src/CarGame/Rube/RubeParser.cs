@@ -28,13 +28,13 @@ namespace CarGame.Rube
             var x = json.GetArray("x");
             var y = json.GetArray("y");
 
-            Vector2[] arr = new Vector2[x.Length];
+            Vector2[] vertices = new Vector2[x.Length];
 
             for (int i = 0; i < x.Length; i++) {
-                arr[i] = new Vector2((float)x[i].Number, (float)y[i].Number);
+                vertices[i] = new Vector2((float)x[i].Number, (float)y[i].Number);
             }
 
-            return arr;
+            return vertices;
         }
     }
 }

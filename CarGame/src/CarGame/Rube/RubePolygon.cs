@@ -19,8 +19,8 @@ namespace CarGame.Rube
         {
             var polygon = new RubePolygon();
 
-            var pg = json.GetObject("polygon");
-            polygon.Vertices = RubeParser.ParseVertices(pg.GetObject("vertices"));
+            var jsonPolygon = json.GetObject("polygon");
+            polygon.Vertices = RubeParser.ParseVertices(jsonPolygon.GetObject("vertices"));
 
             return polygon;
         }

@@ -112,9 +112,9 @@ namespace CarGame.UI
 
 		private void SetWheelImage(GameObject button, string wheelSpriteName)
 		{
-			var wr_image_go = button.transform.Find("Wheel Image");
-			var wr_image = wr_image_go.GetComponent<Image>();
-			wr_image.sprite = WheelContainer.GetWheelBySpriteName(wheelSpriteName);
+			var wheelImageTransform = button.transform.Find("Wheel Image");
+			var wheelImage = wheelImageTransform.GetComponent<Image>();
+			wheelImage.sprite = WheelContainer.GetWheelBySpriteName(wheelSpriteName);
 		}
 
 		/// <summary>

@@ -62,7 +62,7 @@ namespace CarGame.ViewControllers
 
 				// A level of 99 means the car cannot be unlocked by levelling, so only buying is
 				// offered.
-				if (levelNeeded == 99) {
+				if (levelNeeded == ExperienceRewards.PurchaseOnly) {
 					UnlockCarDetailsText.text = "Buy now!";
 				} else {
 					UnlockCarDetailsText.text = string.Format("Reach level {0},\nor buy now!", levelNeeded);

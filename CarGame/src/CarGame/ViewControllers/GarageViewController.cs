@@ -64,11 +64,11 @@ namespace CarGame.ViewControllers {
                         // is still starting, the dialog can show prices that are not yet loaded.
                         Store.Instance.InitializePurchasing();
                     }
-                    string message = "This car is currently locked.\n\nUnlock options:\n"; ;
+                    string message = "This car is currently locked.\n\nUnlock options:\n";
                     int levelRequired = ExperienceRewards.LevelFor(carDescription.ProductId);
                     // A required level of 99 means the item cannot be earned by levelling, so that
                     // line is left out of the message.
-                    if (levelRequired != 99) {
+                    if (levelRequired != ExperienceRewards.PurchaseOnly) {
                         message += "* Reach level " + levelRequired + ".\n";
                     }
                     message += string.Format("* Purchase car for {0}.\n* Purchase all cars and wheels for {1}.",

@@ -149,7 +149,7 @@ namespace CarGame.ViewControllers {
                 MaybeShowPurchaseButtons(false);
             } else {
                 int minLevel = ExperienceRewards.LevelFor(wheelProductId);
-                if (minLevel == 99) {
+                if (minLevel == ExperienceRewards.PurchaseOnly) {
                     UnlockWheelDetailText.text = "Buy now!";
                 } else {
                     UnlockWheelDetailText.text = string.Format("Reach level {0},\nor buy now!", minLevel);
@@ -188,45 +188,45 @@ namespace CarGame.ViewControllers {
         /// Each graphic starts at alpha 0 before fading, because graphics that were faded out still
         /// hold their old alpha.
         /// </summary>
-        private void FadeIn(GameObject obj) {
+        private void FadeIn(GameObject frame) {
             // Inactive graphics count too: the frame is still inactive when it fades in.
-            Graphic[] imageChildren = obj.GetComponentsInChildren<Graphic>(true);
+            Graphic[] imageChildren = frame.GetComponentsInChildren<Graphic>(true);
             foreach (Graphic image in imageChildren) {
                 Color transparent = image.color;
                 transparent.a = 0;
                 image.color = transparent;
                 image.DOFade(1, 0.1f);
             }
-            var textChildren = obj.GetComponentsInChildren<TextMeshProUGUI>(true);
+            var textChildren = frame.GetComponentsInChildren<TextMeshProUGUI>(true);
             foreach (TextMeshProUGUI text in textChildren) {
                 var textCopy = text; // Done for lambda closure to work properly.
                 DOTween.To(() => textCopy.alpha, (float a) => textCopy.alpha = a, 1f, 0.1f);
             }
-            obj.SetActive(true);
+            frame.SetActive(true);
         }
-        private void FadeOut(GameObject obj) {
+        private void FadeOut(GameObject frame) {
             Tween lastTween = null;
             // Inactive graphics count too: OnDisable fades out while the panel is already inactive.
-            Graphic[] imageChildren = obj.GetComponentsInChildren<Graphic>(true);
+            Graphic[] imageChildren = frame.GetComponentsInChildren<Graphic>(true);
             foreach (Graphic image in imageChildren) {
                 lastTween = image.DOFade(0, 0.1f);
             }
-            var textChildren = obj.GetComponentsInChildren<TextMeshProUGUI>();
+            var textChildren = frame.GetComponentsInChildren<TextMeshProUGUI>();
             foreach (TextMeshProUGUI text in textChildren) {
                 var textCopy = text; // Done for lambda closure to work properly.
                 DOTween.To(() => textCopy.alpha, (float a) => textCopy.alpha = a, 0f, 0.1f);
             }
             // The object is deactivated only when a graphic fade finishes; it needs at least one
             // Graphic child, or lastTween stays null.
-            lastTween.OnComplete(() => { obj.SetActive(false); });
+            lastTween.OnComplete(() => { frame.SetActive(false); });
         }
 
         private void MoveCarPreview(bool up) {
             Debug.Log("Car Preview location: " + CarPreview.transform.localPosition);
             // The preview moves 112 local units up when the panels show and back down by the same
             // amount when they hide; from y = 0 that means 112, then 0.
-            float value = CarPreview.transform.localPosition.y + (up ? 1 : -1) * 112;
-            CarPreview.transform.DOLocalMoveY(value, 0.1f);
+            float targetY = CarPreview.transform.localPosition.y + (up ? 1 : -1) * 112;
+            CarPreview.transform.DOLocalMoveY(targetY, 0.1f);
         }
 
         IEnumerator UpdatePriceInformation(string productId) {

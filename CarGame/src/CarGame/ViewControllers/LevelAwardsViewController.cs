@@ -69,7 +69,7 @@ namespace CarGame.ViewControllers
 		private IEnumerator PopulateLevelCells(int xp)
 		{
 			int level = ExperiencePoints.GetLevelForXP(xp) + 1;
-			while (level <= 35)
+			while (level <= ExperiencePoints.MaxLevel)
 			{
 				GameObject cell = Instantiate(LevelAwardCellPrefab);
 				cell.name = "Award for level " + level;

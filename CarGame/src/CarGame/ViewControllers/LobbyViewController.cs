@@ -303,7 +303,7 @@ namespace CarGame.ViewControllers
 				int requiredLevel = ExperienceRewards.LevelFor(carDescription.ProductId);
 				// A required level of 99 gets the purchase-only message; any other value is named
 				// in the message.
-				if(requiredLevel == 99)
+				if(requiredLevel == ExperienceRewards.PurchaseOnly)
 				{
 					ModalDialog.ShowModalDialogWithOkButton("The " + carDescription.CarName + " is a premium car that must be purchased.", null);
 				}

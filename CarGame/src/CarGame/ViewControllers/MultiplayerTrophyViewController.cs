@@ -316,7 +316,7 @@ namespace CarGame.ViewControllers {
             float progress;
 
             // At level 35 the bar is drawn full, because there is no next-level base to divide by.
-            if(userLevel == 35) {
+            if(userLevel == ExperiencePoints.MaxLevel) {
                 progress = 1f;
             } else {
                 int baseXP = ExperiencePoints.GetBaseXPForLevel(userLevel);

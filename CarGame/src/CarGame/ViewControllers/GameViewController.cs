@@ -213,7 +213,7 @@ namespace CarGame.ViewControllers {
 		/// in list order; for example, the third remote car sits at startPosition.z + 6.
 		/// </summary>
 		private void CreateRemoteCars(List<Player> playerList) {
-			var i = 0f;
+			var zOffset = 0f;
 			foreach (var player in playerList) {
 				if (player.UserId == settings.UserId) {
 					continue;
@@ -227,8 +227,8 @@ namespace CarGame.ViewControllers {
 				
 				var carBody = carControl.gameObject;
 				
-				i += 2f;
-				PlaceCarOnGround(carControl, startPosition + new Vector3(0, 0, i));
+				zOffset += 2f;
+				PlaceCarOnGround(carControl, startPosition + new Vector3(0, 0, zOffset));
 
 				var playerIndicator = Instantiate(RemotePlayerIndicatorPrefab);
 				playerIndicator.transform.SetParent(RootCanvasUtil.GetRootCanvas().transform, false);
@@ -636,13 +636,12 @@ namespace CarGame.ViewControllers {
 			}
 			didLogAnalytics = true;
 			
-			// Despite the name, this is the car's current x position at the moment of logging, not
-			// a tow-truck position.
-			var towTruckCallsX = localCar.gameObject.transform.position.x;
+			// The car's current x position at the moment of logging, not a tow-truck position.
+			var localCarPositionX = localCar.gameObject.transform.position.x;
 			
 			if (isPracticeMode) {
 				
-				BitAnalytics.Instance.LogPracticeGame(LevelLoader.CurrentLevel.Id, localCarId, localPlayerRaceTime, localCarDidPassFinishLine, towTruckCallsX, towTruckCalls, userActivatedPowerUps);
+				BitAnalytics.Instance.LogPracticeGame(LevelLoader.CurrentLevel.Id, localCarId, localPlayerRaceTime, localCarDidPassFinishLine, localCarPositionX, towTruckCalls, userActivatedPowerUps);
 
 			} else {
 				
@@ -686,7 +685,7 @@ namespace CarGame.ViewControllers {
 				}
 
 				BitAnalytics.Instance.LogMultiplayerGame(LevelLoader.CurrentLevel.Id, localCarId, localPlayerRaceTime, localCarDidPassFinishLine, raceTimedOut,
-					towTruckCallsX, towTruckCalls, userActivatedPowerUps, lobby.IsFriendGame, 
+					localCarPositionX, towTruckCalls, userActivatedPowerUps, lobby.IsFriendGame, 
 					first, last, average, latencyCount, p90, p99);
 			}
 		}

@@ -119,7 +119,7 @@ namespace CarGame.ViewControllers
 				return;
 			}
 			ChatButton.MarkAllChatMessagesAsReadAndUpdateBadge ();
-			currentChatPanel = Instantiate(ChatPanelPrefab) as GameObject;
+			currentChatPanel = Instantiate(ChatPanelPrefab);
 			currentChatPanel.transform.SetParent (RootCanvasUtil.GetRootCanvas ().transform, false);
 			ChatViewController chatController = currentChatPanel.GetComponent<ChatViewController>();
 			chatController.Lobby = lobby;
@@ -234,7 +234,7 @@ namespace CarGame.ViewControllers
 		
 		private void ExitInviteFriendsMenu ()
 		{
-			CompletionHandler.Invoke(gameObject, (ILobbySession)null);
+			CompletionHandler.Invoke(gameObject, null);
 		}
 		
 		/// <summary>
@@ -256,7 +256,7 @@ namespace CarGame.ViewControllers
 
 		private void GoToNoFriends ()
 		{
-			GameObject noFriendsMenu = Instantiate(NoFriendsPrefab) as GameObject;
+			GameObject noFriendsMenu = Instantiate(NoFriendsPrefab);
 			noFriendsMenu.transform.SetParent (RootCanvasUtil.GetRootCanvas ().transform, false);
 			NoFriendsViewController noFriends = noFriendsMenu.GetComponent<NoFriendsViewController>();
 			// Prefer using NoFriendViewController's existing add friend prefab but use our own prefab as a fail-safe.
@@ -289,7 +289,7 @@ namespace CarGame.ViewControllers
 		
 		private void AddFriendListCell (FriendListItem friend)
 		{
-			GameObject cell = Instantiate(FriendListTableCellPrefab) as GameObject;
+			GameObject cell = Instantiate(FriendListTableCellPrefab);
 			FriendListTableCell tableCell = cell.GetComponent<FriendListTableCell>();
 			tableCell.ShowFriend(friend, StartCoroutine);
 			tableCell.OnInvite += OnInviteTapped;
@@ -621,11 +621,11 @@ namespace CarGame.ViewControllers
 		/// Only notifications whose lobby_key matches the current lobby uncheck a friend; a new
 		/// friend either refreshes the existing cell or adds one, then the list is resorted.
 		/// </summary>
-		private void Notifications_OnInAppNotification (JSONObject obj)
+		private void Notifications_OnInAppNotification (JSONObject notification)
 		{
-			string type = obj.GetString ("type");
+			string type = notification.GetString ("type");
 			if (type.Equals ("new_friend")) {
-				JSONObject user = obj.GetObject ("user");
+				JSONObject user = notification.GetObject ("user");
 				Friend friend = Friend.ParseFriendJson (user);
 				FriendListTableCell tableCell;
 				if (userIdToTableCellMap.TryGetValue (friend.UserId, out tableCell)) {
@@ -637,12 +637,12 @@ namespace CarGame.ViewControllers
 				}
 				SortFriendsList ();
 			} else if (type.Equals ("invitation_changed")) { // Invitee has rejected invitation
-				JSONObject invitation = obj.GetObject ("invitation");
+				JSONObject invitation = notification.GetObject ("invitation");
 				if (IsInvitationForThisRace(invitation) && IsInvitationRejected(invitation)) {
 					UncheckFriend(invitation);
 				}
 			} else if (type.Equals ("invitation_deleted")) { // Invitee is not coming or the race timed out
-				JSONObject invitation = obj.GetObject ("invitation");
+				JSONObject invitation = notification.GetObject ("invitation");
 				if (IsInvitationForThisRace(invitation)) {
 					UncheckFriend(invitation);
 				}

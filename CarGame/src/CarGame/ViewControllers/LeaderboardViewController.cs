@@ -227,8 +227,7 @@ namespace CarGame.ViewControllers
 
 			// For example, 1 gives "1 player" and 12 gives "12 players". A count of 0 returns
 			// earlier with an empty label.
-			string format = string.Format("{0:D} player{1}", totalNumberOfEntries, (totalNumberOfEntries <= 1) ? string.Empty : "s");
-			view.SetPlayerCountText(format);
+			view.SetPlayerCountText(string.Format("{0:D} player{1}", totalNumberOfEntries, (totalNumberOfEntries <= 1) ? string.Empty : "s"));
 		}
 	}
 }

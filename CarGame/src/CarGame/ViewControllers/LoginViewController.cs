@@ -32,8 +32,6 @@ namespace CarGame.ViewControllers
             // rootCanvasGroup.
             var rootCanvas = RootCanvasUtil.GetRootCanvas();
             rootCanvasGroup = rootCanvas.GetComponent<CanvasGroup>();
-
-            var canvasGroup = GetComponent<CanvasGroup>();
         }
 
         public void Start ()

@@ -381,7 +381,7 @@ namespace CarGame.ViewControllers
         {
             var rootCanvas = RootCanvasUtil.GetRootCanvas();
 
-            var go = (GameObject)Instantiate(InviteFriendsPanelPrefab);
+            var go = Instantiate(InviteFriendsPanelPrefab);
             // false keeps the prefab's local layout instead of preserving its world position under
             // the canvas.
             go.transform.SetParent(rootCanvas.transform, false);
@@ -400,7 +400,7 @@ namespace CarGame.ViewControllers
 
 			var rootCanvas = RootCanvasUtil.GetRootCanvas();
 
-			var go = (GameObject)Instantiate(QuickPlayPanelPrefab);
+			var go = Instantiate(QuickPlayPanelPrefab);
 			
 			go.transform.SetParent(rootCanvas.transform, false);
 			

@@ -74,7 +74,7 @@ namespace CarGame.ViewControllers
 		{
 			// Short delay so the results panel shows before the dialog covers it.
 			yield return new WaitForSeconds(0.5f);
-			GameObject dialog = Instantiate(RatingDialogPrefab) as GameObject;
+			GameObject dialog = Instantiate(RatingDialogPrefab);
 			// Parented to this view so it goes away with the end-of-game screen.
 			dialog.transform.SetParent(transform, false);
 		}

@@ -21,11 +21,11 @@ namespace CarGame.ViewControllers
 		private Func<IEnumerator, Coroutine> coroutineRunner;
 		private Action<Coroutine> coroutineStopper;
 		private Action<UnityEngine.Object> objectDestroyer;
+		private Coroutine pinger;
 		/// <summary>
 		/// Set only by StopPingAndCleanUp; once true, reconnect callbacks and delayed retries do
 		/// nothing, so a destroyed controller never restarts pinging.
 		/// </summary>
-		private Coroutine pinger;
 		private bool hasBeenStopped;
 		/// <summary>
 		/// Null until Start runs with a lobby; callers of GetPingLatencies must handle null.
@@ -48,9 +48,9 @@ namespace CarGame.ViewControllers
 			SetDependencies(
 				GetComponent<INetworkIndicatorView>(),
 				lobby,
-				new Func<IEnumerator, Coroutine>(StartCoroutine),
-				new Action<Coroutine>(StopCoroutine),
-				new Action<UnityEngine.Object>(UnityEngine.Object.Destroy)
+				StartCoroutine,
+				StopCoroutine,
+				UnityEngine.Object.Destroy
 			);
 		}
 		

@@ -168,13 +168,13 @@ namespace CarGame.ViewControllers
 				// The callback fires after isOn has changed, so the negation is the value before
 				// the tap.
 				var previousToggleState = !toggle.isOn;
-				RestApi.Instance.SubscribeToNotifications(notificationsType, subscribe, delegate(JSONObject obj, string err) {
+				RestApi.Instance.SubscribeToNotifications(notificationsType, subscribe, delegate(JSONObject response, string err) {
 					try {
 						preventToggleOnValueChange = true;
-						if (obj != null) {
+						if (response != null) {
 							// The server reply wins over the requested value; toggle and local
 							// setting follow what it returns.
-							var stateCurrentlyEnabled = obj.GetBoolean(notificationsType);
+							var stateCurrentlyEnabled = response.GetBoolean(notificationsType);
 							propertySetter(stateCurrentlyEnabled);
 							// This set happens with the flag raised, so it does not send another
 							// subscribe request.
@@ -198,10 +198,10 @@ namespace CarGame.ViewControllers
 		{
 			rootCanvasGroup.interactable = enable;
 			// Detail toggles are only usable when enabling the GUI and the master toggle is on.
-			var enable2 = enable && EnableNotificationsToggle.isOn;
+			var enableDetailToggles = enable && EnableNotificationsToggle.isOn;
 			SetToggleInteractable(EnableNotificationsToggle, enable);
-			SetToggleInteractable(FriendsBeatBestTimeToggle, enable2);
-			SetToggleInteractable(FriendsComeOnlineToggle, enable2);
+			SetToggleInteractable(FriendsBeatBestTimeToggle, enableDetailToggles);
+			SetToggleInteractable(FriendsComeOnlineToggle, enableDetailToggles);
 		}
 
 		private void SetNotificationsToggle(bool isOn) {

@@ -77,10 +77,10 @@ namespace CarGame.ViewControllers
 			this.UpdateOnlineFriendsButton(friends);
 		}
 
-		private void Notifications_OnInAppNotification(JSONObject obj) {
-			var notificationType = obj.GetString ("type");
+		private void Notifications_OnInAppNotification(JSONObject notification) {
+			var notificationType = notification.GetString ("type");
 			if (notificationType.Equals ("new_friend")) {
-				var friendJson = obj.GetObject ("user");
+				var friendJson = notification.GetObject ("user");
 				var newFriend = Model.Friend.ParseFriendJson (friendJson);
 				// This is hacky, but quite OK in this case.
 				if (!newFriend.Status.Equals ("offline")) {
@@ -147,7 +147,7 @@ namespace CarGame.ViewControllers
 		}
 
 		void UpdateAvatarImage(Model.Friend friend, GameObject onlineFriendAvatar) {
-			var avatarImage = onlineFriendAvatar.GetComponentInChildren<ImageWithSeparateAlpha>() as ImageWithSeparateAlpha;
+			var avatarImage = onlineFriendAvatar.GetComponentInChildren<ImageWithSeparateAlpha>();
 			// The image is looked up before the download, and the callback checks it, since the
 			// avatar may be missing it or be gone by then.
 			this.StartCoroutine(avatarClient.UpdateSpriteWithAvatar(friend.UserId, null, delegate(Sprite sprite) {

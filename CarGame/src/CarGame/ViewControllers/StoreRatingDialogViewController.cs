@@ -23,7 +23,7 @@ namespace CarGame.ViewControllers
             // From() animates from transparent to the current alpha, fading the backdrop in.
             backgroundImage.DOFade(0, AnimationDuration).From();
             // Scales in from 0.2 to the authored scale with an overshoot.
-            transform.DOScale(AnimationDuration, AnimationDuration).From().SetEase(Ease.OutBack);
+            transform.DOScale(0.2f, AnimationDuration).From().SetEase(Ease.OutBack);
         }
 
         public void OnDestroy()
@@ -63,7 +63,7 @@ namespace CarGame.ViewControllers
             backgroundImage.DOFade(0, AnimationDuration);
             // Destroys the parent, removing backdrop and dialog together, only after the shrink
             // animation ends.
-            transform.DOScale(AnimationDuration, AnimationDuration).SetEase(Ease.InBack).OnComplete(() => Destroy(modalDialogRoot));
+            transform.DOScale(0.2f, AnimationDuration).SetEase(Ease.InBack).OnComplete(() => Destroy(modalDialogRoot));
         }
     }
 }

@@ -15,7 +15,7 @@ namespace CarGame.ViewControllers
         private const float WheelAngleAcceleration = 14f;
 
         private float carVelocity;
-        private float wheelAngelVelocity;
+        private float wheelAngleVelocity;
         private float elapsedTime;
 
         public void OnEnable()
@@ -23,7 +23,7 @@ namespace CarGame.ViewControllers
             TutorialText.text = TutorialLabel;
 
             carVelocity = 0;
-            wheelAngelVelocity = 0;
+            wheelAngleVelocity = 0;
             Car.transform.localPosition = new Vector3(210.44f, -416.72f, 0);
             Car.transform.localEulerAngles = Vector3.zero;
             // The finger is shown again only once a pedal is pressed.
@@ -48,13 +48,13 @@ namespace CarGame.ViewControllers
             {
                 SetPedalState(PedalState.PedalStateLeft);
                 carVelocity -= CarAcceleration * deltaTime;
-                wheelAngelVelocity -= WheelAngleAcceleration * deltaTime;
+                wheelAngleVelocity -= WheelAngleAcceleration * deltaTime;
             }
             else if (Car.transform.localPosition.x < 366.72f)
             {
                 SetPedalState(PedalState.PedalStateRight);
                 carVelocity += CarAcceleration * deltaTime;
-                wheelAngelVelocity += WheelAngleAcceleration * deltaTime;
+                wheelAngleVelocity += WheelAngleAcceleration * deltaTime;
             }
             else
                 SetPedalState(PedalState.PedalStateOff);
@@ -62,7 +62,7 @@ namespace CarGame.ViewControllers
             Car.transform.position += new Vector3(carVelocity * deltaTime * SpeedScaleConstant, 0, 0);
             // The velocity is in radians per second; 180/π turns it into degrees for this frame's
             // step.
-            RearWheel.localEulerAngles -= new Vector3(0, 0, 1 * (180 / Mathf.PI) * wheelAngelVelocity * deltaTime);
+            RearWheel.localEulerAngles -= new Vector3(0, 0, 1 * (180 / Mathf.PI) * wheelAngleVelocity * deltaTime);
             FrontWheel.localEulerAngles = RearWheel.localEulerAngles;
         }
     }

@@ -70,8 +70,7 @@ namespace CarGame
                 // The first access needs a Notifications component in a loaded scene; the
                 // constructor subscribes to its events.
                 if (instance == null) {
-                    Notifications objectReference = UnityEngine.Object.FindObjectOfType<Notifications>();
-                    instance = new GameRequestsManager(objectReference, new Settings.Settings(), RestApi.Instance);
+                    instance = new GameRequestsManager(UnityEngine.Object.FindObjectOfType<Notifications>(), new Settings.Settings(), RestApi.Instance);
                 }
                 return instance;
             }
@@ -110,7 +109,7 @@ namespace CarGame
         {
             // Only the first invite with this lobby key is removed, and the event fires only if
             // something was removed.
-            int index = PendingInvites.FindIndex(new Predicate<Invite>(i => i.LobbyKey.Equals(lobbyKey)));
+            int index = PendingInvites.FindIndex(i => i.LobbyKey.Equals(lobbyKey));
             if (index != -1)
             {
                 PendingInvites.RemoveAt(index);
@@ -126,7 +125,7 @@ namespace CarGame
         {
             // A friend already in the list is left as is; the stored username and presence are not
             // refreshed.
-            int index = PresentFriends.FindIndex(new Predicate<Friend>(friend => friend.UserId.Equals(userId)));
+            int index = PresentFriends.FindIndex(friend => friend.UserId.Equals(userId));
             if (index == -1)
             {
                 PresentFriends.Add(new Friend(userId, username, "online"));
@@ -165,7 +164,7 @@ namespace CarGame
         private void LoadRequests()
         {
             restApi.GetCombinedInfo(
-                (obj) =>
+                (combinedInfo) =>
                 {
                     Debug.Log("Retrieved combined info from server.");
 
@@ -181,9 +180,9 @@ namespace CarGame
                             OnFriendRequestsChanged(this.PendingFriendRequests);
                         }
                     }
-                    if (obj.ContainsKey("friend_requests"))
+                    if (combinedInfo.ContainsKey("friend_requests"))
                     {
-                        JSONArray friendRequests = obj.GetArray("friend_requests");
+                        JSONArray friendRequests = combinedInfo.GetArray("friend_requests");
                         for (int i = 0; i < friendRequests.Length; i++)
                         {
                             AddFriendRequest(friendRequests[i].Obj, false);
@@ -205,9 +204,9 @@ namespace CarGame
                             OnInvitationsChanged(this.PendingInvites);
                         }
                     }
-                    if (obj.ContainsKey("invitations"))
+                    if (combinedInfo.ContainsKey("invitations"))
                     {
-                        JSONArray invitations = obj.GetArray("invitations");
+                        JSONArray invitations = combinedInfo.GetArray("invitations");
                         foreach (JSONValue value in invitations)
                         {
                             // Unlike friend requests, each added invitation raises its own event.
@@ -216,17 +215,17 @@ namespace CarGame
                     }
 
                     // Parse user info.
-                    if (obj.ContainsKey("user_info"))
+                    if (combinedInfo.ContainsKey("user_info"))
                     {
-                        JSONObject userInfo = obj.GetObject("user_info");
+                        JSONObject userInfo = combinedInfo.GetObject("user_info");
                         settings.Username = userInfo.GetString("username");
                         settings.Email = userInfo.GetString("email");
                     }
 
                     // Parse user settings.
-                    if (obj.ContainsKey("user_settings"))
+                    if (combinedInfo.ContainsKey("user_settings"))
                     {
-                        JSONObject userSettings = obj.GetObject("user_settings");
+                        JSONObject userSettings = combinedInfo.GetObject("user_settings");
                         settings.IsFriendsPresenceNotificationsEnabled = userSettings.GetBoolean("friends_presence_notifications");
                         settings.IsLeaderboardNotificationsEnabled = userSettings.GetBoolean("leaderboard_notifications");
                     }
@@ -240,9 +239,9 @@ namespace CarGame
                             OnPresentFriendsChanged(this.PresentFriends);
                         }
                     }
-                    if (obj.ContainsKey("friends"))
+                    if (combinedInfo.ContainsKey("friends"))
                     {
-                        JSONArray friends = obj.GetArray("friends");
+                        JSONArray friends = combinedInfo.GetArray("friends");
                         foreach (JSONValue value in friends)
                         {
                             // Friends reported as offline are not added, since PresentFriends only
@@ -252,9 +251,9 @@ namespace CarGame
                     }
 
                     // Parse version information
-                    if (obj.ContainsKey("version_info"))
+                    if (combinedInfo.ContainsKey("version_info"))
                     {
-                        JSONObject versionInfo = obj.GetObject("version_info");
+                        JSONObject versionInfo = combinedInfo.GetObject("version_info");
                         Debug.Log("Version info from server: " + versionInfo);
                         // GetNumber returns a double; Convert.ToInt32 rounds half to even (2.5
                         // becomes 2) and throws OverflowException outside the int range.
@@ -285,7 +284,7 @@ namespace CarGame
                 // The cast from double drops any fractional part.
                 UInt64 requestId = (UInt64)friendRequest.GetNumber("id");
 
-                // Check if request was already added. Fix for duplicate events issue (#25).
+                // Check if request was already added; a request can be reported more than once.
                 if (PendingFriendRequests.FindIndex(r => r.RequestId == requestId) != -1)
                 {
                     Debug.Log("Ignored duplicate friend request " + requestId);
@@ -294,9 +293,9 @@ namespace CarGame
 
                 JSONObject issuer = friendRequest.GetObject("issuer");
 
-                FriendRequest jsonRequest = new FriendRequest(requestId, issuer.GetString("username"), issuer.GetNumber("id").ToString());
+                FriendRequest request = new FriendRequest(requestId, issuer.GetString("username"), issuer.GetNumber("id").ToString());
                 // Appended, so the list keeps arrival order.
-                PendingFriendRequests.Add(jsonRequest);
+                PendingFriendRequests.Add(request);
 
                 if (doTriggerEvent && OnFriendRequestsChanged != null)
                 {
@@ -353,7 +352,7 @@ namespace CarGame
                 // is dropped even if it comes from another inviter.
                 string lobbyKey = jsonInvite.GetString("lobby_key");
 
-                // Check if invitation was already added. Fix for duplicate events issue (#25).
+                // Check if invitation was already added; an invitation can be reported more than once.
                 if (PendingInvites.FindIndex(i => i.LobbyKey.Equals(lobbyKey)) != -1)
                 {
                     Debug.Log("Ignored duplicate invite " + lobbyKey);

@@ -33,8 +33,6 @@ namespace CarGame
         /// </summary>
         private State state;
 
-        private static Action nr;
-
         public void Awake()
         {
             settings = new Settings.Settings();

@@ -121,13 +121,13 @@ namespace CarGame
             // Go over all friend requests in list.
             foreach (var friendRequest in friendRequests)
             {
-                var inviteUsername = friendRequest.Username;
+                var requesterUsername = friendRequest.Username;
 
                 // Is there already an active toast for this friend request?
-                if (activeFriendRequestToasts.ContainsKey(inviteUsername))
+                if (activeFriendRequestToasts.ContainsKey(requesterUsername))
                     continue;
 
-                var toastText = string.Format("{0} wants to be your friend", inviteUsername);
+                var toastText = string.Format("{0} wants to be your friend", requesterUsername);
                 var newToast = Toast.ShowToast(toastText, "Accept", () =>
                     {
                         AcceptFriendRequest(friendRequest);
@@ -135,11 +135,11 @@ namespace CarGame
                     () =>
                     {
                         // Called when the toast dismisses.
-                        activeFriendRequestToasts.Remove(inviteUsername);
+                        activeFriendRequestToasts.Remove(requesterUsername);
                     }
                 );
 
-                this.activeFriendRequestToasts.Add(inviteUsername, newToast);
+                this.activeFriendRequestToasts.Add(requesterUsername, newToast);
 
                 this.PlayNotificationSound();
             }

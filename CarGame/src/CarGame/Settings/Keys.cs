@@ -46,8 +46,8 @@ namespace CarGame.Settings
 
         public const string LobbyServers = "LobbyServersKey";
         /// <summary>
-        /// The three nested names below are field names inside a stored entry, not top-level keys:
-        /// hostname and latency within the LobbyServers entry, and amount and token within an
+        /// The nested names are field names inside a stored entry, not top-level keys: hostname and
+        /// latency (below) within the LobbyServers entry, and amount and token within an
         /// earned-experience transaction.
         /// </summary>
         public const string LobbyServersHostname = "hostname";

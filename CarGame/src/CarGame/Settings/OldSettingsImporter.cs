@@ -254,17 +254,17 @@ namespace CarGame.Settings
                 .Call<AndroidJavaObject>("getFilesDir")
                 .Call<string>("getCanonicalPath");
 
-            string disctruptifier_file = filesDir + "/Library/Preferences/com.brinerex.cargame.plist";
+            string settingsFile = filesDir + "/Library/Preferences/com.brinerex.cargame.plist";
 
-            Debug.LogFormat("Checking if settings file {0} exists.", disctruptifier_file);
+            Debug.LogFormat("Checking if settings file {0} exists.", settingsFile);
 
-            if (File.Exists(disctruptifier_file))
+            if (File.Exists(settingsFile))
             {
-                ImportFromFile(disctruptifier_file);
+                ImportFromFile(settingsFile);
 
                 try
                 {
-                    File.Delete(disctruptifier_file);
+                    File.Delete(settingsFile);
                 }
 
                 catch (Exception e)
@@ -361,9 +361,9 @@ namespace CarGame.Settings
         {
             var purchasedProducts = new List<string>();
 
-            foreach (XmlNode serverNode in node.ChildNodes)
+            foreach (XmlNode productNode in node.ChildNodes)
             {
-                purchasedProducts.Add(ParseString(serverNode));
+                purchasedProducts.Add(ParseString(productNode));
             }
 
             return purchasedProducts;

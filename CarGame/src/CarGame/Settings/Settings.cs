@@ -444,13 +444,13 @@ namespace CarGame.Settings
 
         public string GetSelectedWheelForCar(string carId)
         {
-            string wheels = PlayerPrefs.GetString("SelectedWheelsForCarKey." + carId);
-            if (string.IsNullOrEmpty(wheels))
+            string wheel = PlayerPrefs.GetString("SelectedWheelsForCarKey." + carId);
+            if (string.IsNullOrEmpty(wheel))
             {
                 return "com.brinerex.cargame.wheels.default";
             }
 
-            return wheels;
+            return wheel;
         }
 
         public void SetSelectedWheelForCar(string carId, string wheel)
